@@ -182,7 +182,7 @@ namespace RaldaRix
             }
             // Appended outside the lock; broadcast is false because the chat view already shows
             // what the user typed.
-            thread.Append("user", "text", text, persist: true, broadcast: false);
+            thread.Append("user", "text", text, attachmentPath: null, delivered: false, liveOnly: false);
             _sessions?.PersistThread(thread);
         }
 
@@ -207,7 +207,7 @@ namespace RaldaRix
                     }
                 }
             }
-            thread.Append("user", "image", "Received", attachmentPath: path, persist: true, broadcast: false);
+            thread.Append("user", "image", "Received", attachmentPath: path, delivered: false, liveOnly: false);
             _sessions?.PersistThread(thread);
         }
 
@@ -489,17 +489,6 @@ namespace RaldaRix
         {
             _chat?.SetAssistantBusy(true);
             return _chat?.BeginBotResponse(statusText) ?? -1;
-        }
-
-        private static async System.Threading.Tasks.Task CompleteStreamingReplyAsync(int messageId, string text)
-        {
-            if (_chat != null)
-            {
-                await _chat.CompleteBotResponseAsync(messageId, text);
-            }
-            // Busy is cleared even when the chat view is gone, so it only matters when _chat still
-            // exists.
-            _chat?.SetAssistantBusy(false);
         }
 
         private static void FailStreamingReply(int messageId, string text)

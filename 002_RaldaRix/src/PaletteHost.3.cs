@@ -12,10 +12,10 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Runtime;
+using Exception = System.Exception;
 using Autodesk.AutoCAD.Windows;
 using System.Windows.Media;
 using WinMediaColor = System.Windows.Media.Color;
-using Linear = RaldaRix.Services.LinearWorkflows;
 
 namespace RaldaRix
 {
@@ -100,7 +100,7 @@ namespace RaldaRix
                         _chat?.PrepareVectorizeFile(dlg.FileName);
                         // The picked file goes through the same path as a drag-and-drop, after
                         // being marked for vectorizing.
-                        Chat_OnFilesDropped(new[] { dlg.FileName });
+                        HandleDroppedFiles(new[] { dlg.FileName });
                     }
                     else
                     {

@@ -255,7 +255,7 @@ namespace RaldaRix
 
             chat.OnSend += Chat_OnSend;
             chat.OnModelChanged += Chat_OnModelChanged;
-            chat.OnFilesDropped += Chat_OnFilesDropped;
+            chat.OnFilesDropped += HandleDroppedFiles;
 
             // Wire tab option handlers
             chat.OnVectorizeOptionsChosen += Chat_OnVectorizeOptionsChosen;

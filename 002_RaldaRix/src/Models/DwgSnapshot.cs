@@ -43,6 +43,78 @@ namespace RaldaRix.Models
         public DateTime TimestampUtc { get; set; } = DateTime.UtcNow;
     }
 
+    /// <summary>
+    /// Fields every serialized entity carries; Id is the entity's handle.
+    /// </summary>
+    public class DwgEntity
+    {
+        public string Id        { get; set; } = string.Empty;
+        public string Type      { get; set; } = string.Empty;
+        public string Layer     { get; set; } = string.Empty;
+        public DwgColor Color   { get; set; } = new DwgColor();
+        public string Linetype  { get; set; } = string.Empty;
+        public double Lineweight { get; set; }
+        /// <summary>
+        /// 2D box in the order xMin, yMin, xMax, yMax.
+        /// </summary>
+        public double[] Bbox    { get; set; } = new double[4];
+    }
+
+    public class DwgLine : DwgEntity
+    {
+        public double X1 { get; set; }
+        public double Y1 { get; set; }
+        public double Z1 { get; set; }
+        public double X2 { get; set; }
+        public double Y2 { get; set; }
+        public double Z2 { get; set; }
+    }
+
+    public class DwgArc : DwgEntity
+    {
+        public double Cx       { get; set; }
+        public double Cy       { get; set; }
+        public double Cz       { get; set; }
+        public double Radius   { get; set; }
+        public double StartDeg { get; set; }
+        public double EndDeg   { get; set; }
+    }
+
+    public class DwgCircle : DwgEntity
+    {
+        public double Cx        { get; set; }
+        public double Cy        { get; set; }
+        public double Cz        { get; set; }
+        public double Radius    { get; set; }
+        public double Thickness { get; set; }
+    }
+
+    public class DwgHatch : DwgEntity
+    {
+        public string Pattern { get; set; } = string.Empty;
+        public List<List<double[]>> OuterLoops { get; set; } = new List<List<double[]>>();
+        public List<List<double[]>> InnerLoops { get; set; } = new List<List<double[]>>();
+    }
+
+    public class DwgBlockRef : DwgEntity
+    {
+        /// <summary>
+        /// The block transform, sixteen values.
+        /// </summary>
+        public double[] Transform { get; set; } = new double[16];
+        public string Name   { get; set; } = string.Empty;
+        public double ScaleX { get; set; } = 1.0;
+        public double ScaleY { get; set; } = 1.0;
+        public double ScaleZ { get; set; } = 1.0;
+        public double RotDeg { get; set; }
+        public Dictionary<string, string> Attributes { get; set; } = new Dictionary<string, string>();
+    }
+
+    public class DwgLinetype
+    {
+        public string Name { get; set; } = string.Empty;
+    }
+
     public class DwgPolyline : DwgEntity
     {
         public bool Closed     { get; set; }

@@ -42,43 +42,43 @@ namespace RaldaRix.Services
                     case IntentKind.DrawLine:
                         // Each branch records the command's use before it runs, so the count goes
                         // up even if the step that follows fails.
-                        Services.PreferencesService.BumpCommandUse("LINE");
+                        RaldaRix.PreferencesService.BumpCommandUse("LINE");
                         return DrawLine((DrawLineIntent)action.Intent);
 
                     case IntentKind.DrawCircle:
-                        Services.PreferencesService.BumpCommandUse("CIRCLE");
+                        RaldaRix.PreferencesService.BumpCommandUse("CIRCLE");
                         return DrawCircle((DrawCircleIntent)action.Intent);
 
                     case IntentKind.DrawRectangle:
-                        Services.PreferencesService.BumpCommandUse("RECTANGLE");
+                        RaldaRix.PreferencesService.BumpCommandUse("RECTANGLE");
                         return DrawRectangle((DrawRectangleIntent)action.Intent);
 
                     case IntentKind.DrawPolyline:
-                        Services.PreferencesService.BumpCommandUse("POLYLINE");
+                        RaldaRix.PreferencesService.BumpCommandUse("POLYLINE");
                         return DrawPolyline((DrawPolylineIntent)action.Intent);
 
                     case IntentKind.Offset:
-                        Services.PreferencesService.BumpCommandUse("OFFSET");
+                        RaldaRix.PreferencesService.BumpCommandUse("OFFSET");
                         return await OffsetAsync((OffsetIntent)action.Intent);
 
                     case IntentKind.Move:
-                        Services.PreferencesService.BumpCommandUse("MOVE");
+                        RaldaRix.PreferencesService.BumpCommandUse("MOVE");
                         return await MoveAsync((MoveIntent)action.Intent);
 
                     case IntentKind.Rotate:
-                        Services.PreferencesService.BumpCommandUse("ROTATE");
+                        RaldaRix.PreferencesService.BumpCommandUse("ROTATE");
                         return await RotateAsync((RotateIntent)action.Intent);
 
                     case IntentKind.Cleanup:
-                        Services.PreferencesService.BumpCommandUse("CLEANUP");
+                        RaldaRix.PreferencesService.BumpCommandUse("CLEANUP");
                         return await CleanupAsync((CleanupIntent)action.Intent);
 
                     case IntentKind.ImportFile:
-                        Services.PreferencesService.BumpCommandUse("IMPORT");
+                        RaldaRix.PreferencesService.BumpCommandUse("IMPORT");
                         return ImportFile((ImportFileIntent)action.Intent);
 
                     case IntentKind.Vectorize:
-                        Services.PreferencesService.BumpCommandUse("VECTORIZE");
+                        RaldaRix.PreferencesService.BumpCommandUse("VECTORIZE");
                         return await VectorizeAsync((VectorizeIntent)action.Intent);
 
                     default:
@@ -236,7 +236,7 @@ namespace RaldaRix.Services
         private static async Task<string> VectorizeAsync(VectorizeIntent it)
         {
             // Check authentication first
-            if (!RaldaRix.Ui.AuthenticationService.RequireAuthentication("Sketch Vectorization"))
+            if (!RaldaRix.Services.AuthenticationService.RequireAuthentication("Sketch Vectorization"))
                 return "Authentication required to use vectorization feature.";
 
             var path = it.FilePath ?? "";
@@ -258,7 +258,7 @@ namespace RaldaRix.Services
             {
                 // The preferred layer is used both for the request and as the default layer when
                 // rendering, so the geometry ends up where the service was told to put it.
-                var targetLayer = Services.PreferencesService.GetPreferredLayerOrDefault("AI_GEOM");
+                var targetLayer = RaldaRix.PreferencesService.GetPreferredLayerOrDefault("AI_GEOM");
                 var res = await _ai.VectorizeAsync(
                     filePath: path,
                     targetLayer: targetLayer,
@@ -309,7 +309,7 @@ namespace RaldaRix.Services
                 return requested.Trim();
 
             // Use the plugin's preferred/default layer logic
-            return Services.PreferencesService.GetPreferredLayerOrDefault("AI_GEOM");
+            return RaldaRix.PreferencesService.GetPreferredLayerOrDefault("AI_GEOM");
         }
 
         /// <summary>

@@ -10,6 +10,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using Autodesk.AutoCAD.Runtime;
+using Exception = System.Exception;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.ApplicationServices;
@@ -208,7 +209,7 @@ namespace RaldaRix.Services
                     || ex_msg.IndexOf("authentication required", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     ed.WriteMessage("\n[Lanretia] Session token expired. Attempting silent refresh...");
-                    var refreshed = await AuthenticationService.TryRefreshSessionAsync(silent: true).ConfigureAwait(false);
+                    var refreshed = await AuthenticationService.TryRefreshSessionAsync(forceRefresh: true).ConfigureAwait(false);
                     if (refreshed)
                     {
                         ed.WriteMessage("\n[Lanretia] Session refreshed. Please retry Add Room Names.");
@@ -325,7 +326,7 @@ namespace RaldaRix.Services
                     || ex_msg.IndexOf("authentication required", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     ed.WriteMessage("\n[Lanretia] Session token expired. Attempting silent refresh...");
-                    var refreshed = AuthenticationService.TryRefreshSessionAsync(silent: true).GetAwaiter().GetResult();
+                    var refreshed = AuthenticationService.TryRefreshSessionAsync(forceRefresh: true).GetAwaiter().GetResult();
                     if (refreshed)
                     {
                         ed.WriteMessage("\n[Lanretia] Session refreshed. Please retry Add Area.");
@@ -967,7 +968,7 @@ namespace RaldaRix.Services
                 {
                     // Blocking wait inside an async method; the command thread is held until the
                     // refresh finishes.
-                    var refreshed = AuthenticationService.TryRefreshSessionAsync(silent: true).GetAwaiter().GetResult();
+                    var refreshed = AuthenticationService.TryRefreshSessionAsync(forceRefresh: true).GetAwaiter().GetResult();
                     if (refreshed && allowAuthRetry)
                     {
                         ed.WriteMessage("\n[Lanretia] Session refreshed. Retrying Center Line Plan...");

@@ -51,7 +51,7 @@ namespace RaldaRix.Services
 
             try
             {
-                double offset = side == Side.Positive ? thickness : -thickness;
+                double offset = side == Side.Left ? thickness : -thickness;
                 DBObjectCollection result = curve.GetOffsetCurves(offset);
                 List<Curve> output = new List<Curve>();
                 foreach (Curve item in result)
@@ -66,7 +66,7 @@ namespace RaldaRix.Services
                 Line line = curve as Line;
                 if (line != null)
                 {
-                    double offset = side == Side.Positive ? thickness : -thickness;
+                    double offset = side == Side.Left ? thickness : -thickness;
                     return CreateParallelLines(line, offset);
                 }
 
