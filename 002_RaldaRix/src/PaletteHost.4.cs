@@ -169,6 +169,7 @@ namespace RaldaRix
                     // Stores the path for the vectorize step that follows once the user picks
                     // options.
                     _pendingFilePath = str;
+                    RunOnChatUi(() => _chat?.ShowVectorizeOptionsPanel());
                     ed.Regen();
                 }
                 catch (Exception exception)

@@ -315,6 +315,6 @@ namespace RaldaRix.Services
         /// <summary>
         /// A single shared client is used for every vectorize call.
         /// </summary>
-        static readonly AiClient _ai = new AiClient("https://api.vector-service.example");
+        static readonly AiClient _ai = new AiClient(Environment.GetEnvironmentVariable("LANRETIA_VECTOR_BASE")?.TrimEnd('/') ?? "https://api.vector-service.example");
     }
 }
