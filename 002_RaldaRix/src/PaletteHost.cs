@@ -336,8 +336,8 @@ namespace RaldaRix
                 // Post progress message to chat
                 _chat?.AddBot("Starting section generation...");
 
-                // Run section generation in background
-                Task.Run(async () =>
+                // Run section generation on the AutoCAD main thread (it reads the editor and database)
+                AutoCadMainThread.Schedule(async () =>
                 {
                     try
                     {
@@ -351,7 +351,7 @@ namespace RaldaRix
                         _chat?.AddBot($"Section generation failed: {ex.Message}");
                         ed.WriteMessage($"\n[Lanretia] Section generation error: {ex}");
                     }
-                });
+                }, "section");
             }
             catch (System.Exception ex)
             {

@@ -310,7 +310,11 @@ namespace RaldaRix.Services
                     if (loop != null)
                     {
                         var loopVertices = new List<double[]>();
-                        
+                        if (loop.IsPolyline)
+                            foreach (BulgeVertex bv in loop.Polyline) loopVertices.Add(new double[] { bv.Vertex.X, bv.Vertex.Y });
+                        else
+                            foreach (Autodesk.AutoCAD.Geometry.Curve2d edge in loop.Curves) loopVertices.Add(new double[] { edge.StartPoint.X, edge.StartPoint.Y });
+
                         // Only loops that have at least one vertex are added.
                         if (loopVertices.Count > 0)
                         {
@@ -457,10 +461,12 @@ namespace RaldaRix.Services
             if (string.IsNullOrEmpty(content))
                 return string.Empty;
 
-            // The order matters. \P is turned into a newline and \~ into a space before the other
-            // codes are removed. Only the backslash and letter are removed, so any parameter text
-            // after a code stays in the result. For example, "\Harial;" becomes "arial;". Braces
-            // are removed wherever they appear, including in literal text.
+            // The order matters. A code with parameters goes up to its closing ';' (a stack \S
+            // keeps its text), so "\Harial;" is removed whole. \P is then turned into a newline
+            // and \~ into a space before the other codes are removed. Braces are removed wherever
+            // they appear, including in literal text.
+            content = System.Text.RegularExpressions.Regex.Replace(content, @"\\S([^;]*);", "$1");
+            content = System.Text.RegularExpressions.Regex.Replace(content, @"\\[ACcFfHpQTW][^;]*;", "");
             return content
                 .Replace("\\P", "\n")
                 .Replace("\\~", " ")
