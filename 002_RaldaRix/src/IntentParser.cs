@@ -264,5 +264,8 @@ namespace RaldaRix
             if (cmd.Contains("ft") || cmd.Contains("feet")) return "ft";
             return string.Empty; // NO UNIT
         }
+
+        // Temporary (issue 2, item 7): written by issue 11.
+        public static bool TryPreSpecify(string text, AgentTaskKind kind) => throw new NotImplementedException("issue 11");
     }
 }

@@ -34,5 +34,9 @@ namespace RaldaRix
         public Dictionary<string, string> Kv { get; set; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
         public void TouchUpdatedUtc() => UpdatedUtc = DateTime.UtcNow.ToString("o");
+
+        // Temporary (issue 2, item 7): written by issue 11.
+        public bool AgentAnimationEnabled => throw new NotImplementedException("issue 11");
+        public double AgentSpeed => throw new NotImplementedException("issue 11");
     }
 }

@@ -2246,5 +2246,9 @@ namespace RaldaRix.Services
             }
         }
 
+        // Temporary (issue 2, item 7): written by issue 11.
+        public static Task CreateDoorInteractiveAsync(Editor ed, Database db, string text) => throw new NotImplementedException("issue 11");
+        public static Task CreateWindowInteractiveAsync(Editor ed, Database db, string text) => throw new NotImplementedException("issue 11");
+        public static void CreateWallsInteractive(Editor ed, Database db, string text, string taskId, bool doorOver, bool windowOver, Action<PendingWallResult, PendingWallContext> onResult) => throw new NotImplementedException("issue 11");
     }
 }
