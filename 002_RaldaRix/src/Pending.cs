@@ -321,29 +321,6 @@ namespace RaldaRix.Services
     }
 }
 
-// ---------------------------------------------------------------- issue 14
-namespace RaldaRix.Config
-{
-    public sealed class UpdateInfo { public string Version { get; set; } public string Notes { get; set; } public string Url { get; set; } }
-    public static class VersionInfo { public static string Current => throw new NotImplementedException("issue 14"); }
-}
-
-namespace RaldaRix.Services
-{
-    public static class PluginUpdateCoordinator
-    {
-        public static void ScheduleStartupUpdateCheck() => throw new NotImplementedException("issue 14");
-        public static void NotifyUiMayBeReady() => throw new NotImplementedException("issue 14");
-        public static void RecordDismissed(string version) => throw new NotImplementedException("issue 14");
-    }
-
-    public static class InstallerClient
-    {
-        public static Task<string> DownloadAsync(string url, IProgress<int> progress) => throw new NotImplementedException("issue 14");
-        public static void LaunchInstaller(string path) => throw new NotImplementedException("issue 14");
-    }
-}
-
 // ---------------------------------------------------------------- issue 15
 namespace RaldaRix
 {

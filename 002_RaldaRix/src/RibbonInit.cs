@@ -9,6 +9,8 @@ using Autodesk.AutoCAD.Runtime;
 using Autodesk.Windows;
 using RaldaRix.Services;
 
+[assembly: ExtensionApplication(typeof(RaldaRix.RibbonInit))]
+
 namespace RaldaRix
 {
     /// <summary>
@@ -44,6 +46,7 @@ namespace RaldaRix
             // Usage is persisted only when the bootstrap ran, so shutdown does not create the
             // tracker just to save it.
             try { if (LanretiaBootstrap.IsInitialized) UsageTracker.Instance.PersistCurrentSync(); } catch { }
+            try { EventLogger.Shutdown(); } catch { }
             try { ComponentManager.ItemInitialized -= OnRibbonReadyOnce; } catch { }
         }
 

@@ -16,7 +16,7 @@ namespace RaldaRix.Services
         public AutoUpdateService()
         {
             _httpClient = new HttpClient();
-            _apiBaseUrl = "https://api.vendor-updates.example";
+            _apiBaseUrl = Environment.GetEnvironmentVariable("LANRETIA_UPDATE_BASE")?.TrimEnd('/') ?? "https://api.vendor-updates.example";
         }
 
         public async Task<VersionCheckResult> CheckForUpdatesAsync()
@@ -68,17 +68,7 @@ namespace RaldaRix.Services
         {
             try
             {
-                var tempPath = Path.Combine(Path.GetTempPath(), "LanretiaUpdate.msi");
-
-                using (var response = await _httpClient.GetAsync(downloadUrl, HttpCompletionOption.ResponseHeadersRead))
-                {
-                    response.EnsureSuccessStatusCode();
-
-                    using (var fileStream = new FileStream(tempPath, FileMode.Create, FileAccess.Write, FileShare.None))
-                    {
-                        await response.Content.CopyToAsync(fileStream);
-                    }
-                }
+                var tempPath = await InstallerClient.DownloadAsync(downloadUrl, null);
 
                 // Create batch script to install after AutoCAD closes
                 var scriptPath = CreateUpdateScript(tempPath);
@@ -161,7 +151,7 @@ namespace RaldaRix.Services
             }
         }
 
-        private string CreateUpdateScript(string installerPath)
+        internal static string CreateUpdateScript(string installerPath)
         {
             var scriptPath = Path.Combine(Path.GetTempPath(), "LanretiaUpdate.bat");
             var script = $@"@echo off
