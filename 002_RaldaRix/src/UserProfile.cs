@@ -30,13 +30,14 @@ namespace RaldaRix
         public Dictionary<string, int> CommandUseCount { get; set; } = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         /// <summary>Opt out of local learning package updates.</summary>
         public bool LearningOptOut { get; set; }
+        /// <summary>Whether the drawing agent animates its steps.</summary>
+        public bool AgentAnimationEnabled { get; set; } = true;
+        /// <summary>Speed factor of the agent's animation.</summary>
+        public double AgentSpeed { get; set; } = 1.0;
         /// <summary>Free-form key-value packages.</summary>
         public Dictionary<string, string> Kv { get; set; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
         public void TouchUpdatedUtc() => UpdatedUtc = DateTime.UtcNow.ToString("o");
 
-        // Temporary (issue 2, item 7): written by issue 11.
-        public bool AgentAnimationEnabled => throw new NotImplementedException("issue 11");
-        public double AgentSpeed => throw new NotImplementedException("issue 11");
     }
 }

@@ -257,9 +257,10 @@ namespace LanretiaServer
             }
         }
 
-        private void Write(int status, string contentType, string text)
+        private void Write(int status, string contentType, string text) => Bytes(status, contentType, Encoding.UTF8.GetBytes(text));
+
+        public void Bytes(int status, string contentType, byte[] bytes)
         {
-            var bytes = Encoding.UTF8.GetBytes(text);
             _raw.StatusCode = status;
             _raw.ContentType = contentType;
             _raw.ContentLength64 = bytes.Length;
