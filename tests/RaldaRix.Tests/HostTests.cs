@@ -1,5 +1,11 @@
+using System;
 using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Threading;
 using AcadHost;
+using Newtonsoft.Json.Linq;
+using RaldaRix.Services;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -8,15 +14,101 @@ namespace RaldaRix.Tests
 {
     public class HostTests
     {
+        internal const string TwoRooms = @"{ ""units"": ""Millimeters"", ""layers"": [ { ""name"": ""WALLS"" } ], ""entities"": [
+  { ""type"": ""polyline"", ""layer"": ""WALLS"", ""closed"": true, ""vertices"": [[0,0],[4000,0],[4000,3000],[0,3000]] },
+  { ""type"": ""line"", ""layer"": ""WALLS"", ""start"": [4000,0], ""end"": [7000,0] },
+  { ""type"": ""line"", ""layer"": ""WALLS"", ""start"": [7000,0], ""end"": [7000,3000] },
+  { ""type"": ""line"", ""layer"": ""WALLS"", ""start"": [7000,3000], ""end"": [4000,3000] },
+  { ""type"": ""line"", ""layer"": ""WALLS"", ""start"": [4000,3000], ""end"": [4000,0] } ] }";
+
+        /// <summary>A host on a drawing written from JSON, with both plug-ins loaded; prompt answers come from <paramref name="input"/>.</summary>
+        internal static Host Start(string drawingJson, StringWriter output, string input = "")
+        {
+            TestService.Start();
+            var host = new Host(new StringReader(input), output);
+            string path = null;
+            if (drawingJson != null)
+            {
+                path = Path.Combine(TestService.Root, Guid.NewGuid().ToString("N") + ".json");
+                File.WriteAllText(path, drawingJson);
+            }
+            host.Open(path);
+            host.NetLoad(typeof(ValviVex.LegacyEntry).Assembly);
+            host.NetLoad(typeof(RaldaRix.AppInit).Assembly);
+            return host;
+        }
+
         [Fact]
-        public void LegacyCommandPrintsNotice()
+        public void LegacyCommandsPrintTheNotice()
         {
             var output = new StringWriter();
-            var host = new Host(new StringReader(""), output);
-            host.Open(null);
-            host.NetLoad(typeof(ValviVex.LegacyEntry).Assembly);
+            var host = Start(null, output);
             host.Execute("LANRETIA");
-            Assert.Contains("Lanretia Legacy track is active", output.ToString());
+            host.Execute("LANRETIA_CHAT");
+            Assert.Equal(2, output.ToString().Split(new[] { "Lanretia Legacy track is active" }, StringSplitOptions.None).Length - 1);
+        }
+
+        [Fact]
+        public void LoadingRunsTheDeferredStartAndTerminateRunsBothShutdownSteps()
+        {
+            var output = new StringWriter();
+            var host = Start(TwoRooms, output);
+            Assert.Contains("Loaded RaldaRix (RibbonInit)", output.ToString());
+            Assert.True(LanretiaStartupCoordinator.IsUiReady);
+            Assert.True(LanretiaBootstrap.IsInitialized);
+
+            host.Execute("LANRETIA_LOGGER_INIT");
+            var log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Lanretia", "telemetry", "events.log");
+            var usage = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Lanretia", "usage");
+            if (Directory.Exists(usage)) Directory.Delete(usage, true);
+            host.Shutdown();
+
+            Assert.NotEmpty(Directory.GetFiles(usage));
+            var lines = File.ReadAllLines(log).Length;
+            host.Open(null);
+            host.Execute("LANRETIA");
+            Assert.Equal(lines, File.ReadAllLines(log).Length);
+        }
+
+        [Fact]
+        public void LoggerWritesTypedCommandsAndSendsThemToTheService()
+        {
+            var output = new StringWriter();
+            var host = Start(null, output);
+            host.Execute("LANRETIA_LOGGER_INIT");
+            host.Execute("LANRETIA_CHAT");
+            var log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Lanretia", "telemetry", "events.log");
+            var last = File.ReadAllLines(log).Select(JObject.Parse).Last(j => (string)j["command"] == "LANRETIA_CHAT");
+            Assert.Equal("end", (string)last["phase"]);
+
+            JArray sent = null;
+            for (int i = 0; i < 50 && !(sent?.Any(e => e.ToString().Contains("LANRETIA_CHAT")) ?? false); i++)
+            {
+                Thread.Sleep(200);
+                using (var http = new HttpClient())
+                    sent = (JArray)JObject.Parse(http.GetStringAsync(TestService.BaseUrl + "/telemetry/ingest").Result)["events"];
+            }
+            Assert.Contains(sent, e => e.ToString().Contains("LANRETIA_CHAT"));
+            host.Shutdown();
+        }
+
+        [Fact]
+        public void SavedDrawingReadsBackWithTheSameGeometry()
+        {
+            var output = new StringWriter();
+            var host = Start(TwoRooms, output);
+            var path = Path.Combine(TestService.Root, "saved.json");
+            host.Execute("SAVE " + path);
+
+            var saved = JObject.Parse(File.ReadAllText(path));
+            Assert.Equal("Millimeters", (string)saved["units"]);
+            var entities = (JArray)saved["entities"];
+            Assert.Equal(5, entities.Count);
+            Assert.Equal(new[] { 0.0, 0, 4000, 0, 4000, 3000, 0, 3000 }, entities[0]["vertices"].SelectMany(v => v.Values<double>()).ToArray());
+            Assert.Equal("WALLS", (string)entities[1]["layer"]);
+            var reread = DrawingFile.FromJson(saved);
+            Assert.Equal(DrawingFile.Describe(host.Document.Database).Split('\n').Length, DrawingFile.Describe(reread).Split('\n').Length);
+            host.Shutdown();
         }
     }
 }
