@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.Text.RegularExpressions;
+using RaldaRix.Services;
 
 namespace RaldaRix
 {
@@ -17,7 +18,7 @@ namespace RaldaRix
 
             if (cmd.StartsWith("vectorize") || cmd.Contains("convert image") || cmd.Contains("trace sketch"))
             {
-                return new VectorizeIntent { Path = null, Layer = "AI_GEOM" };
+                return new VectorizeIntent { FilePath = null, Layer = "AI_GEOM" };
             }
             if (cmd.Contains("zoom extents") || cmd == "ze" || cmd == "zoom all")
                 return new ZoomExtentsIntent();
@@ -57,8 +58,8 @@ namespace RaldaRix
                     UseSelectedGeometry = !cmd.Contains("layer scan") && !cmd.Contains("scan layer")
                 };
                 // The first number anywhere in the text is taken, so a number that appears before
-                // the thickness is read as the thickness. A unitless number counts as mm and m or
-                // cm are scaled, e.g. "0.23 m" gives 230 but a bare "0.23" stays 0.23.
+                // the thickness is read as the thickness. It is read in metres, as the default is:
+                // "0.23 m" and a bare "0.23" give 0.23, "230 mm" gives 0.23 and "23 cm" gives 0.23.
                 var thickness = ExtractFirstNumberWithUnits(cmd);
                 intent.ExteriorThickness = thickness ?? 0.23; // DEFAULT: 0.23
                 intent.TargetLayer = ExtractLayerName(cmd) ?? "AI_WALLS_DOUBLE";
@@ -131,7 +132,7 @@ namespace RaldaRix
         }
 
         private static readonly System.Text.RegularExpressions.Regex ReUnits = new System.Text.RegularExpressions.Regex(
-            @"(?<num>[-+]?\d+(\.\d+)?)\s*(?<unit>mm|cm|m)?",
+            @"(?<num>[-+]?\d+(\.\d+)?)\s*(?<unit>(?:mm|cm|m)\b)?",
             System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Compiled);
 
         private static double? ExtractFirstNumberWithUnits(string text)
@@ -144,19 +145,19 @@ namespace RaldaRix
         private static double ToDrawingUnits(string token)
         {
             // The unit group is optional and "m" follows "mm" and "cm" in the alternation, so
-            // "5mm" and "5cm" keep their two-letter unit; a number with no unit counts as
-            // millimetres.
+            // "5mm" and "5cm" keep their two-letter unit; a unit must end its word ("200 main"
+            // has none), and a number with no unit counts as metres.
             var m = ReUnits.Match(token);
             if (!m.Success) return 0;
             // This Parse cannot throw because the num group matched only signed digits with an
             // optional dot fraction.
             var num = double.Parse(m.Groups["num"].Value, CultureInfo.InvariantCulture);
-            var unit = m.Groups["unit"].Success ? m.Groups["unit"].Value.ToLowerInvariant() : "mm";
+            var unit = m.Groups["unit"].Success ? m.Groups["unit"].Value.ToLowerInvariant() : "m";
             return unit switch
             {
-                "m" => num * 1000.0,
-                "cm" => num * 10.0,
-                _ => num // mm default
+                "mm" => num / 1000.0,
+                "cm" => num / 100.0,
+                _ => num // m default
             };
         }
 
@@ -223,8 +224,8 @@ namespace RaldaRix
         private static string ExtractLayerName(string cmd)
         {
             // The second alternative also matches "layer" followed directly by a name without
-            // "on", e.g. "scan layer cols" gives "cols".
-            var match = System.Text.RegularExpressions.Regex.Match(cmd, @"(?:on\s+layer|layer\s+)([a-z0-9_\-]+)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            // "on", e.g. "scan layer cols" gives "cols"; the "layer scan" mode words name no layer.
+            var match = System.Text.RegularExpressions.Regex.Match(cmd, @"(?:on\s+layer|layer\s+)(?!scan\b)([a-z0-9_\-]+)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             return match.Success ? match.Groups[1].Value : null;
         }
 

@@ -125,7 +125,7 @@ namespace RaldaRix
                 Telemetry.LogRaw("{\"ts\":\"" + Telemetry.NowIso() + "\",\"session\":\"" + Telemetry.SessionId + "\",\"event\":\"intent\",\"type\":\"" + intent.GetType().Name + "\"}");
                 switch (intent)
                 {
-                    case VectorizeIntent v when string.IsNullOrEmpty(v.Path):
+                    case VectorizeIntent v when string.IsNullOrEmpty(v.FilePath):
                         // A vectorize request with no path reuses the last dropped file, but only
                         // if it still exists on disk.
                         if (!string.IsNullOrEmpty(_lastImagePath) && File.Exists(_lastImagePath))
@@ -321,16 +321,17 @@ namespace RaldaRix
                         UsageTracker.Instance.AddTask(1);
                         _chat?.AddBot("Executing command.");
                         var action = AdaptToServiceAction(intent);
-                        using (var sw = StopwatchScope.Start("vectorize_image"))
+                        var taskKey = "command_" + action.Name.ToLowerInvariant();
+                        using (var sw = StopwatchScope.Start(taskKey))
                         {
                             // The command runs on the thread pool so the chat UI stays responsive
                             // while it executes.
                             await Task.Run(() => CursorSimulator.Run(action.Name, action.Args));
-                            var est = TimeEstimates.GetSeconds("vectorize_image", 420);
-                            // Saved time is the fixed estimate minus the actual run time, floored
-                            // at zero. With the default of 420 seconds and a run of 30.7 seconds,
-                            // the cast truncates to 30 and 390 seconds are credited. A run longer
-                            // than 420 seconds credits nothing.
+                            var est = TimeEstimates.GetSeconds(taskKey, 0);
+                            // Saved time is the command's own estimate minus the actual run time,
+                            // floored at zero. With an estimate of 420 seconds and a run of 30.7
+                            // seconds, the cast truncates to 30 and 390 seconds are credited. A
+                            // command with no estimate credits nothing.
                             var savedSeconds = Math.Max(0, est - (int)sw.Elapsed.TotalSeconds);
                             if (savedSeconds > 0)
                             {

@@ -10,7 +10,6 @@ namespace RaldaRix.Ui
 }
 namespace RaldaRix
 {
-    public interface IIntent { }
     public class VersionedModelClient { }
     public class FeedbackSession { }
 }

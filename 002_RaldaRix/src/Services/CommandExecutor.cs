@@ -96,51 +96,21 @@ namespace RaldaRix.Services
         // ---------- LINE ----------
         private static string DrawLine(DrawLineIntent it)
         {
-            // Use cursor simulation: LINE command → two points → Enter
-            CursorSimulator.Run(new[]
-            {
-                "LINE",
-                FormattableString.Invariant($"{it.X1},{it.Y1}"),
-                FormattableString.Invariant($"{it.X2},{it.Y2}"),
-                ""  // Enter to end command
-            });
+            CursorSimulator.Run(TypedInput(it));
             return "Line drawn (cursor-simulated).";
         }
 
         // ---------- CIRCLE ----------
         private static string DrawCircle(DrawCircleIntent it)
         {
-            CursorSimulator.Run(new[]
-            {
-                "CIRCLE",
-                FormattableString.Invariant($"{it.Cx},{it.Cy}"),
-                it.Radius.ToString(System.Globalization.CultureInfo.InvariantCulture)
-            });
+            CursorSimulator.Run(TypedInput(it));
             return "Circle drawn (cursor-simulated).";
         }
 
         // ---------- RECTANGLE ----------
         private static string DrawRectangle(DrawRectangleIntent it)
         {
-            double x1, y1, x2, y2;
-            if (it.Centered)
-            {
-                // A centred rectangle spreads half its size on each side. For example, centre
-                // 10,10 with size 4 by 2 gives corners 8,9 and 12,11.
-                x1 = it.X - it.Width / 2;  y1 = it.Y - it.Height / 2;
-                x2 = it.X + it.Width / 2;  y2 = it.Y + it.Height / 2;
-            }
-            else
-            {
-                x1 = it.X;             y1 = it.Y;
-                x2 = it.X + it.Width;  y2 = it.Y + it.Height;
-            }
-            CursorSimulator.Run(new[]
-            {
-                "RECTANGLE",
-                FormattableString.Invariant($"{x1},{y1}"),
-                FormattableString.Invariant($"{x2},{y2}")
-            });
+            CursorSimulator.Run(TypedInput(it));
             return "Rectangle drawn (cursor-simulated).";
         }
 
@@ -150,12 +120,7 @@ namespace RaldaRix.Services
             if (it.Polyline?.Points == null || it.Polyline.Points.Count < 2)
                 return "Need at least two points for a polyline.";
 
-            var seq = new List<string> { "PLINE" };  // AutoCAD command to start polyline
-            seq.AddRange(it.Polyline.Points.Select(p => FormattableString.Invariant($"{p.X},{p.Y}")));
-            // The "C" option closes the polyline and ends the command, so no empty entry follows
-            // it. An open polyline adds no final Enter entry.
-            if (it.Polyline.Closed) seq.Add("C");
-            CursorSimulator.Run(seq.ToArray());
+            CursorSimulator.Run(TypedInput(it));
 
             return "Polyline drawn (cursor-simulated).";
         }
@@ -166,11 +131,7 @@ namespace RaldaRix.Services
             // Run OFFSET command with distance, expecting user to select entity and side via cursor
             if (Math.Abs(it.Distance) <= 0) return Task.FromResult("Offset distance must be > 0.");
 
-            CursorSimulator.Run(new[]
-            {
-                "OFFSET",
-                it.Distance.ToString(System.Globalization.CultureInfo.InvariantCulture)
-            });
+            CursorSimulator.Run(TypedInput(it));
 
             return Task.FromResult($"Offset: specify side to offset by {it.Distance}.");
         }
@@ -178,21 +139,10 @@ namespace RaldaRix.Services
         // ---------- MOVE (cursor-simulated transformation) ----------
         private static Task<string> MoveAsync(MoveIntent it)
         {
-            // The 1e-9 tolerance treats a tiny displacement as none, which falls back to the
-            // interactive MOVE.
-            if (Math.Abs(it.Dx) > 1e-9 || Math.Abs(it.Dy) > 1e-9)
-            {
-                // Run MOVE command with displacement offset, expecting user to select entity
-                CursorSimulator.Run(new[]
-                {
-                    "MOVE",
-                    "",         // Will prompt for selection
-                    "0,0",      // Base point
-                    FormattableString.Invariant($"{it.Dx},{it.Dy}")  // To displacement point
-                });
+            var input = TypedInput(it);
+            CursorSimulator.Run(input);
+            if (input.Length > 1)
                 return Task.FromResult($"Move: displaced selection by ({it.Dx}, {it.Dy}).");
-            }
-            CursorSimulator.Run(new[] { "MOVE" });
             return Task.FromResult("Move: select objects and specify from/to.");
         }
 
@@ -200,20 +150,10 @@ namespace RaldaRix.Services
         private static Task<string> RotateAsync(RotateIntent it)
         {
             if (Math.Abs(it.Degrees) < 1e-9) return Task.FromResult("Rotate angle must be non-zero.");
-            // The scripted base point is used only when both coordinates are given; with just one,
-            // ROTATE runs fully interactive.
-            if (it.Cx.HasValue && it.Cy.HasValue)
-            {
-                CursorSimulator.Run(new[]
-                {
-                    "ROTATE",
-                    "",         // Will prompt for selection
-                    FormattableString.Invariant($"{it.Cx.Value},{it.Cy.Value}"),  // Base point
-                    it.Degrees.ToString(System.Globalization.CultureInfo.InvariantCulture)
-                });
+            var input = TypedInput(it);
+            CursorSimulator.Run(input);
+            if (input.Length > 1)
                 return Task.FromResult($"Rotate: {it.Degrees}° around ({it.Cx},{it.Cy}).");
-            }
-            CursorSimulator.Run(new[] { "ROTATE" });
             return Task.FromResult($"Rotate: select objects and specify base point, then angle {it.Degrees}°.");
         }
 
@@ -290,14 +230,135 @@ namespace RaldaRix.Services
             try
             {
                 // Simulate cursor: ZOOM Extents, then JOIN selection
-                CursorSimulator.Run(new[] { "ZOOM", "E" });
+                var input = TypedInput(it);
+                CursorSimulator.Run(input.Take(2).ToArray());
                 // JOIN runs only after ZOOM Extents has had time to finish, so the two commands
                 // don't overlap.
                 await Task.Delay(500); // Let zoom settle
-                CursorSimulator.Run(new[] { "JOIN", "", "" });
+                CursorSimulator.Run(input.Skip(2).ToArray());
                 return $"Cleanup completed (cursor-simulated).";
             }
             catch (System.Exception ex) { return $"Cleanup failed: {ex.Message}"; }
+        }
+
+        // ---------- typed input ----------
+        /// <summary>
+        /// The command an intent types at the command line (see <see cref="TypedInput"/>); the
+        /// palette's typed chat commands run through this too.
+        /// </summary>
+        public static ServiceAction ToServiceAction(IIntent intent)
+        {
+            var input = TypedInput(intent);
+            return new ServiceAction { Name = input[0], Args = input.Skip(1).ToArray() };
+        }
+
+        /// <summary>
+        /// The command name, then the answers to its prompts; "" is an Enter. An intent that is not
+        /// typed input (vectorize, import, answers) throws NotSupportedException.
+        /// </summary>
+        internal static string[] TypedInput(IIntent intent)
+        {
+            switch (intent)
+            {
+                case DrawLineIntent it:
+                    // LINE command → two points → Enter
+                    return new[]
+                    {
+                        "LINE",
+                        FormattableString.Invariant($"{it.X1},{it.Y1}"),
+                        FormattableString.Invariant($"{it.X2},{it.Y2}"),
+                        ""  // Enter to end command
+                    };
+
+                case DrawCircleIntent it:
+                    return new[]
+                    {
+                        "CIRCLE",
+                        FormattableString.Invariant($"{it.Cx},{it.Cy}"),
+                        it.Radius.ToString(System.Globalization.CultureInfo.InvariantCulture)
+                    };
+
+                case DrawRectangleIntent it:
+                {
+                    double x1, y1, x2, y2;
+                    if (it.Centered)
+                    {
+                        // A centred rectangle spreads half its size on each side. For example, centre
+                        // 10,10 with size 4 by 2 gives corners 8,9 and 12,11.
+                        x1 = it.X - it.Width / 2;  y1 = it.Y - it.Height / 2;
+                        x2 = it.X + it.Width / 2;  y2 = it.Y + it.Height / 2;
+                    }
+                    else
+                    {
+                        x1 = it.X;             y1 = it.Y;
+                        x2 = it.X + it.Width;  y2 = it.Y + it.Height;
+                    }
+                    return new[]
+                    {
+                        "RECTANGLE",
+                        FormattableString.Invariant($"{x1},{y1}"),
+                        FormattableString.Invariant($"{x2},{y2}")
+                    };
+                }
+
+                case DrawPolylineIntent it:
+                {
+                    var seq = new List<string> { "PLINE" };  // AutoCAD command to start polyline
+                    seq.AddRange(it.Polyline.Points.Select(p => FormattableString.Invariant($"{p.X},{p.Y}")));
+                    // The "C" option closes the polyline and ends the command; an open polyline
+                    // ends with an Enter.
+                    seq.Add(it.Polyline.Closed ? "C" : "");
+                    return seq.ToArray();
+                }
+
+                case OffsetIntent it:
+                    return new[]
+                    {
+                        "OFFSET",
+                        it.Distance.ToString(System.Globalization.CultureInfo.InvariantCulture)
+                    };
+
+                case MoveIntent it:
+                    // The 1e-9 tolerance treats a tiny displacement as none, which falls back to the
+                    // interactive MOVE.
+                    if (Math.Abs(it.Dx) > 1e-9 || Math.Abs(it.Dy) > 1e-9)
+                    {
+                        // Run MOVE command with displacement offset, expecting user to select entity
+                        return new[]
+                        {
+                            "MOVE",
+                            "",         // Will prompt for selection
+                            "0,0",      // Base point
+                            FormattableString.Invariant($"{it.Dx},{it.Dy}")  // To displacement point
+                        };
+                    }
+                    return new[] { "MOVE" };
+
+                case RotateIntent it:
+                    // The scripted base point is used only when both coordinates are given; with just one,
+                    // ROTATE runs fully interactive.
+                    if (it.Cx.HasValue && it.Cy.HasValue)
+                    {
+                        return new[]
+                        {
+                            "ROTATE",
+                            "",         // Will prompt for selection
+                            FormattableString.Invariant($"{it.Cx.Value},{it.Cy.Value}"),  // Base point
+                            it.Degrees.ToString(System.Globalization.CultureInfo.InvariantCulture)
+                        };
+                    }
+                    return new[] { "ROTATE" };
+
+                case ZoomExtentsIntent _:
+                    return new[] { "ZOOM", "E" };
+
+                case CleanupIntent _:
+                    // ZOOM Extents, then JOIN ended by Enters.
+                    return new[] { "ZOOM", "E", "JOIN", "", "" };
+
+                default:
+                    throw new NotSupportedException($"{intent?.GetType().Name ?? "No intent"} is not a typed command.");
+            }
         }
 
         // ---------- helpers ----------

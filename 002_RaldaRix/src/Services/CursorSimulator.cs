@@ -1,6 +1,7 @@
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.Runtime;
 using System;
+using System.Collections.Generic;
 using System.Threading;
 
 namespace RaldaRix.Services
@@ -29,10 +30,19 @@ namespace RaldaRix.Services
 
             foreach (string token in tokens)
             {
-                // Blank tokens are skipped, so no empty Enter is sent for them.
-                if (string.IsNullOrWhiteSpace(token)) continue;
-                TypeToken(doc, token);
+                // A blank token types only the Enter that ends it ("" stands for Enter).
+                TypeToken(doc, token ?? string.Empty);
             }
+        }
+
+        /// <summary>
+        /// Types a command name, then its arguments.
+        /// </summary>
+        public static void Run(string name, string[] args)
+        {
+            var tokens = new List<string> { name };
+            tokens.AddRange(args ?? new string[0]);
+            Run(tokens.ToArray());
         }
 
         private static void TypeToken(Autodesk.AutoCAD.ApplicationServices.Document doc, string token)
