@@ -58,8 +58,8 @@ namespace RaldaRix
                     UseSelectedGeometry = !cmd.Contains("layer scan") && !cmd.Contains("scan layer")
                 };
                 // The first number anywhere in the text is taken, so a number that appears before
-                // the thickness is read as the thickness. It is read in metres, as the default is:
-                // "0.23 m" and a bare "0.23" give 0.23, "230 mm" gives 0.23 and "23 cm" gives 0.23.
+                // the thickness is read as the thickness. A unitless number counts as mm and the
+                // result is in metres, as the default is: "0.23 m", "230 mm" and "230" give 0.23.
                 var thickness = ExtractFirstNumberWithUnits(cmd);
                 intent.ExteriorThickness = thickness ?? 0.23; // DEFAULT: 0.23
                 intent.TargetLayer = ExtractLayerName(cmd) ?? "AI_WALLS_DOUBLE";
@@ -146,18 +146,18 @@ namespace RaldaRix
         {
             // The unit group is optional and "m" follows "mm" and "cm" in the alternation, so
             // "5mm" and "5cm" keep their two-letter unit; a unit must end its word ("200 main"
-            // has none), and a number with no unit counts as metres.
+            // has none), and a number with no unit counts as millimetres. The result is in metres.
             var m = ReUnits.Match(token);
             if (!m.Success) return 0;
             // This Parse cannot throw because the num group matched only signed digits with an
             // optional dot fraction.
             var num = double.Parse(m.Groups["num"].Value, CultureInfo.InvariantCulture);
-            var unit = m.Groups["unit"].Success ? m.Groups["unit"].Value.ToLowerInvariant() : "m";
+            var unit = m.Groups["unit"].Success ? m.Groups["unit"].Value.ToLowerInvariant() : "mm";
             return unit switch
             {
-                "mm" => num / 1000.0,
+                "m" => num,
                 "cm" => num / 100.0,
-                _ => num // m default
+                _ => num / 1000.0 // mm default
             };
         }
 

@@ -374,8 +374,9 @@ namespace RaldaRix.Services
         }
 
         /// <summary>
-        /// A single shared client is used for every vectorize call.
+        /// A single shared client is used for every vectorize call; LANRETIA_VECTOR_BASE points it
+        /// at another service.
         /// </summary>
-        static readonly AiClient _ai = new AiClient("https://api.vector-service.example");
+        static readonly AiClient _ai = new AiClient(Environment.GetEnvironmentVariable("LANRETIA_VECTOR_BASE") ?? "https://api.vector-service.example");
     }
 }
