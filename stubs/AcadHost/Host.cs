@@ -31,6 +31,8 @@ namespace AcadHost
             new Dictionary<string, (MethodInfo, CommandFlags)>(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<Type, object> _instances = new Dictionary<Type, object>();
         private readonly MainContext _context = new MainContext();
+        private readonly Dictionary<Document, System.Text.StringBuilder> _typed = new Dictionary<Document, System.Text.StringBuilder>();
+        private Stopwatch _typedAt = Stopwatch.StartNew();
 
         public Host(TextReader input, TextWriter output)
         {
@@ -240,26 +242,35 @@ namespace AcadHost
             }
         }
 
-        /// <summary>Text sent with SendStringToExecute: a plug-in command runs with the rest as its input; AutoCAD's own commands are shown as typed.</summary>
+        /// <summary>
+        /// Text sent with SendStringToExecute is typed on the command line; it may come a character at a
+        /// time, so it is collected until it ends with an Enter and the sender pauses. A plug-in
+        /// command then runs with the rest as its input; AutoCAD's own commands are shown as typed.
+        /// </summary>
         private bool RunSentStrings()
         {
             bool any = false;
             foreach (Document doc in CoreApp.DocumentManager)
             {
-                while (true)
+                if (!_typed.TryGetValue(doc, out var buffer)) _typed[doc] = buffer = new System.Text.StringBuilder();
+                bool arrived = false;
+                lock (doc.PendingInput)
+                    while (doc.PendingInput.Count > 0) { buffer.Append(doc.PendingInput.Dequeue()); arrived = true; }
+                if (buffer.Length == 0) continue;
+                any = true;
+                if (arrived) { _typedAt = Stopwatch.StartNew(); continue; }
+                var last = buffer[buffer.Length - 1];
+                if ((last != '\n' && last != ' ') || _typedAt.ElapsedMilliseconds < 100) continue;
+                var text = buffer.ToString();
+                buffer.Clear();
+                _output.WriteLine("Command: " + text.Replace("\n", "⏎").Replace("\r", ""));
+                // Each space or newline is an Enter: the first word names the command, the rest answer its prompts.
+                var tokens = text.Split(' ', '\n');
+                var first = tokens[0].TrimStart('_', '.', '\'');
+                if (_commands.ContainsKey(first))
                 {
-                    string text;
-                    lock (doc.PendingInput) { if (doc.PendingInput.Count == 0) break; text = doc.PendingInput.Dequeue(); }
-                    any = true;
-                    _output.WriteLine("Command: " + text.Replace("\n", "⏎").Replace("\r", ""));
-                    // Each space or newline is an Enter: the first word names the command, the rest answer its prompts.
-                    var tokens = text.Split(' ', '\n');
-                    var first = tokens[0].TrimStart('_', '.', '\'');
-                    if (_commands.ContainsKey(first))
-                    {
-                        foreach (var tok in tokens.Skip(1).Take(tokens.Length - (tokens[tokens.Length - 1].Length == 0 ? 2 : 1))) _queued.Enqueue(tok);
-                        RunCommand(first);
-                    }
+                    foreach (var tok in tokens.Skip(1).Take(tokens.Length - 2)) _queued.Enqueue(tok);
+                    RunCommand(first);
                 }
             }
             return any;

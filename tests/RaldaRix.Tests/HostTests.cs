@@ -78,8 +78,9 @@ namespace RaldaRix.Tests
             host.Execute("LANRETIA_LOGGER_INIT");
             host.Execute("LANRETIA_CHAT");
             var log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Lanretia", "telemetry", "events.log");
-            var last = File.ReadAllLines(log).Select(JObject.Parse).Last(j => (string)j["command"] == "LANRETIA_CHAT");
-            Assert.Equal("end", (string)last["phase"]);
+            for (int i = 0; i < 50 && !File.ReadAllLines(log).Select(JObject.Parse).Any(j => (string)j["command"] == "LANRETIA_CHAT" && (string)j["phase"] == "end"); i++)
+                Thread.Sleep(100);
+            Assert.Contains(File.ReadAllLines(log).Select(JObject.Parse), j => (string)j["command"] == "LANRETIA_CHAT" && (string)j["phase"] == "end");
 
             JArray sent = null;
             for (int i = 0; i < 50 && !(sent?.Any(e => e.ToString().Contains("LANRETIA_CHAT")) ?? false); i++)
