@@ -29,13 +29,28 @@ namespace RaldaRix
             if (doc == null || result?.Entities == null) return 0;
             ReadInferenceMeta(result);
 
+            var tol = result.JoinTolerance ?? options.JoinTolerance;
             var chained = VectorCleanup.ChainLinesToPolylines(result.Entities, new VectorCleanup.CleanupOptions
             {
-                JoinTol = result.JoinTolerance ?? options.JoinTolerance,
+                JoinTol = tol,
                 AngleTolDeg = result.AngleToleranceDeg ?? options.AngleTolDeg,
                 MinSegLen = result.MinSegmentLength ?? options.MinSegLen,
                 PreferPolylines = options.PreferPolylines
             });
+            // The chains follow the entities of other kinds. A closed chain ends on its first
+            // vertex (within the tolerance), which the closing flag replaces; a chain of one
+            // segment stays a line.
+            int others = result.Entities.Count(e => e.Kind != EntityKind.Line);
+            chained = chained.Take(others).Concat(chained.Skip(others).Select(v =>
+            {
+                var n = v.Vertices?.Length ?? 0;
+                if (v.Kind != EntityKind.Polyline || n < 2) return v;
+                if (!v.Closed && n == 2)
+                    return new VectorEntity { Kind = EntityKind.Line, Layer = v.Layer, X1 = v.Vertices[0][0], Y1 = v.Vertices[0][1], X2 = v.Vertices[1][0], Y2 = v.Vertices[1][1] };
+                if (v.Closed && n > 3 && Math.Abs(v.Vertices[0][0] - v.Vertices[n - 1][0]) <= tol && Math.Abs(v.Vertices[0][1] - v.Vertices[n - 1][1]) <= tol)
+                    v.Vertices = v.Vertices.Take(n - 1).ToArray();
+                return v;
+            })).ToList();
 
             using (doc.LockDocument())
             {
@@ -101,13 +116,8 @@ namespace RaldaRix
                     return new Line(P(v.X1, v.Y1), P(v.X2, v.Y2));
                 case EntityKind.Polyline:
                     if (v.Vertices == null || v.Vertices.Length < 2) return null;
-                    var pts = v.Vertices.ToList();
-                    // A closed chain repeats its first vertex at the end; the closing flag draws
-                    // that edge instead.
-                    if (v.Closed && pts.Count > 2 && pts[0][0] == pts[pts.Count - 1][0] && pts[0][1] == pts[pts.Count - 1][1])
-                        pts.RemoveAt(pts.Count - 1);
                     var pl = new Polyline();
-                    for (int i = 0; i < pts.Count; i++) pl.AddVertexAt(i, new Point2d(pts[i][0], pts[i][1]), 0, 0, 0);
+                    for (int i = 0; i < v.Vertices.Length; i++) pl.AddVertexAt(i, new Point2d(v.Vertices[i][0], v.Vertices[i][1]), 0, 0, 0);
                     pl.Closed = v.Closed;
                     return pl;
                 case EntityKind.Spline:

@@ -184,13 +184,7 @@ namespace RaldaRix.Services
             // returns.
             if (string.IsNullOrWhiteSpace(path))
             {
-                var pick = new Microsoft.Win32.OpenFileDialog
-                {
-                    Title = "Choose an image/PDF to vectorize",
-                    Filter = "Images/PDF|*.png;*.jpg;*.jpeg;*.tif;*.tiff;*.pdf|All files|*.*",
-                    Multiselect = false
-                };
-                if (pick.ShowDialog() == true) path = pick.FileName;
+                path = PickFileToVectorize();
             }
             if (string.IsNullOrWhiteSpace(path)) return "No file to vectorize.";
 
@@ -222,6 +216,21 @@ namespace RaldaRix.Services
             {
                 return $"Vectorize failed: {ex.Message}";
             }
+        }
+
+        /// <summary>
+        /// The picker has its own method, so VectorizeAsync names no WPF type and runs where WPF
+        /// is missing. Null when cancelled.
+        /// </summary>
+        private static string PickFileToVectorize()
+        {
+            var pick = new Microsoft.Win32.OpenFileDialog
+            {
+                Title = "Choose an image/PDF to vectorize",
+                Filter = "Images/PDF|*.png;*.jpg;*.jpeg;*.tif;*.tiff;*.pdf|All files|*.*",
+                Multiselect = false
+            };
+            return pick.ShowDialog() == true ? pick.FileName : null;
         }
 
         // ---------- CLEANUP (cursor-simulated commands) ----------
