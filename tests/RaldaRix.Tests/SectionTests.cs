@@ -80,7 +80,7 @@ namespace RaldaRix.Tests
   { ""type"": ""text"", ""layer"": ""NOTES"", ""position"": [1000,1000], ""height"": 250, ""text"": ""Room"" } ] }";
             var host = HostTests.Start(plan, new StringWriter(), "-500,1700\n7900,1700\n");
             var said = new List<string>();
-            var result = SectionGenerator.Generate(host.Document.Editor, host.Document.Database, said.Add, 3000, 200);
+            var result = SectionGenerator.Generate(host.Document.Editor, host.Document.Database, said.Add, 3.0, 0.2);
 
             Assert.True(result.Success, result.ErrorMessage);
             // Beside the plan: x0 = 7400 + 3000; the cut runs from x = -500, so a face at x lies at x0 + x + 500.

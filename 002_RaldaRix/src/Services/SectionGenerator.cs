@@ -13,7 +13,8 @@ namespace RaldaRix.Services
     /// <summary>
     /// A one-storey building section cut from the plan along a line the user gives, drawn beside
     /// the plan on the AI_SECTION layer: each wall crossed is a band as wide as the wall and
-    /// floorToFloor high, with a floor slab below and a roof slab above, slabThickness thick.
+    /// floorToFloor high, with a floor slab below and a roof slab above, slabThickness thick. Both
+    /// are in metres, as the Section panel asks for them.
     /// </summary>
     public static class SectionGenerator
     {
@@ -29,15 +30,15 @@ namespace RaldaRix.Services
 
         /// <summary>
         /// The work apart from the panel; runs on the AutoCAD main thread. Heights of zero or less
-        /// take 3 m and 0.2 m in drawing units. The plan is every curve on a wall layer, or every
+        /// take 3 m and 0.2 m. The plan is every curve on a wall layer, or every
         /// curve when no wall layer is used. Wall faces met along the line pair up when they lie
         /// no more than 0.6 m apart; a face left alone is a wall drawn as a line.
         /// </summary>
         public static SectionResult Generate(Editor ed, Database db, Action<string> progress, double floorToFloor = 0, double slabThickness = 0)
         {
             SectionResult Fail(string message) => new SectionResult { Success = false, ErrorMessage = message };
-            if (floorToFloor <= 0) floorToFloor = UnitUtils.FromMeters(3.0, db);
-            if (slabThickness <= 0) slabThickness = UnitUtils.FromMeters(0.2, db);
+            floorToFloor = UnitUtils.FromMeters(floorToFloor > 0 ? floorToFloor : 3.0, db);
+            slabThickness = UnitUtils.FromMeters(slabThickness > 0 ? slabThickness : 0.2, db);
 
             var a = ed.GetPoint(new PromptPointOptions("\nSection line start point: "));
             if (a.Status != PromptStatus.OK) return Fail("No section line was given.");
