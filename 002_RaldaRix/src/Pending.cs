@@ -11,35 +11,6 @@ using Autodesk.AutoCAD.EditorInput;
 using RaldaRix.Models;
 using RaldaRix.Services;
 
-// ---------------------------------------------------------------- issue 3
-namespace RaldaRix.Services
-{
-    public class AiClient
-    {
-        public AiClient(string baseUrl) => throw new NotImplementedException("issue 3");
-        public string BaseUrl { get; set; }
-        public string BearerToken { get; set; }
-        public static string FormatUserChatError(string message) => throw new NotImplementedException("issue 3");
-        public Task<ModelReply> SendToFoundationalModelStreamAsync(string message, string modelTag, Action<string> onPartial, CancellationToken ct = default, string transcriptKey = null) => throw new NotImplementedException("issue 3");
-        public Task<double> EstimateTimeSavedAsync(string taskKey, double elapsedSeconds, Dictionary<string, object> meta) => throw new NotImplementedException("issue 3");
-        public Task<ApiVersionInfo> GetVersionAsync() => throw new NotImplementedException("issue 3");
-        public Task<ServerRoomNamesResponse> CreateRoomNamesAsync(RoomNamesRequestDto dto) => throw new NotImplementedException("issue 3");
-        public Task<ServerAreaLabelsResponse> CreateAreaLabelsAsync(AreaLabelsRequestDto dto) => throw new NotImplementedException("issue 3");
-        public Task<ServerRoomDimensionsResponse> CreateRoomDimensionsPlanAsync(RoomDimensionsRequestDto dto) => throw new NotImplementedException("issue 3");
-        public Task<ServerCenterLinePlanResponse> CreateCenterLinePlanAsync(CenterLinePlanRequestDto dto) => throw new NotImplementedException("issue 3");
-        public Task<ServerDoubleLinePlanResponse> CreateDoubleLinePlanAsync(DoubleLinePlanRequestDto dto) => throw new NotImplementedException("issue 3");
-        public Task<ServerDoubleLineJobStatus> GetDoubleLineJobStatusAsync(string jobId) => throw new NotImplementedException("issue 3");
-        public Task<VectorResult> VectorizeAsync(string filePath, string targetLayer, double lineThreshold, double snapTolerance, double? orthogonalBias, string anonId, string sessionId, string templateVersion) => throw new NotImplementedException("issue 3");
-    }
-
-    public class ModelReply
-    {
-        public bool Success { get; set; }
-        public string Message { get; set; }
-        public UsageInfo Usage { get; set; }
-    }
-}
-
 // ---------------------------------------------------------------- issue 4
 namespace RaldaRix.Ui
 {
