@@ -265,7 +265,26 @@ namespace RaldaRix
             return string.Empty; // NO UNIT
         }
 
-        // Temporary (issue 2, item 7): written by issue 11.
-        public static bool TryPreSpecify(string text, AgentTaskKind kind) => throw new NotImplementedException("issue 11");
+        private static (string Text, RaldaRix.Services.AgentTaskKind Kind)? _preSpecified;
+
+        /// <summary>
+        /// Records the kind the next agent turn for this text targets (a door or window targets
+        /// the wall it goes in), for DrawingAgent to send with that turn. Blank text and edits,
+        /// which target the selection, record nothing.
+        /// </summary>
+        public static bool TryPreSpecify(string text, RaldaRix.Services.AgentTaskKind kind)
+        {
+            if (string.IsNullOrWhiteSpace(text) || kind == RaldaRix.Services.AgentTaskKind.Edit) return false;
+            _preSpecified = (text, kind);
+            return true;
+        }
+
+        /// <summary>The kind recorded for this text, taken once.</summary>
+        internal static RaldaRix.Services.AgentTaskKind? TakePreSpecified(string text)
+        {
+            var pre = _preSpecified;
+            _preSpecified = null;
+            return pre != null && pre.Value.Text == text ? pre.Value.Kind : (RaldaRix.Services.AgentTaskKind?)null;
+        }
     }
 }

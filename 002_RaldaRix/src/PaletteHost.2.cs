@@ -1020,7 +1020,7 @@ namespace RaldaRix
             // Pending wall handles are only sent on a continuation. They were set to null just
             // above, so the getter returns null whenever that assignment reached a thread.
             var continuationHandles = continuation ? _pendingWallHandles : null;
-            var schema = await DrawingAgent.ExtractAsync(text, _openAgentTaskId, image, continuationHandles);
+            var schema = await DrawingAgent.ExtractAsync(text, _openAgentTaskId, image, continuationHandles, AgentThread()?.AgentConversation);
             if (schema == null)
             {
                 // Vision model offline: fall back to grounded chat for spatial tasks.
@@ -1029,7 +1029,7 @@ namespace RaldaRix
                     bool isLocal;
                     try
                     {
-                        isLocal = await OpenAIClient.IsLocalServerAvailable();
+                        isLocal = await OpenAiClient.IsLocalServerAvailable();
                     }
                     catch
                     {
@@ -1046,7 +1046,7 @@ namespace RaldaRix
                 }
                 // A non-empty requirements message explains what is missing; otherwise a generic
                 // retry reply is used.
-                var missing = await OpenAIClient.MissingRequirementsMessageAsync(isImageRequest: image != null);
+                var missing = await OpenAiClient.MissingRequirementsMessageAsync(isImageRequest: image != null);
                 if (!string.IsNullOrWhiteSpace(missing))
                 {
                     _chat?.AddBot(missing);
@@ -1060,6 +1060,9 @@ namespace RaldaRix
                 }
                 return;
             }
+            // The exchange is kept on the thread and sent with the next turn of this request.
+            RememberAgentTurn("user", text);
+            RememberAgentTurn("assistant", schema.AskUser?.Question ?? schema.VisibleMessage);
             if (!string.IsNullOrWhiteSpace(schema.Type) && schema.Type != "none")
             {
                 // A schema that validates for a known type ends the turn with no further reply

@@ -32,11 +32,11 @@ namespace RaldaRix
         public bool LearningOptOut { get; set; }
         /// <summary>Free-form key-value packages.</summary>
         public Dictionary<string, string> Kv { get; set; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>Play the agent's on-screen cursor animation.</summary>
+        public bool AgentAnimationEnabled { get; set; } = true;
+        /// <summary>Agent animation speed factor; 1.0 plays the scripted durations unscaled.</summary>
+        public double AgentSpeed { get; set; } = 1.0;
 
         public void TouchUpdatedUtc() => UpdatedUtc = DateTime.UtcNow.ToString("o");
-
-        // Temporary (issue 2, item 7): written by issue 11.
-        public bool AgentAnimationEnabled => throw new NotImplementedException("issue 11");
-        public double AgentSpeed => throw new NotImplementedException("issue 11");
     }
 }

@@ -338,6 +338,9 @@ namespace RaldaRix.Services
             double a = Project(line.StartPoint, line.EndPoint, gapStart);
             double b = Project(line.StartPoint, line.EndPoint, gapEnd);
             if (a > b) { double t = a; a = b; b = t; }
+            // The gap is clamped to the line, so a gap over either end leaves nothing past it.
+            a = Math.Max(a, 0.0);
+            b = Math.Min(b, 1.0);
             // Both values are fractions along the line, 0 at its start and 1 at its end. The cut
             // is skipped when the gap covers less than 2% of the line or falls almost entirely
             // outside it. For example, a gap from 0.4 to 0.6 on a 5 m line keeps 0 to 2 m and adds
@@ -345,8 +348,10 @@ namespace RaldaRix.Services
             if (b - a < 0.02 || b < 0.02 || a > 0.98) return;
             Point3d gs = Lerp(line.StartPoint, line.EndPoint, a);
             Point3d ge = Lerp(line.StartPoint, line.EndPoint, b);
+            // A gap from the line's start keeps only the part after it (none when it covers the line).
+            if (a <= 0.0) { if (b >= 1.0) line.Erase(); else line.StartPoint = ge; return; }
             // Read the old end point before the line is shortened, because the new tail line must
-            // reach it.
+            // reach it. A gap up to the end leaves a zero-length tail, which AddLine skips.
             Point3d end = line.EndPoint;
             line.EndPoint = gs;
             AddLine(tr, space, db, ge, end);

@@ -414,13 +414,14 @@ namespace RaldaRix.Services
                 double bulge = polyline.GetBulgeAt(i);
                 if (Math.Abs(bulge) < 1e-6)
                 {
+                    int added = segs.Count;
                     AddLine(segs, handle, p1, p2);
                     double width = 0;
                     try { width = Math.Max(polyline.ConstantWidth, Math.Max(polyline.GetStartWidthAt(i), polyline.GetEndWidthAt(i))); }
                     catch { width = 0; }
                     // This checks that AddLine actually added the segment, since zero-length edges
-                    // are skipped.
-                    if (width > 0 && segs.Count > 0 && segs[segs.Count - 1].Handle == handle)
+                    // are skipped (every edge carries the polyline's handle, so the count tells).
+                    if (width > 0 && segs.Count > added)
                         segs[segs.Count - 1].Width = width * ScaleOf(xform);
                 }
                 else
@@ -1022,9 +1023,8 @@ namespace RaldaRix.Services
                 if (HasDoorArcNear(segs, a) || HasDoorArcNear(segs, b)) continue;
                 if (existing.Any(item => item.Kind == "door" && Dist(item.CenterX, item.CenterY, midX, midY) < Math.Max(item.Size, Math.Max(a.Size, b.Size)) * 1.2))
                     continue;
-                // The centre is the midpoint of a's start and b's end, so it depends on how the
-                // two lines are oriented.
-                yield return OpeningElement(db, "door", wall, (a.AX + b.BX) / 2, (a.AY + b.BY) / 2,
+                // The centre is the mean of both leaves' end points, whichever way they were drawn.
+                yield return OpeningElement(db, "door", wall, (a.AX + a.BX + b.AX + b.BX) / 4, (a.AY + a.BY + b.AY + b.BY) / 4,
                     Math.Max(a.Size, b.Size), "high", new[] { a.Handle, b.Handle }, null);
             }
         }

@@ -2246,9 +2246,64 @@ namespace RaldaRix.Services
             }
         }
 
-        // Temporary (issue 2, item 7): written by issue 11.
-        public static Task CreateDoorInteractiveAsync(Editor ed, Database db, string text) => throw new NotImplementedException("issue 11");
-        public static Task CreateWindowInteractiveAsync(Editor ed, Database db, string text) => throw new NotImplementedException("issue 11");
-        public static void CreateWallsInteractive(Editor ed, Database db, string text, string taskId, bool doorOver, bool windowOver, Action<PendingWallResult, PendingWallContext> onResult) => throw new NotImplementedException("issue 11");
+        /// <summary>
+        /// Carries out the agent's reply to this text (the turn DrawingAgent read for it) on the
+        /// AutoCAD main thread: delete, move and query through AgentEditExecutor, everything else
+        /// through AgentCreateExecutor; doorOver / windowOver cut a door or window into the walls
+        /// of the open request instead. A yes / no to "Delete those too?" becomes the hosted
+        /// choice. The outcome goes to the command line and to onResult; a call that did nothing
+        /// hands back its task and the walls it is about.
+        /// </summary>
+        public static void CreateWallsInteractive(Editor ed, Database db, string text, string taskId, bool doorOver, bool windowOver, Action<AgentWallResult, AgentWallContext> onResult)
+        {
+            AutoCadMainThread.Schedule(() =>
+            {
+                var turn = DrawingAgent.TurnFor(text, db);
+                var intent = (turn?.Response.Intent ?? "").Trim().ToLowerInvariant();
+                AgentEditResult result;
+                if (turn == null) result = LostTurn();
+                else if (intent == "delete" || intent == "move" || intent == "query")
+                    result = AgentEditExecutor.Apply(ed, db, turn.Response, turn.Scene, text, HostedChoice(text));
+                else
+                {
+                    if (doorOver || windowOver) turn.Response.Kind = doorOver ? "door" : "window";
+                    result = AgentCreateExecutor.Apply(ed, db, turn.Response, turn.Scene, text);
+                }
+                ReportAgentResult(ed, result);
+                onResult?.Invoke(new AgentWallResult { Success = result.Acted, Message = result.Message },
+                    new AgentWallContext { TaskId = taskId, ExistingWallHandles = result.PendingWallHandles ?? turn?.Handles ?? new List<string>() });
+            }, "Create (agent)");
+        }
+
+        public static Task CreateDoorInteractiveAsync(Editor ed, Database db, string text) => CreateOpeningInteractiveAsync(ed, db, text, "door");
+
+        public static Task CreateWindowInteractiveAsync(Editor ed, Database db, string text) => CreateOpeningInteractiveAsync(ed, db, text, "window");
+
+        private static Task CreateOpeningInteractiveAsync(Editor ed, Database db, string text, string kind)
+        {
+            return AutoCadMainThread.RunAsync(() =>
+            {
+                var turn = DrawingAgent.TurnFor(text, db);
+                if (turn != null) turn.Response.Kind = kind;
+                ReportAgentResult(ed, turn == null ? LostTurn() : AgentCreateExecutor.Apply(ed, db, turn.Response, turn.Scene, text));
+            }, "Create " + kind);
+        }
+
+        private static AgentEditResult LostTurn() =>
+            new AgentEditResult { KeepTaskOpen = true, Message = "I have no answer for that request in this drawing. Tell me again." };
+
+        /// <summary>"yes" / "include" also deletes a wall's doors and windows, "no" / "faces" only its faces.</summary>
+        private static string HostedChoice(string text)
+        {
+            var t = (text ?? "").Trim();
+            if (System.Text.RegularExpressions.Regex.IsMatch(t, @"^(yes|yeah|yep|sure|ok|okay|include|both|all)\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase)) return "include";
+            if (System.Text.RegularExpressions.Regex.IsMatch(t, @"^(no|nope|faces|only the wall|just the wall)\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase)) return "faces";
+            return null;
+        }
+
+        private static void ReportAgentResult(Editor ed, AgentEditResult result)
+        {
+            if (!string.IsNullOrWhiteSpace(result.Message)) ed.WriteMessage("\n[Lanretia] " + result.Message + "\n");
+        }
     }
 }

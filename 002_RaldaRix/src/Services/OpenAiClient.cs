@@ -36,6 +36,38 @@ namespace RaldaRix.Services
         }
 
         /// <summary>
+        /// True when the Lanretia service the agent and the grounded chat talk to (LANRETIA_API_BASE)
+        /// answers its health check within five seconds.
+        /// </summary>
+        public static async Task<bool> IsLocalServerAvailable()
+        {
+            var apiBase = Environment.GetEnvironmentVariable("LANRETIA_API_BASE")?.TrimEnd('/') ?? "https://api.lanretia.example";
+            try
+            {
+                using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
+                using var res = await http.GetAsync(apiBase + "/health").ConfigureAwait(false);
+                return res.IsSuccessStatusCode;
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// What keeps the agent from answering (no session, service unreachable), or null when
+        /// nothing is missing and the model itself failed.
+        /// </summary>
+        public static async Task<string> MissingRequirementsMessageAsync(bool isImageRequest)
+        {
+            if (string.IsNullOrWhiteSpace(AuthenticationService.GetAuthTokenForApi()))
+                return "Sign in to use the drawing assistant, then try again.";
+            if (!await IsLocalServerAvailable().ConfigureAwait(false))
+                return "I can't reach the Lanretia service" + (isImageRequest ? " to read the image" : "") + ". Check your connection and try again.";
+            return null;
+        }
+
+        /// <summary>
         /// Sends a question to the ChatGPT model and returns the answer text.
         /// </summary>
         public async Task<string> AskAsync(string question)
