@@ -1328,6 +1328,15 @@ namespace RaldaRix.Services
                     return;
                 }
 
+                // The task gate runs only on the API path, and before the first await leaves the
+                // main thread, so its sign-in dialog and subscribe tab open on the UI thread.
+                if (!FeatureAccessService.TryBeginTaskFeature("Create Double Line Plan"))
+                {
+                    ed.WriteMessage("\n[Lanretia] Trial credits are low. Open the Upgrade tab in Lanretia to continue.");
+                    Report("Upgrade for more credits to continue Double Line Plan.");
+                    return;
+                }
+
                     if (!await IsApiReachableAsync(apiBase, 2500).ConfigureAwait(false))
                     {
                         ed.WriteMessage("\n[Lanretia] You are offline. Create Double Line Plan requires an internet connection.");
@@ -1335,15 +1344,6 @@ namespace RaldaRix.Services
                         Report("API is unreachable. Check internet/API health.");
                         return;
                     }
-
-                // Credits are taken only on the API path, after the reachability check, so an
-                // offline run does not spend a credit.
-                if (!FeatureAccessService.TryBeginTaskFeature("Create Double Line Plan"))
-                {
-                    ed.WriteMessage("\n[Lanretia] Trial credits are low. Open the Upgrade tab in Lanretia to continue.");
-                    Report("Upgrade for more credits to continue Double Line Plan.");
-                    return;
-                }
 
                 var client = new AiClient(apiBase);
                 // Throws when the server reports a parseable version below

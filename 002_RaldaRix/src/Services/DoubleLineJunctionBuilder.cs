@@ -71,8 +71,10 @@ namespace RaldaRix.Services
                     continue;
                 }
 
-                result.Add(new Line(l0, l1));
-                result.Add(new Line(r0, r1));
+                // Left and right are taken from each end's outward tangent, so the left point at
+                // one end lies on the same face as the right point at the other end.
+                result.Add(new Line(l0, r1));
+                result.Add(new Line(r0, l1));
             }
 
             return result;
@@ -186,9 +188,11 @@ namespace RaldaRix.Services
 
             var leftOut = pCurL;
             var rightOut = pCurR;
-            // Offsets here come from each edge's own outward tangent, so "left" of the previous
-            // edge meets "left" of the current one in the wedge between them.
-            if (!DoubleLineGeometry2D.TryIntersectFullLines(pPrevL, prevTan, pCurL, curTan, out var li, 1e-8))
+            // Offsets here come from each edge's own outward tangent and the neighbours run
+            // counter-clockwise, so the wedge between them is bounded by the previous edge's left
+            // face and the current edge's right face; their meeting point is both the previous
+            // edge's left vertex and the current edge's right vertex.
+            if (!DoubleLineGeometry2D.TryIntersectFullLines(pPrevL, prevTan, pCurR, curTan, out var li, 1e-8))
             {
                 // Collinear or reversed edges have no intersection, so a square offset from the
                 // current edge is used instead.
@@ -196,14 +200,14 @@ namespace RaldaRix.Services
                     ? graph.Edges[edgeCur].ConnectedNodeIds[1]
                     : graph.Edges[edgeCur].ConnectedNodeIds[0];
                 var rawDir = (graph.Nodes[otherId].Position - nodePos).GetNormal();
-                leftOut = DoubleLineGeometry2D.FallbackOffsetPointAtNode(nodePos, rawDir, halfCur, true);
+                leftOut = DoubleLineGeometry2D.FallbackOffsetPointAtNode(nodePos, rawDir, halfCur, false);
             }
             else
             {
                 leftOut = li;
             }
 
-            if (!DoubleLineGeometry2D.TryIntersectFullLines(pPrevR, prevTan, pCurR, curTan, out var ri, 1e-8))
+            if (!DoubleLineGeometry2D.TryIntersectFullLines(pCurR, curTan, pPrevL, prevTan, out var ri, 1e-8))
             {
                 int otherId = graph.Edges[edgeCur].ConnectedNodeIds[0] == nodeId
                     ? graph.Edges[edgeCur].ConnectedNodeIds[1]
@@ -216,7 +220,7 @@ namespace RaldaRix.Services
                 rightOut = ri;
             }
 
-            leftVertex[(edgeCur, nodeId)] = leftOut;
+            leftVertex[(edgePrev, nodeId)] = leftOut;
             rightVertex[(edgeCur, nodeId)] = rightOut;
         }
 

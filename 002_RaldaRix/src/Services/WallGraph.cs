@@ -481,16 +481,17 @@ namespace RaldaRix.Services
 
         /// <summary>
         /// Decompose a curve into straight segments at bulge points.
-        /// If the curve is already a straight segment, returns it as-is.
+        /// If the curve is already a straight segment, returns a copy of it.
         /// </summary>
         private List<Curve> DecomposeCurve(Curve curve)
         {
             var result = new List<Curve>();
 
-            // For straight lines — return as single segment.
+            // For straight lines — return as single segment. Segments are copies: the source
+            // curves are the drawing's own objects, and later steps move or dispose segments.
             if (curve is Line line)
             {
-                result.Add(curve);
+                result.Add((Curve)curve.Clone());
                 return result;
             }
 
@@ -526,7 +527,7 @@ namespace RaldaRix.Services
             }
 
             // For other curve types (splines, arcs) — fall back to single segment.
-            result.Add(curve);
+            result.Add((Curve)curve.Clone());
             return result;
         }
 
