@@ -949,8 +949,7 @@ namespace RaldaRix.Services
             var text = new MText
             {
                 Contents = content.DisplayText,
-                TextHeight = textHeight,
-                LayerId = layerId
+                TextHeight = textHeight
             };
 
             text.Attachment = attachment;
@@ -959,6 +958,8 @@ namespace RaldaRix.Services
             text.LineSpacingStyle = LineSpacingStyle.AtLeast;
             text.LineSpacingFactor = 1.05;
             text.SetDatabaseDefaults(db);
+            // Set after SetDatabaseDefaults, which resets the layer to the current one.
+            text.LayerId = layerId;
             return text;
         }
 
@@ -1011,8 +1012,7 @@ namespace RaldaRix.Services
 
             var boxPolyline = new Autodesk.AutoCAD.DatabaseServices.Polyline(4)
             {
-                Closed = true,
-                LayerId = layerId
+                Closed = true
             };
 
             boxPolyline.AddVertexAt(0, new Autodesk.AutoCAD.Geometry.Point2d(center.X - halfWidth, center.Y - halfHeight), 0, 0, 0);
@@ -1021,6 +1021,7 @@ namespace RaldaRix.Services
             boxPolyline.AddVertexAt(3, new Autodesk.AutoCAD.Geometry.Point2d(center.X - halfWidth, center.Y + halfHeight), 0, 0, 0);
 
             boxPolyline.SetDatabaseDefaults();
+            boxPolyline.LayerId = layerId;
             btr.AppendEntity(boxPolyline);
             tr.AddNewlyCreatedDBObject(boxPolyline, true);
 
@@ -1043,12 +1044,10 @@ namespace RaldaRix.Services
             Point3d start,
             Point3d end)
         {
-            var leader = new Autodesk.AutoCAD.DatabaseServices.Line(start, end)
-            {
-                LayerId = layerId
-            };
+            var leader = new Autodesk.AutoCAD.DatabaseServices.Line(start, end);
 
             leader.SetDatabaseDefaults();
+            leader.LayerId = layerId;
             btr.AppendEntity(leader);
             tr.AddNewlyCreatedDBObject(leader, true);
         }
@@ -1222,11 +1221,9 @@ namespace RaldaRix.Services
             string label,
             double labelHeight)
         {
-            var circle = new Circle(center, Vector3d.ZAxis, radius)
-            {
-                LayerId = layerId
-            };
+            var circle = new Circle(center, Vector3d.ZAxis, radius);
             circle.SetDatabaseDefaults();
+            circle.LayerId = layerId;
             btr.AppendEntity(circle);
             tr.AddNewlyCreatedDBObject(circle, true);
 
@@ -1237,10 +1234,10 @@ namespace RaldaRix.Services
                 TextString = label,
                 HorizontalMode = TextHorizontalMode.TextCenter,
                 VerticalMode = TextVerticalMode.TextVerticalMid,
-                AlignmentPoint = center,
-                LayerId = layerId
+                AlignmentPoint = center
             };
             text.SetDatabaseDefaults();
+            text.LayerId = layerId;
             // Required for DBText with non-default alignment. Without it, the text is positioned
             // from Position rather than centred on AlignmentPoint.
             text.AdjustAlignment(btr.Database);
@@ -1419,14 +1416,15 @@ namespace RaldaRix.Services
         {
             var dim = new AlignedDimension
             {
-                DimensionStyle = dimStyleId,
-                LayerId = dimLayerId,
                 XLine1Point = xLine1,
                 XLine2Point = xLine2,
                 DimLinePoint = dimLinePoint
             };
 
             dim.SetDatabaseDefaults();
+            // Style and layer go after SetDatabaseDefaults, which resets them to the current ones.
+            dim.DimensionStyle = dimStyleId;
+            dim.LayerId = dimLayerId;
 
             // "<>" keeps the measured value and appends the trimmed suffix. A blank suffix leaves
             // the default dimension text.
