@@ -72,7 +72,7 @@ namespace RaldaRix.Services
             _ = AddRoomDimensionsCommandAsync(ed, db, useTextHeight, useOffset, useUnitsSuffix, useSelectedGeometry);
         }
 
-        [CommandMethod("LANRETIA_CREATEDOUBLELINEPLAN")]
+        [CommandMethod("LANRETIA_CREATEDOUBLELINEPLAN", CommandFlags.UsePickSet)]
         public static void CreateDoubleLinePlanCommand()
         {
             LanretiaBootstrap.EnsureInitialized();
@@ -91,7 +91,7 @@ namespace RaldaRix.Services
             _ = CreateDoubleLinePlanAsync(ed, db, useExteriorThickness, useInteriorThickness, useAlignmentMode, useTargetLayer, useSelectedGeometry);
         }
 
-        [CommandMethod("LANRETIA_CREATECENTERLINEPLAN")]
+        [CommandMethod("LANRETIA_CREATECENTERLINEPLAN", CommandFlags.UsePickSet)]
         public static void CreateCenterLinePlanCommand()
         {
             LanretiaBootstrap.EnsureInitialized();

@@ -1,0 +1,193 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using AcadHost;
+using Autodesk.AutoCAD.DatabaseServices;
+using LanretiaServer;
+using Newtonsoft.Json.Linq;
+using RaldaRix.Services;
+using Xunit;
+
+namespace RaldaRix.Tests
+{
+    /// <summary>Double-line wall plans (issue 7) and center-line grids (issue 8), run in the host against the service stand-in.</summary>
+    public class WallsTests
+    {
+        // A 10 m x 8 m room with an interior wall at x = 6 m (L corners, T junctions) and a free wall, as centre lines in millimetres.
+        private const string Plan = @"{""units"":""Millimeters"",""entities"":[
+            {""type"":""polyline"",""layer"":""WALLS"",""closed"":true,""vertices"":[[0,0],[10000,0],[10000,8000],[0,8000]]},
+            {""type"":""line"",""layer"":""WALLS"",""start"":[6000,0],""end"":[6000,8000]},
+            {""type"":""line"",""layer"":""WALLS"",""start"":[20000,0],""end"":[30000,0]}]}";
+
+        // The faces at ± 115 mm (0.23 m walls): the outline split at the T junctions, both rooms, the free wall's sides.
+        private const string Faces =
+            "-115,-115,6000,-115 6000,-115,10115,-115 10115,-115,10115,8115 10115,8115,6000,8115 6000,8115,-115,8115 -115,8115,-115,-115 " +
+            "115,115,5885,115 5885,115,5885,7885 5885,7885,115,7885 115,7885,115,115 " +
+            "6115,115,9885,115 9885,115,9885,7885 9885,7885,6115,7885 6115,7885,6115,115 " +
+            "20000,115,30000,115 20000,-115,30000,-115";
+
+        // A 3 x 2 array of columns (circles and closed squares); the middle top one sits 0.02 off its axis.
+        private const string Columns = @"{""units"":""Meters"",""entities"":[
+            {""type"":""circle"",""layer"":""COLUMNS"",""center"":[0,0],""radius"":0.25},
+            {""type"":""polyline"",""layer"":""COLUMNS"",""closed"":true,""vertices"":[[5.75,-0.25],[6.25,-0.25],[6.25,0.25],[5.75,0.25]]},
+            {""type"":""circle"",""layer"":""COLUMNS"",""center"":[12,0],""radius"":0.25},
+            {""type"":""polyline"",""layer"":""COLUMNS"",""closed"":true,""vertices"":[[-0.25,4.75],[0.25,4.75],[0.25,5.25],[-0.25,5.25]]},
+            {""type"":""circle"",""layer"":""COLUMNS"",""center"":[6.02,5],""radius"":0.25},
+            {""type"":""polyline"",""layer"":""COLUMNS"",""closed"":true,""vertices"":[[11.75,4.75],[12.25,4.75],[12.25,5.25],[11.75,5.25]]}]}";
+
+        private static readonly HttpClient Http = new HttpClient();
+        private static readonly Lazy<string> Service = new Lazy<string>(() => StartService(null));
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void DoubleLineCommandDrawsJoinedFacesThroughTheService(bool job)
+        {
+            Post("/__test/double-line-jobs", job ? "{\"entities\":0}" : "{}");
+            try
+            {
+                var (output, db) = Run(Service.Value, Plan, "ALL", "LANRETIA_CREATEDOUBLELINEPLAN", "Double-line plan created via API");
+                Assert.Equal(job, output.Contains("Processing large drawing on server"));
+                AssertFaces(db, output);
+            }
+            finally { Post("/__test/double-line-jobs", "{}"); }
+        }
+
+        [Fact]
+        public void LocalSolverGivesTheSameFaces()
+        {
+            var (nothing, _) = Run(null, Plan, null, "LANRETIA_CREATEDOUBLELINEPLAN", "No supported line/polyline geometry found");
+            Assert.Contains("no selected entities found", nothing);
+
+            PreferencesService.SetKv("force_local_solver", "true");
+            try
+            {
+                var (output, db) = Run(null, Plan, "ALL", "LANRETIA_CREATEDOUBLELINEPLAN", "created with local");
+                AssertFaces(db, output);
+            }
+            finally { PreferencesService.SetKv("force_local_solver", "false"); }
+        }
+
+        [Fact]
+        public void VersionGateRefusesAServiceOlderThan08()
+        {
+            var (output, db) = Run(StartService("0.7.0"), Plan, "ALL", "LANRETIA_CREATEDOUBLELINEPLAN", "older than required");
+            Assert.Contains("API version 0.7.0 is older than required 0.8.0", output);
+            Assert.Empty(On(db, "AI_WALLS_DOUBLE"));
+        }
+
+        [Fact]
+        public void CenterLineCommandDrawsAxesBubblesAndDimensions()
+        {
+            PreferencesService.SetKv("center_line_use_selected_geometry", "false");
+            PreferencesService.SetKv("center_line_column_layer", "NO_SUCH_LAYER");
+            try
+            {
+                var (missing, _) = Run(Service.Value, Columns, null, "LANRETIA_CREATECENTERLINEPLAN", "does not exist");
+                Assert.Contains("Layer 'NO_SUCH_LAYER' does not exist", missing);
+            }
+            finally
+            {
+                PreferencesService.SetKv("center_line_use_selected_geometry", "true");
+                PreferencesService.SetKv("center_line_column_layer", "COLUMNS");
+            }
+
+            var (output, db) = Run(Service.Value, Columns, "L=COLUMNS", "LANRETIA_CREATECENTERLINEPLAN", "Center line plan:");
+            Assert.Contains("6 column candidates -> 2 rows x 3 columns", output);
+            var grid = On(db, "AI_GRID").OfType<Line>().ToList();
+            // Centres within the tolerance share an axis: 6.0 and 6.02 give one axis at their mean.
+            var xs = grid.Where(l => l.StartPoint.X == l.EndPoint.X).Select(l => l.StartPoint.X).OrderBy(x => x).ToList();
+            var ys = grid.Where(l => l.StartPoint.Y == l.EndPoint.Y).Select(l => l.StartPoint.Y).OrderBy(y => y).ToList();
+            Assert.Equal(new[] { 0, 6.01, 12 }, xs.Select(x => Math.Round(x, 3)));
+            Assert.Equal(new[] { 0.0, 5 }, ys.Select(y => Math.Round(y, 3)));
+            // The bubble layer defaults to the grid layer.
+            Assert.Equal(5, On(db, "AI_GRID").OfType<Circle>().Count());
+            Assert.Equal(new[] { "1", "2", "3", "A", "B" }, On(db, "AI_GRID").OfType<DBText>().Select(t => t.TextString).OrderBy(s => s));
+            var measured = On(db, "AI_DIM").OfType<Dimension>().Select(d => Math.Round(d.Measurement, 3)).ToList();
+            Assert.Contains(6.01, measured);
+            Assert.Contains(5.99, measured);
+            Assert.Contains(5.0, measured);
+        }
+
+        [Fact]
+        public void CenterLineRefreshesTheSessionAndRetriesOnceAfterAnAuthFailure()
+        {
+            Post("/__test/fail", "{\"path\":\"/api/v1/center-line-plan\",\"status\":401,\"code\":\"AUTH_EXPIRED\",\"message\":\"Token expired\"}");
+            var (output, db) = Run(Service.Value, Columns, "L=COLUMNS", "LANRETIA_CREATECENTERLINEPLAN", "Center line plan:");
+            Assert.Contains("Session refreshed. Retrying Center Line Plan...", output);
+            Assert.Equal(5, On(db, "AI_GRID").OfType<Line>().Count());
+        }
+
+        // ── harness ─────────────────────────────────────────────────────────
+
+        /// <summary>Opens the drawing in a new host, pre-selects, types the command and pumps until the output shows done.</summary>
+        private static (string, Database) Run(string service, string drawing, string select, string command, string done)
+        {
+            if (service != null) Environment.SetEnvironmentVariable("LANRETIA_API_BASE", service);
+            var path = Path.Combine(Path.GetTempPath(), "walls-" + Guid.NewGuid().ToString("N") + ".json");
+            File.WriteAllText(path, drawing);
+            var output = new StringWriter();
+            var host = new Host(new StringReader(""), output);
+            var doc = host.Open(path);
+            host.NetLoad(typeof(CommandHandler).Assembly);
+            if (select != null) host.Select(select);
+            host.Execute(command);
+            for (int i = 0; i < 100 && !output.ToString().Contains(done); i++) host.Pump();
+            return (output.ToString(), doc.Database);
+        }
+
+        private static List<Entity> On(Database db, string layer)
+        {
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
+                return ms.Cast<ObjectId>().Select(id => (Entity)tr.GetObject(id, OpenMode.ForRead)).Where(e => e.Layer == layer).ToList();
+            }
+        }
+
+        /// <summary>The walls are exactly Faces, moved as a whole clear of the source centre lines.</summary>
+        private static void AssertFaces(Database db, string output)
+        {
+            var lines = On(db, "AI_WALLS_DOUBLE").OfType<Line>().ToList();
+            Assert.True(lines.Count > 0, output);
+            double dx = lines.Min(l => Math.Min(l.StartPoint.X, l.EndPoint.X)) + 115, dy = lines.Min(l => Math.Min(l.StartPoint.Y, l.EndPoint.Y)) + 115;
+            Assert.True(dx > 30000 || dx < -30115 || dy > 8000 || dy < -8115, $"not clear of the source: shift {dx}, {dy}");
+            string Key(double x1, double y1, double x2, double y2) =>
+                string.Join(" ", new[] { $"{Math.Round(x1)},{Math.Round(y1)}", $"{Math.Round(x2)},{Math.Round(y2)}" }.OrderBy(s => s));
+            var expected = Faces.Split(' ').Select(f => f.Split(',').Select(double.Parse).ToArray()).Select(v => Key(v[0], v[1], v[2], v[3]));
+            var actual = lines.Select(l => Key(l.StartPoint.X - dx, l.StartPoint.Y - dy, l.EndPoint.X - dx, l.EndPoint.Y - dy));
+            Assert.Equal(expected.OrderBy(s => s), actual.OrderBy(s => s));
+        }
+
+        private static void Post(string path, string json) =>
+            Http.PostAsync(Service.Value + path, new StringContent(json, Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
+
+        /// <summary>A stand-in on a free port (version, if given, is what /api/v1/version reports), signed in to.</summary>
+        private static string StartService(string version)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var server = new Server(port, "1.0.0", Path.Combine(Path.GetTempPath(), "walls-outbox"));
+            if (version != null) server.Map("GET", "/api/v1/version", (req, res) => res.Json(200, new JObject { ["version"] = version }));
+            server.RegisterAreas();
+            new Thread(server.Run) { IsBackground = true }.Start();
+            var url = "http://127.0.0.1:" + port;
+            for (int i = 0; i < 50; i++)
+            {
+                try { if (Http.GetAsync(url + "/health").Result.IsSuccessStatusCode) break; } catch { }
+                Thread.Sleep(100);
+            }
+            Environment.SetEnvironmentVariable("LANRETIA_AUTH_BASE", url);
+            Assert.True(AuthenticationService.AuthenticateAsync("walls@lanretia.test", "walls").Result.Success);
+            return url;
+        }
+    }
+}
