@@ -358,7 +358,7 @@ namespace RaldaRix
             }
 
             // If no file, respond conversationally
-            _chat?.AddBot("Attach an image first, then click Vectorize. This panel helps you generate drawings and sections from your image.");
+            OnPrompt(text);
             _chat?.SetStatus("Ready.");
             }
             finally
@@ -993,6 +993,9 @@ namespace RaldaRix
                 return;
             }
 
+            // Pending wall handles are only sent on a continuation, so they are read before the
+            // clear below.
+            var continuationHandles = continuation ? _pendingWallHandles : null;
             // Clear any pending task from a prior turn: ask_user returns false (and
             // no new handles), which would otherwise leave the stale pending in place
             // and overwrite _openAgentTaskId with that wrong task.
@@ -1017,9 +1020,6 @@ namespace RaldaRix
                 }
             }
 
-            // Pending wall handles are only sent on a continuation. They were set to null just
-            // above, so the getter returns null whenever that assignment reached a thread.
-            var continuationHandles = continuation ? _pendingWallHandles : null;
             var schema = await DrawingAgent.ExtractAsync(text, _openAgentTaskId, image, continuationHandles);
             if (schema == null)
             {

@@ -88,6 +88,7 @@ namespace RaldaRix
 
                 // The palette, panel and handlers are built only once per session. Later calls
                 // reuse them and only rerun the show, size and dock steps below.
+                bool created = _palette == null;
                 if (_palette == null)
                 {
                     StartupDiagnostics.Log("before new PaletteSet");
@@ -161,15 +162,15 @@ namespace RaldaRix
                 _palette.Visible = true;
                 StartupDiagnostics.Log("palette.Visible = true ok");
                 // Undocks, widens and then re-docks on the left. A missing width defaults to 400
-                // and is scaled by 1.6 with a 600 floor. For example, 400 becomes 640 and 300
-                // becomes 600.
+                // and is scaled by 1.6 with a 600 floor on the first opening. For example, 400
+                // becomes 640 and 300 becomes 600; a reused palette keeps its width.
                 _palette.Dock = DockSides.None;
                 var requested = _palette.Size;
                 if (requested.Width <= 0)
                 {
                     requested = new System.Drawing.Size(400, Math.Max(260, requested.Height));
                 }
-                int wide = Math.Max(600, (int)Math.Round(requested.Width * 1.6));
+                int wide = created ? Math.Max(600, (int)Math.Round(requested.Width * 1.6)) : requested.Width;
                 _palette.Size = new System.Drawing.Size(wide, requested.Height);
                 _palette.Dock = DockSides.Left;
                 StartupDiagnostics.Log("palette sized + docked");

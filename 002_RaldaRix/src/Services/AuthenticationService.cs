@@ -1420,6 +1420,8 @@ namespace RaldaRix.Services
             {
                 var dialog = new AuthenticationDialog(featureName);
                 dialog.ShowDialog();
+                // A sign-in may have changed the user, so the palette shows that user's chats.
+                PaletteHost.RebindChatForCurrentUser();
             }
             catch (Exception ex)
             {

@@ -376,10 +376,13 @@ namespace RaldaRix.Ui
             // The list is rebuilt on each open so it reflects the last snapshot bound.
             OverflowList.Children.Clear();
 
-            AddSection("Open", _snapshot.Open, false);
+            // A section is listed only when it has chats; closed ones offer a reopen.
+            if (_snapshot.Open.Count > 0)
+                AddSection("Open", _snapshot.Open, false);
+            if (_snapshot.Closed.Count > 0)
+                AddSection("Closed", _snapshot.Closed, true);
 
-            // Only the heading was added when there are no open chats, so the count is 1 and this
-            // placeholder does not show.
+            // With no chats at all nothing was added, so the placeholder shows.
             if (OverflowList.Children.Count == 0)
             {
                 OverflowList.Children.Add(new TextBlock

@@ -70,7 +70,7 @@ namespace RaldaRix.Ui
                 }
 
                 // Load typing speed (AutoCAD command pacing delay)
-                TypingDelaySlider.Value = Math.Max(10, Math.Min(500, CursorSimulator.DefaultDelayMs));
+                TypingDelaySlider.Value = Math.Max(10, Math.Min(500, _profile.CursorPacingMs));
                 // LoadSettings runs before the ValueChanged handlers are attached in the
                 // constructor, so the labels must be set by hand here.
                 TypingDelayLabel.Text = ((int)TypingDelaySlider.Value).ToString();
@@ -111,7 +111,7 @@ namespace RaldaRix.Ui
                 ToleranceLabel.Text = ToleranceSlider.Value.ToString("F1");
 
                 // Load learning opt-out
-                LearningOptOut.IsChecked = _profile.LearningOptOut;
+                LearningOptOut.IsChecked = bool.TryParse(PreferencesService.GetKv("learning_opt_out", "False"), out bool optOut) && optOut;
                 
                 // Load transcript storage setting
                 StoreTranscripts.IsChecked = PreferencesService.StoreTranscripts();
