@@ -602,6 +602,8 @@ namespace RaldaRix.Ui
                 foreach (var m in messages) AddRow(m);
             }
             ShowAttachment(thread?.LastImagePath, "Attached: ");
+            // A repaint follows a change of user too, so the sign-in chip is painted again.
+            PaintAccount();
             RefreshTabs();
             if (HistoryHost.Visibility == Visibility.Visible) _history.Bind(_sessions?.HistorySnapshot());
             if (scrollToEnd) TranscriptScroll.ScrollToEnd();
