@@ -73,41 +73,9 @@ namespace RaldaRix
     }
 }
 
-// ---------------------------------------------------------------- issue 10
-namespace RaldaRix
-{
-    public interface IIntent { }
-    public sealed class FallbackIntent : IIntent { public string Original { get; set; } }
-    public sealed class HelpIntent : IIntent { public string Topic { get; set; } }
-    public sealed class ZoomExtentsIntent : IIntent { }
-    public sealed class VectorizeIntent : IIntent { public string Path { get; set; } public string Layer { get; set; } }
-    public sealed class CleanupIntent : IIntent { public double JoinTolerance { get; set; } public double AngleTolerance { get; set; } public bool PreferPolylines { get; set; } }
-    public sealed class DrawLineIntent : IIntent { public double X1 { get; set; } public double Y1 { get; set; } public double X2 { get; set; } public double Y2 { get; set; } public string Layer { get; set; } }
-    public sealed class WorkflowCenterLineIntent : IIntent { public bool UseSelectedGeometry { get; set; } public string ColumnLayer { get; set; } public double TextHeight { get; set; } }
-    public sealed class WorkflowDoubleLineIntent : IIntent { public bool UseSelectedGeometry { get; set; } public double ExteriorThickness { get; set; } public string TargetLayer { get; set; } }
-    public sealed class WorkflowRoomNamesIntent : IIntent { public double TextHeight { get; set; } public bool UseSelectedGeometry { get; set; } }
-    public sealed class WorkflowAreaIntent : IIntent { public double TextHeight { get; set; } public string Units { get; set; } public bool UseSelectedGeometry { get; set; } }
-    public sealed class WorkflowRoomDimensionsIntent : IIntent { public double TextHeight { get; set; } public double Offset { get; set; } public string UnitsSuffix { get; set; } public bool UseSelectedGeometry { get; set; } }
-
-    public partial class PaletteHost
-    {
-        private static Task ExecuteWorkflowCenterLineAsync(WorkflowCenterLineIntent intent) => throw new NotImplementedException("issue 10");
-        private static Task ExecuteWorkflowDoubleLineAsync(WorkflowDoubleLineIntent intent) => throw new NotImplementedException("issue 10");
-        private static Task ExecuteWorkflowRoomNamesAsync(WorkflowRoomNamesIntent intent) => throw new NotImplementedException("issue 10");
-        private static Task ExecuteWorkflowAreaAsync(WorkflowAreaIntent intent) => throw new NotImplementedException("issue 10");
-        private static Task ExecuteWorkflowRoomDimensionsAsync(WorkflowRoomDimensionsIntent intent) => throw new NotImplementedException("issue 10");
-        private sealed class PendingServiceAction { public string Name; public string Args; }
-        private static PendingServiceAction AdaptToServiceAction(IIntent intent) => throw new NotImplementedException("issue 10");
-    }
-}
-
+// ---------------------------------------------------------------- issue 12
 namespace RaldaRix.Services
 {
-    internal static class OpenAIHelper
-    {
-        public static Task<string> AnswerAsync(string system, string user) => throw new NotImplementedException("issue 10");
-    }
-
     public static class VectorRenderer
     {
         public static void RenderToCurrentDb(VectorResult result, RenderOptions options) => throw new NotImplementedException("issue 12");
