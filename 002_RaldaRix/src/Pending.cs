@@ -11,11 +11,6 @@ using Autodesk.AutoCAD.EditorInput;
 using RaldaRix.Models;
 using RaldaRix.Services;
 
-// ---------------------------------------------------------------- issue 3
-namespace RaldaRix.Services
-{
-}
-
 // ---------------------------------------------------------------- issue 4
 namespace RaldaRix.Ui
 {
@@ -78,112 +73,9 @@ namespace RaldaRix
     }
 }
 
-// ---------------------------------------------------------------- issue 9
-namespace RaldaRix.Ui
-{
-    internal class ChatPanel : System.Windows.Controls.UserControl
-    {
-        public ChatPanel() => throw new NotImplementedException("issue 9");
-        public event Action<string> OnSend;
-        public event Action<string, string> OnModelChanged;
-        public event Action<string[]> OnFilesDropped;
-        public event Action<double, string, double> OnVectorizeOptionsChosen;
-        public event Action<double, double, string, string, bool> OnDoubleLineOptionsChosen;
-        public event Action<string, string, double, bool, string, string, string, string, bool> OnCenterLineOptionsChosen;
-        public event Action<double, double, string, bool> OnRoomDimensionsOptionsChosen;
-        public event Action<double, string> OnAreaOptionsChosen;
-        public event Action<double> OnRoomNamesOptionsChosen;
-        public event Action<double, double> OnSectionOptionsChosen;
-        public event Func<List<string>> RequestLayers;
-        public event Func<bool> RequestDoubleLineSelectionState;
-        public event Func<bool> RequestCenterLineSelectionState;
-        public event Func<bool> RequestRoomDimensionsSelectionState;
-        public event Func<bool> RequestAreaSelectionState;
-        public event Func<bool> RequestRoomNamesSelectionState;
-        public void AttachSessions(ChatSessionManager sessions) => throw new NotImplementedException("issue 9");
-        public void ShowThread(ChatThread thread, string label, bool scrollToEnd) => throw new NotImplementedException("issue 9");
-        public void BeginDeferredNetworkRefresh() => throw new NotImplementedException("issue 9");
-        public void SetTimeSaved(TimeSpan saved) => throw new NotImplementedException("issue 9");
-        public void AddBot(string text) => throw new NotImplementedException("issue 9");
-        public void SetStatus(string text) => throw new NotImplementedException("issue 9");
-        public void ShowSubscribeTab() => throw new NotImplementedException("issue 9");
-        public void ShowMainFlowButtons(bool show) => throw new NotImplementedException("issue 9");
-        public void SetAssistantBusy(bool busy) => throw new NotImplementedException("issue 9");
-        public string GetSelectedModel() => throw new NotImplementedException("issue 9");
-        public void ClearAttachment() => throw new NotImplementedException("issue 9");
-        public void MarkLastUserMessageDelivered() => throw new NotImplementedException("issue 9");
-        public void PrepareVectorizeFile(string path) => throw new NotImplementedException("issue 9");
-        public void ShowSelectionSummary(SelectionSummary summary) => throw new NotImplementedException("issue 9");
-        public int BeginBotResponse(string status) => throw new NotImplementedException("issue 9");
-        public Task CompleteBotResponseAsync(int id, string text) => throw new NotImplementedException("issue 9");
-        public void CompleteBotResponse(int id, string text) => throw new NotImplementedException("issue 9");
-        public void UpdateBotStreamingMessage(int id, string textSoFar, bool final) => throw new NotImplementedException("issue 9");
-        public Task StreamBotMessageAsync(int id, string text) => throw new NotImplementedException("issue 9");
-        public void ShowRoomNamesOptionsPanel() => throw new NotImplementedException("issue 9");
-        public void ShowAreaOptionsPanel() => throw new NotImplementedException("issue 9");
-        public void ShowRoomDimensionsOptionsPanel() => throw new NotImplementedException("issue 9");
-        public void ShowDoubleLineOptionsPanel() => throw new NotImplementedException("issue 9");
-        public void ShowCenterLineOptionsPanel() => throw new NotImplementedException("issue 9");
-        public void ShowSectionOptionsPanel() => throw new NotImplementedException("issue 9");
-        public void ShowVectorizeOptionsPanel() => throw new NotImplementedException("issue 9");
-    }
-}
-
-namespace RaldaRix
-{
-    public partial class PaletteHost
-    {
-        private static string _shownContextLabel;
-        private static double _pendingTol;
-        private static string _pendingLayer;
-        private static double _pendingStrayMarkThreshold;
-        private sealed class ActiveDocSnap { public Document Document; public string Name; }
-        private sealed class bj { public int streamingReplyId = -1; public void ws(string text) => throw new NotImplementedException("issue 9"); }
-        private static List<string> GetCurrentLayers() => throw new NotImplementedException("issue 9");
-        private static string GetCurrentLayerName() => throw new NotImplementedException("issue 9");
-        private static bool HasSelectedDoubleLineGeometry() => throw new NotImplementedException("issue 9");
-        private static bool HasSelectedRoomDimensionsGeometry() => throw new NotImplementedException("issue 9");
-        private static bool IsOnline() => throw new NotImplementedException("issue 9");
-        private static string ResolveSelectedModelTag(string model) => throw new NotImplementedException("issue 9");
-        private static Task GroundedSpatialChatAsync(string text, string imagePath) => throw new NotImplementedException("issue 9");
-    }
-}
-
-// ---------------------------------------------------------------- issue 10
-namespace RaldaRix
-{
-    public interface IIntent { }
-    public sealed class FallbackIntent : IIntent { public string Original { get; set; } }
-    public sealed class HelpIntent : IIntent { public string Topic { get; set; } }
-    public sealed class ZoomExtentsIntent : IIntent { }
-    public sealed class VectorizeIntent : IIntent { public string Path { get; set; } public string Layer { get; set; } }
-    public sealed class CleanupIntent : IIntent { public double JoinTolerance { get; set; } public double AngleTolerance { get; set; } public bool PreferPolylines { get; set; } }
-    public sealed class DrawLineIntent : IIntent { public double X1 { get; set; } public double Y1 { get; set; } public double X2 { get; set; } public double Y2 { get; set; } public string Layer { get; set; } }
-    public sealed class WorkflowCenterLineIntent : IIntent { public bool UseSelectedGeometry { get; set; } public string ColumnLayer { get; set; } public double TextHeight { get; set; } }
-    public sealed class WorkflowDoubleLineIntent : IIntent { public bool UseSelectedGeometry { get; set; } public double ExteriorThickness { get; set; } public string TargetLayer { get; set; } }
-    public sealed class WorkflowRoomNamesIntent : IIntent { public double TextHeight { get; set; } public bool UseSelectedGeometry { get; set; } }
-    public sealed class WorkflowAreaIntent : IIntent { public double TextHeight { get; set; } public string Units { get; set; } public bool UseSelectedGeometry { get; set; } }
-    public sealed class WorkflowRoomDimensionsIntent : IIntent { public double TextHeight { get; set; } public double Offset { get; set; } public string UnitsSuffix { get; set; } public bool UseSelectedGeometry { get; set; } }
-
-    public partial class PaletteHost
-    {
-        private static Task ExecuteWorkflowCenterLineAsync(WorkflowCenterLineIntent intent) => throw new NotImplementedException("issue 10");
-        private static Task ExecuteWorkflowDoubleLineAsync(WorkflowDoubleLineIntent intent) => throw new NotImplementedException("issue 10");
-        private static Task ExecuteWorkflowRoomNamesAsync(WorkflowRoomNamesIntent intent) => throw new NotImplementedException("issue 10");
-        private static Task ExecuteWorkflowAreaAsync(WorkflowAreaIntent intent) => throw new NotImplementedException("issue 10");
-        private static Task ExecuteWorkflowRoomDimensionsAsync(WorkflowRoomDimensionsIntent intent) => throw new NotImplementedException("issue 10");
-        private sealed class PendingServiceAction { public string Name; public string Args; }
-        private static PendingServiceAction AdaptToServiceAction(IIntent intent) => throw new NotImplementedException("issue 10");
-    }
-}
-
+// ---------------------------------------------------------------- issue 12
 namespace RaldaRix.Services
 {
-    internal static class OpenAIHelper
-    {
-        public static Task<string> AnswerAsync(string system, string user) => throw new NotImplementedException("issue 10");
-    }
-
     public static class VectorRenderer
     {
         public static void RenderToCurrentDb(VectorResult result, RenderOptions options) => throw new NotImplementedException("issue 12");
@@ -294,29 +186,6 @@ namespace RaldaRix.Services
     public static class ModelPayloadBuilder
     {
         public static Task<string> BuildReadSelectionPayloadAsync(DwgSnapshot snapshot) => throw new NotImplementedException("issue 13");
-    }
-}
-
-// ---------------------------------------------------------------- issue 14
-namespace RaldaRix.Config
-{
-    public sealed class UpdateInfo { public string Version { get; set; } public string Notes { get; set; } public string Url { get; set; } }
-    public static class VersionInfo { public static string Current => throw new NotImplementedException("issue 14"); }
-}
-
-namespace RaldaRix.Services
-{
-    public static class PluginUpdateCoordinator
-    {
-        public static void ScheduleStartupUpdateCheck() => throw new NotImplementedException("issue 14");
-        public static void NotifyUiMayBeReady() => throw new NotImplementedException("issue 14");
-        public static void RecordDismissed(string version) => throw new NotImplementedException("issue 14");
-    }
-
-    public static class InstallerClient
-    {
-        public static Task<string> DownloadAsync(string url, IProgress<int> progress) => throw new NotImplementedException("issue 14");
-        public static void LaunchInstaller(string path) => throw new NotImplementedException("issue 14");
     }
 }
 

@@ -2,10 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
-using System.Text;
 using System.Threading;
 using AcadHost;
 using Autodesk.AutoCAD.DatabaseServices;
@@ -41,34 +38,35 @@ namespace RaldaRix.Tests
             {""type"":""circle"",""layer"":""COLUMNS"",""center"":[6.02,5],""radius"":0.25},
             {""type"":""polyline"",""layer"":""COLUMNS"",""closed"":true,""vertices"":[[11.75,4.75],[12.25,4.75],[12.25,5.25],[11.75,5.25]]}]}";
 
-        private static readonly HttpClient Http = new HttpClient();
-        private static readonly Lazy<string> Service = new Lazy<string>(() => StartService(null));
+        private static readonly Lazy<bool> SignedIn = new Lazy<bool>(() => AuthenticationService.AuthenticateAsync("walls@lanretia.test", "walls").Result.Success);
+
+        public WallsTests() => TestService.Start();
 
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
         public void DoubleLineCommandDrawsJoinedFacesThroughTheService(bool job)
         {
-            Post("/__test/double-line-jobs", job ? "{\"entities\":0}" : "{}");
+            TestService.Post("/__test/double-line-jobs", job ? "{\"entities\":0}" : "{}");
             try
             {
-                var (output, db) = Run(Service.Value, Plan, "ALL", "LANRETIA_CREATEDOUBLELINEPLAN", "Double-line plan created via API");
+                var (output, db) = Run(Plan, "ALL", "LANRETIA_CREATEDOUBLELINEPLAN", "Double-line plan created via API");
                 Assert.Equal(job, output.Contains("Processing large drawing on server"));
                 AssertFaces(db, output);
             }
-            finally { Post("/__test/double-line-jobs", "{}"); }
+            finally { TestService.Post("/__test/double-line-jobs", "{}"); }
         }
 
         [Fact]
         public void LocalSolverGivesTheSameFaces()
         {
-            var (nothing, _) = Run(null, Plan, null, "LANRETIA_CREATEDOUBLELINEPLAN", "No supported line/polyline geometry found");
+            var (nothing, _) = Run(Plan, null, "LANRETIA_CREATEDOUBLELINEPLAN", "No supported line/polyline geometry found");
             Assert.Contains("no selected entities found", nothing);
 
             PreferencesService.SetKv("force_local_solver", "true");
             try
             {
-                var (output, db) = Run(null, Plan, "ALL", "LANRETIA_CREATEDOUBLELINEPLAN", "created with local");
+                var (output, db) = Run(Plan, "ALL", "LANRETIA_CREATEDOUBLELINEPLAN", "created with local");
                 AssertFaces(db, output);
             }
             finally { PreferencesService.SetKv("force_local_solver", "false"); }
@@ -77,7 +75,19 @@ namespace RaldaRix.Tests
         [Fact]
         public void VersionGateRefusesAServiceOlderThan08()
         {
-            var (output, db) = Run(StartService("0.7.0"), Plan, "ALL", "LANRETIA_CREATEDOUBLELINEPLAN", "older than required");
+            // A second stand-in (the session's token is good there too) whose version route, mapped first, answers 0.7.0.
+            var port = TestService.FreePort();
+            var url = "http://127.0.0.1:" + port;
+            var old = new Server(port, "1.0.0", TestService.Outbox);
+            old.Map("GET", "/api/v1/version", (req, res) => res.Json(200, new JObject { ["version"] = "0.7.0" }));
+            old.RegisterAreas();
+            new Thread(old.Run) { IsBackground = true }.Start();
+            for (int i = 0; i < 100; i++)
+            {
+                try { using (var c = new HttpClient()) { c.GetStringAsync(url + "/health").Wait(); break; } }
+                catch { Thread.Sleep(50); }
+            }
+            var (output, db) = Run(Plan, "ALL", "LANRETIA_CREATEDOUBLELINEPLAN", "older than required", url);
             Assert.Contains("API version 0.7.0 is older than required 0.8.0", output);
             Assert.Empty(On(db, "AI_WALLS_DOUBLE"));
         }
@@ -89,7 +99,7 @@ namespace RaldaRix.Tests
             PreferencesService.SetKv("center_line_column_layer", "NO_SUCH_LAYER");
             try
             {
-                var (missing, _) = Run(Service.Value, Columns, null, "LANRETIA_CREATECENTERLINEPLAN", "does not exist");
+                var (missing, _) = Run(Columns, null, "LANRETIA_CREATECENTERLINEPLAN", "does not exist");
                 Assert.Contains("Layer 'NO_SUCH_LAYER' does not exist", missing);
             }
             finally
@@ -98,7 +108,7 @@ namespace RaldaRix.Tests
                 PreferencesService.SetKv("center_line_column_layer", "COLUMNS");
             }
 
-            var (output, db) = Run(Service.Value, Columns, "L=COLUMNS", "LANRETIA_CREATECENTERLINEPLAN", "Center line plan:");
+            var (output, db) = Run(Columns, "L=COLUMNS", "LANRETIA_CREATECENTERLINEPLAN", "Center line plan:");
             Assert.Contains("6 column candidates -> 2 rows x 3 columns", output);
             var grid = On(db, "AI_GRID").OfType<Line>().ToList();
             // Centres within the tolerance share an axis: 6.0 and 6.02 give one axis at their mean.
@@ -118,8 +128,8 @@ namespace RaldaRix.Tests
         [Fact]
         public void CenterLineRefreshesTheSessionAndRetriesOnceAfterAnAuthFailure()
         {
-            Post("/__test/fail", "{\"path\":\"/api/v1/center-line-plan\",\"status\":401,\"code\":\"AUTH_EXPIRED\",\"message\":\"Token expired\"}");
-            var (output, db) = Run(Service.Value, Columns, "L=COLUMNS", "LANRETIA_CREATECENTERLINEPLAN", "Center line plan:");
+            TestService.Post("/__test/fail", "{\"path\":\"/api/v1/center-line-plan\",\"status\":401,\"code\":\"AUTH_EXPIRED\",\"message\":\"Token expired\"}");
+            var (output, db) = Run(Columns, "L=COLUMNS", "LANRETIA_CREATECENTERLINEPLAN", "Center line plan:");
             Assert.Contains("Session refreshed. Retrying Center Line Plan...", output);
             Assert.Equal(5, On(db, "AI_GRID").OfType<Line>().Count());
         }
@@ -127,9 +137,10 @@ namespace RaldaRix.Tests
         // ── harness ─────────────────────────────────────────────────────────
 
         /// <summary>Opens the drawing in a new host, pre-selects, types the command and pumps until the output shows done.</summary>
-        private static (string, Database) Run(string service, string drawing, string select, string command, string done)
+        private static (string, Database) Run(string drawing, string select, string command, string done, string service = null)
         {
-            if (service != null) Environment.SetEnvironmentVariable("LANRETIA_API_BASE", service);
+            Assert.True(SignedIn.Value);
+            Environment.SetEnvironmentVariable("LANRETIA_API_BASE", service ?? TestService.BaseUrl);
             var path = Path.Combine(Path.GetTempPath(), "walls-" + Guid.NewGuid().ToString("N") + ".json");
             File.WriteAllText(path, drawing);
             var output = new StringWriter();
@@ -139,6 +150,7 @@ namespace RaldaRix.Tests
             if (select != null) host.Select(select);
             host.Execute(command);
             for (int i = 0; i < 100 && !output.ToString().Contains(done); i++) host.Pump();
+            Environment.SetEnvironmentVariable("LANRETIA_API_BASE", TestService.BaseUrl);
             return (output.ToString(), doc.Database);
         }
 
@@ -163,31 +175,6 @@ namespace RaldaRix.Tests
             var expected = Faces.Split(' ').Select(f => f.Split(',').Select(double.Parse).ToArray()).Select(v => Key(v[0], v[1], v[2], v[3]));
             var actual = lines.Select(l => Key(l.StartPoint.X - dx, l.StartPoint.Y - dy, l.EndPoint.X - dx, l.EndPoint.Y - dy));
             Assert.Equal(expected.OrderBy(s => s), actual.OrderBy(s => s));
-        }
-
-        private static void Post(string path, string json) =>
-            Http.PostAsync(Service.Value + path, new StringContent(json, Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
-
-        /// <summary>A stand-in on a free port (version, if given, is what /api/v1/version reports), signed in to.</summary>
-        private static string StartService(string version)
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            var server = new Server(port, "1.0.0", Path.Combine(Path.GetTempPath(), "walls-outbox"));
-            if (version != null) server.Map("GET", "/api/v1/version", (req, res) => res.Json(200, new JObject { ["version"] = version }));
-            server.RegisterAreas();
-            new Thread(server.Run) { IsBackground = true }.Start();
-            var url = "http://127.0.0.1:" + port;
-            for (int i = 0; i < 50; i++)
-            {
-                try { if (Http.GetAsync(url + "/health").Result.IsSuccessStatusCode) break; } catch { }
-                Thread.Sleep(100);
-            }
-            Environment.SetEnvironmentVariable("LANRETIA_AUTH_BASE", url);
-            Assert.True(AuthenticationService.AuthenticateAsync("walls@lanretia.test", "walls").Result.Success);
-            return url;
         }
     }
 }
