@@ -1,0 +1,204 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using AcadHost;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
+using Newtonsoft.Json.Linq;
+using RaldaRix.Services;
+using Xunit;
+
+namespace RaldaRix.Tests
+{
+    /// <summary>
+    /// The drawing agent (issue 11): turns through DrawingAgent and the interactive calls, in the host
+    /// against the service stand-in, as RunAgentTurnAsync routes them; the reply mapping; the recognizer.
+    /// </summary>
+    public class AgentTests
+    {
+        private static readonly Lazy<bool> SignedIn = new Lazy<bool>(() => AuthenticationService.AuthenticateAsync("agent@lanretia.test", "agent").Result.Success);
+
+        public AgentTests() => TestService.Start();
+
+        [Fact]
+        public void WallDoorAndDeleteTurns()
+        {
+            var (host, output) = Open(null);
+            var ask = Turn(host, "draw a wall").Schema;
+            Assert.Equal("wall", ask.TaskId);
+            Assert.Contains("How long and how thick", ask.AskUser.Question);
+            Assert.Empty(Lines(host));
+
+            Assert.True(Turn(host, "draw a 4 m wall 230 mm thick").Result.Success);
+            var faces = Lines(host);
+            Assert.Equal(2, faces.Count);
+            Assert.All(faces, l => Assert.Equal(4000, l.Length, 6));
+            Assert.Equal(230, Math.Abs(faces[0].StartPoint.Y - faces[1].StartPoint.Y), 6);
+
+            host.Select("ALL");
+            Assert.Equal("door_placement", Turn(host, "add a 0.9 m door").Schema.TaskId);
+            var lines = Lines(host);
+            Assert.Equal(4, lines.Count(l => Math.Abs(l.Length - 1550) < 1e-6));
+            Assert.Single(lines, l => Math.Abs(l.Length - 900) < 1e-6 && Math.Abs(l.StartPoint.X - l.EndPoint.X) < 1e-6);
+            Assert.Equal(900, Model(host).OfType<Arc>().Single().Radius, 6);
+
+            host.Select("ALL");
+            var asked = Turn(host, "delete the selected wall");
+            Assert.False(asked.Result.Success);
+            Assert.Contains("Delete those too?", output.ToString());
+            Assert.Equal(6, Model(host).Count);
+            Assert.Equal(4, asked.Context.ExistingWallHandles.Count);
+
+            var done = Turn(host, "include", asked.Context.ExistingWallHandles, "edit");
+            Assert.True(done.Result.Success);
+            Assert.Empty(Model(host));
+        }
+
+        [Fact]
+        public void RoomQueryAndColumnMoveTurns()
+        {
+            var (host, output) = Open(@"{""units"":""Millimeters"",""layers"":[{""name"":""COLUMNS""}],""entities"":[
+                {""type"":""circle"",""layer"":""COLUMNS"",""center"":[10000,10000],""radius"":200}]}");
+            Assert.True(Turn(host, "draw a room 4 m by 3 m 230 mm thick at 0,0").Result.Success);
+            Assert.Equal(8, Lines(host).Count);
+
+            Assert.True(Turn(host, "how many rooms").Result.Success);
+            var doc = host.Document;
+            int rooms = AgentSceneReader.Read(doc.Editor, doc.Database).CountsByKind["room"];
+            Assert.Contains(rooms + (rooms == 1 ? " room " : " rooms ") + "in the view", output.ToString());
+
+            host.Select("L=COLUMNS");
+            Assert.True(Turn(host, "move the selected column 1 m east").Result.Success);
+            Assert.Equal(new Point3d(11000, 10000, 0), Model(host).OfType<Circle>().Single().Center);
+        }
+
+        [Fact]
+        public void DoorAtAWallsStartLeavesNoStubOfTheFaces()
+        {
+            var (host, _) = Open(@"{""units"":""Millimeters"",""layers"":[{""name"":""WALLS""}],""entities"":[
+                {""type"":""line"",""layer"":""WALLS"",""start"":[0,0],""end"":[4000,0]},
+                {""type"":""line"",""layer"":""WALLS"",""start"":[0,230],""end"":[4000,230]}]}");
+            host.Select("ALL");
+            Turn(host, "add a 0.9 m door at the start");
+            var lines = Lines(host);
+            Assert.All(lines, l => Assert.True(l.Length > 1, "zero-length line left"));
+            Assert.All(lines.Where(l => l.Layer == "WALLS"), l => Assert.Equal(900, Math.Min(l.StartPoint.X, l.EndPoint.X), 6));
+        }
+
+        [Fact]
+        public void ReplyKeysMapOntoTheTurnResponse()
+        {
+            var r = DrawingAgent.ReadResponse(JObject.Parse(@"{""task_open"":true,""task_id"":""edit"",""intent"":""move"",
+                ""target_ids"":[""wall-2""],""target_handles"":[""1F""],""host_id"":""wall-1"",""distance"":1.5,""unit"":""m"",
+                ""dim_x1"":3,""dim_toward_y"":-2,""place_x"":7,""count"":4,""dim_mode"":""external"",""swing"":""right""}"));
+            Assert.True(r.TaskOpen);
+            Assert.Equal(("edit", "move", "wall-1", "external", "right"), (r.TaskId, r.Intent, r.HostId, r.DimMode, r.Swing));
+            Assert.Equal(new[] { "wall-2" }, r.TargetIds);
+            Assert.Equal(new[] { "1F" }, r.TargetHandles);
+            Assert.Equal((1.5, 3.0, -2.0, 7.0, 4), (r.Distance, r.DimX1, r.DimTowardY, r.PlaceX, r.Count));
+            Assert.Null(r.PlaceY);
+        }
+
+        [Fact]
+        public void RecognizerPairsWallsByThicknessFindsDoorsByArcAndColumnsBySize()
+        {
+            var found = Recognize(
+                Line(0, 0, 4000, 0), Line(0, 230, 4000, 230),               // 230 mm: a wall
+                Line(0, 5000, 4000, 5000), Line(0, 5030, 4000, 5030),       // 30 mm: too thin
+                Line(0, 9000, 4000, 9000), Line(0, 9600, 4000, 9600),       // 600 mm: too thick
+                new Arc(new Point3d(1000, 115, 0), 900, 0, Math.PI / 2), Line(1000, 115, 1000, 1015),
+                new Circle(new Point3d(20000, 0, 0), Vector3d.ZAxis, 200),   // 400 mm column
+                new Circle(new Point3d(25000, 0, 0), Vector3d.ZAxis, 50),
+                new Circle(new Point3d(30000, 0, 0), Vector3d.ZAxis, 800));
+            var wall = found.Single(e => e.Kind == "wall");
+            Assert.Equal(("high", 230.0, 115.0), (wall.Confidence, Math.Round(wall.ThicknessDrawing, 6), wall.CenterY));
+            var door = found.Single(e => e.Kind == "door");
+            Assert.Equal(("high", wall.Id), (door.Confidence, door.HostId));
+            Assert.Equal(20000, found.Single(e => e.Kind == "column").CenterX);
+        }
+
+        [Fact]
+        public void RecognizerKeepsEdgeWidthsAndCentresSlidingDoorsWhicheverWayTheyAreDrawn()
+        {
+            // A zero-length edge carrying a width must not make the hairline edge before it a wide bar.
+            var face = new Polyline();
+            face.AddVertexAt(0, new Point2d(0, 0), 0, 0, 0);
+            face.AddVertexAt(1, new Point2d(4000, 0), 0, 50, 50);
+            face.AddVertexAt(2, new Point2d(4000, 0), 0, 0, 0);
+            Assert.Single(Recognize(face, Line(0, 230, 4000, 230)), e => e.Kind == "wall");
+
+            var leafA = Line(2000, 80, 3000, 80);
+            var leafB = Line(3800, 150, 2800, 150);
+            leafA.Layer = leafB.Layer = "A-DOOR";
+            var door = Recognize(Line(0, 0, 6000, 0), Line(0, 230, 6000, 230), leafA, leafB).Single(e => e.Kind == "door");
+            Assert.Equal(2900, door.CenterX, 6);
+        }
+
+        // ── harness ─────────────────────────────────────────────────────────
+
+        private sealed class TurnResult
+        {
+            public DrawingAgentSchema Schema;
+            public AgentWallResult Result;
+            public AgentWallContext Context;
+        }
+
+        private static (Host, StringWriter) Open(string drawing)
+        {
+            Assert.True(SignedIn.Value);
+            var output = new StringWriter();
+            var host = new Host(new StringReader(""), output);
+            string path = null;
+            if (drawing != null) File.WriteAllText(path = Path.Combine(TestService.Root, "agent-" + Guid.NewGuid().ToString("N") + ".json"), drawing);
+            host.Open(path);
+            // This test's thread is the host's main thread.
+            AutoCadMainThread.RegisterMainThread();
+            return (host, output);
+        }
+
+        /// <summary>One turn: DrawingAgent, then the interactive call RunAgentTurnAsync schedules for the reply.</summary>
+        private static TurnResult Turn(Host host, string text, List<string> handles = null, string openTask = null)
+        {
+            var turn = new TurnResult { Schema = DrawingAgent.ExtractAsync(text, openTask ?? TaskKindAgent.InferTaskId(text), null, handles).Result };
+            Assert.NotNull(turn.Schema);
+            if (turn.Schema.AskUser != null) return turn;
+            var doc = host.Document;
+            if (turn.Schema.TaskId == "door_placement") CommandHandler.CreateDoorInteractiveAsync(doc.Editor, doc.Database, text).Wait();
+            else CommandHandler.CreateWallsInteractive(doc.Editor, doc.Database, text, turn.Schema.TaskId, turn.Schema.DoorOver, turn.Schema.WindowOver,
+                (result, context) => { turn.Result = result; turn.Context = context; });
+            return turn;
+        }
+
+        private static List<Entity> Model(Host host)
+        {
+            var db = host.Document.Database;
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
+                return ms.Cast<ObjectId>().Where(id => !id.IsErased).Select(id => (Entity)tr.GetObject(id, OpenMode.ForRead)).ToList();
+            }
+        }
+
+        private static List<Line> Lines(Host host) => Model(host).OfType<Line>().ToList();
+
+        private static Line Line(double x1, double y1, double x2, double y2) => new Line(new Point3d(x1, y1, 0), new Point3d(x2, y2, 0));
+
+        private static List<AgentPlanElement> Recognize(params Entity[] entities)
+        {
+            var db = new Database();
+            var ids = new List<ObjectId>();
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
+                foreach (var e in entities)
+                {
+                    ids.Add(ms.AppendEntity(e));
+                    tr.AddNewlyCreatedDBObject(e, true);
+                }
+                tr.Commit();
+            }
+            return AgentPlanRecognizer.Recognize(db, ids);
+        }
+    }
+}
