@@ -188,23 +188,3 @@ namespace RaldaRix.Services
         public static Task<string> BuildReadSelectionPayloadAsync(DwgSnapshot snapshot) => throw new NotImplementedException("issue 13");
     }
 }
-
-// ---------------------------------------------------------------- issue 15
-namespace RaldaRix
-{
-    public class VersionedModelClient { }
-    public class FeedbackSession { }
-
-    public partial class PaletteHost
-    {
-        private static void InitializeLearningSystem(string userId) => throw new NotImplementedException("issue 15");
-    }
-}
-
-namespace RaldaRix.Services
-{
-    internal static class ActiveModelProfileLoader
-    {
-        public static string GetActiveModelFilePath() => throw new NotImplementedException("issue 15");
-    }
-}

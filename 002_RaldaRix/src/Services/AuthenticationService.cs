@@ -19,6 +19,9 @@ namespace RaldaRix.Services
         private const string USER_FILE = "lanretia_user.json";
         public const string WebsiteSignupFallbackUrl = "https://www.service.example/us/?signup=1";
         public const string WebsitePricingUrl = "https://www.service.example/us/#pricing";
+        /// <summary>Sign-in service root; LANRETIA_AUTH_BASE overrides the fixed address.</summary>
+        internal static string AuthBase =>
+            (Environment.GetEnvironmentVariable("LANRETIA_AUTH_BASE") ?? "https://api.service.example").TrimEnd('/');
         /// <summary>
         /// Tokens are treated as expired five minutes before their real "exp", so a refresh happens
         /// before a request can fail. For example, a token with exp at 12:00 UTC already counts as
@@ -424,10 +427,10 @@ namespace RaldaRix.Services
                 // timeout, plus one profile check for every 2xx answer.
                 string[] refreshEndpoints = new string[]
                 {
-                    "https://api.service.example/auth/refresh",
-                    "https://api.service.example/auth/refresh-token",
-                    "https://api.service.example/auth/token/refresh",
-                    "https://api.service.example/auth/refresh-session"
+                    AuthBase + "/auth/refresh",
+                    AuthBase + "/auth/refresh-token",
+                    AuthBase + "/auth/token/refresh",
+                    AuthBase + "/auth/refresh-session"
                 };
 
                 // An exception from any shape ends the attempts for that endpoint only. The loop
@@ -654,7 +657,7 @@ namespace RaldaRix.Services
         {
             try
             {
-                using (var req = new HttpRequestMessage(HttpMethod.Get, "https://api.service.example/auth/profile"))
+                using (var req = new HttpRequestMessage(HttpMethod.Get, AuthBase + "/auth/profile"))
                 {
                     req.Headers.TryAddWithoutValidation("Authorization", "Bearer " + accessToken);
                     using (var resp = await httpClient.SendAsync(req).ConfigureAwait(false))
@@ -819,7 +822,7 @@ namespace RaldaRix.Services
                     var json = JsonConvert.SerializeObject(requestData);
                     var content = new StringContent(json, Encoding.UTF8, "application/json");
 
-                    var response = await httpClient.PostAsync("https://api.service.example/auth/login", content);
+                    var response = await httpClient.PostAsync(AuthBase + "/auth/login", content);
 
                     if (response.IsSuccessStatusCode)
                     {
@@ -914,7 +917,7 @@ namespace RaldaRix.Services
 
                     using (var content = new StringContent(json, Encoding.UTF8, "application/json"))
                     {
-                        var response = await httpClient.PostAsync("https://api.service.example/auth/forgot-password", content);
+                        var response = await httpClient.PostAsync(AuthBase + "/auth/forgot-password", content);
 
                         if (response.IsSuccessStatusCode)
                         {
@@ -972,7 +975,7 @@ namespace RaldaRix.Services
                     var json = JsonConvert.SerializeObject(payload);
                     using (var content = new StringContent(json, Encoding.UTF8, "application/json"))
                     {
-                        var response = await httpClient.PostAsync("https://api.service.example/auth/reset-password", content);
+                        var response = await httpClient.PostAsync(AuthBase + "/auth/reset-password", content);
 
                         if (response.IsSuccessStatusCode)
                         {
@@ -1039,8 +1042,8 @@ namespace RaldaRix.Services
                 httpClient.Timeout = TimeSpan.FromSeconds(15);
 
                 var endpoint = signup
-                    ? "https://api.service.example/auth/desktop-signin/start?intent=signup"
-                    : "https://api.service.example/auth/desktop-signin/start";
+                    ? AuthBase + "/auth/desktop-signin/start?intent=signup"
+                    : AuthBase + "/auth/desktop-signin/start";
 
                 var response = await httpClient.GetAsync(endpoint);
                 var responseBody = await response.Content.ReadAsStringAsync();
@@ -1092,7 +1095,7 @@ namespace RaldaRix.Services
                     while (DateTime.UtcNow - start < maxWait)
                     {
                         var statusResponse = await httpClient.GetAsync(
-                            $"https://api.service.example/auth/oauth/session/{sessionId}");
+                            $"{AuthBase}/auth/oauth/session/{sessionId}");
                         var responseContent = await statusResponse.Content.ReadAsStringAsync();
 
                         // Any non-2xx status ends the wait at once; it is not retried.
@@ -1226,7 +1229,7 @@ namespace RaldaRix.Services
                 {
                     httpClient.Timeout = TimeSpan.FromSeconds(30);
 
-                    var response = await httpClient.GetAsync("https://api.service.example/auth/oauth/google");
+                    var response = await httpClient.GetAsync(AuthBase + "/auth/oauth/google");
                     var responseContent = await response.Content.ReadAsStringAsync();
 
                     if (!response.IsSuccessStatusCode)
@@ -1297,7 +1300,7 @@ namespace RaldaRix.Services
 
                     while (DateTime.UtcNow - start < maxWait)
                     {
-                        var statusResponse = await httpClient.GetAsync($"https://api.service.example/auth/oauth/session/{_pendingOAuthSessionId}");
+                        var statusResponse = await httpClient.GetAsync($"{AuthBase}/auth/oauth/session/{_pendingOAuthSessionId}");
                         var responseContent = await statusResponse.Content.ReadAsStringAsync();
 
                         if (!statusResponse.IsSuccessStatusCode)

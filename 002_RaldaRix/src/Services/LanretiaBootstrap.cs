@@ -26,6 +26,9 @@ namespace RaldaRix.Services
             }
             catch { }
 
+            // Unhandled and unobserved exceptions are reported like the plug-in's own failures.
+            try { PluginExceptionPolicy.Register(); } catch { }
+
             _initialized = true;
         }
 

@@ -306,7 +306,9 @@ namespace RaldaRix.Services
                 // 简单平均修正值
                 var avgTolerance = toleranceCorrections
                     .Where(c => double.TryParse(c.CorrectedValue, out _))
-                    .Average(c => double.Parse(c.CorrectedValue));
+                    .Select(c => double.Parse(c.CorrectedValue))
+                    .DefaultIfEmpty(_currentSnapshot.Preferences.StraightenTolerance)
+                    .Average();
 
                 // The average is clamped to the range 0 to 1, so an average of 1.4 is stored as 1
                 // and an average of -0.2 is stored as 0.
@@ -337,9 +339,10 @@ namespace RaldaRix.Services
         /// <summary>
         /// 异步同步事件到服务器（ConcurrentQueue + TryDequeue，无需锁）
         /// </summary>
-        private async Task SyncEventsAsync()
+        private async Task SyncEventsAsync(bool final = false)
         {
-            if (_isDisposed || _eventQueue.IsEmpty) return;
+            // The final sync of Dispose runs after _isDisposed is set.
+            if ((_isDisposed && !final) || _eventQueue.IsEmpty) return;
 
             try
             {
@@ -494,10 +497,13 @@ namespace RaldaRix.Services
 
             _isDisposed = true;
             _syncTimer?.Dispose();
-            _httpClient?.Dispose();
 
-            // 最后同步一次
-            _ = Task.Run(async () => await SyncEventsAsync());
+            // 最后同步一次，之后再释放 HttpClient
+            _ = Task.Run(async () =>
+            {
+                await SyncEventsAsync(final: true);
+                _httpClient?.Dispose();
+            });
         }
 
         /// <summary>

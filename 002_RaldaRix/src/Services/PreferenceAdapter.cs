@@ -309,7 +309,10 @@ namespace RaldaRix.Services
         /// </summary>
         public static object? GetCurrentSnapshot()
         {
-            return null;
+            lock (_cacheLock)
+            {
+                return _cachedSnapshot;
+            }
         }
     }
 

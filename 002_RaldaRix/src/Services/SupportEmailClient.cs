@@ -132,6 +132,12 @@ namespace RaldaRix.Services
                     }
                 }
             }
+            catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+            {
+                // The caller's cancellation (SupportEmailControl's time-out) is passed on, not
+                // reported as a failed send.
+                throw;
+            }
             catch (Exception ex)
             {
                 return new SupportEmailResult(false, $"Failed to send email: {ex.Message}");
@@ -344,7 +350,8 @@ namespace RaldaRix.Services
 
             try
             {
-                var baseLogDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Lanretia", "logs");
+                // Telemetry writes its logs here.
+                var baseLogDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Lanretia", "logs");
 
                 if (!Directory.Exists(baseLogDir))
                 {
