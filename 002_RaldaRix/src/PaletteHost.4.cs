@@ -185,7 +185,7 @@ namespace RaldaRix
             }
         }
 
-        private static async Task AddRoomDimensionsAsync(Document doc, string unitsSuffix, double textHeight, double offset, bool useSelectedGeometry)
+        private static async Task RunRoomDimensionsWorkflowAsync(Document doc, double textHeight, double offset, string unitsSuffix, bool useSelectedGeometry)
         {
             Editor ed = doc.Editor;
             Autodesk.AutoCAD.DatabaseServices.Database db = doc.Database;

@@ -23,7 +23,7 @@ namespace RaldaRix.Services
     {
         private static readonly Version MinDoubleLineApiVersion = new Version(0, 8, 0);
 
-        [CommandMethod("LANRETIA_ADDROOMNAMES")]
+        [CommandMethod("LANRETIA_ADDROOMNAMES", CommandFlags.UsePickSet)]
         public static void AddRoomNamesCommand()
         {
             LanretiaBootstrap.EnsureInitialized();
@@ -44,7 +44,7 @@ namespace RaldaRix.Services
             _ = AddRoomNamesCommandAsync(ed, db, textHeight, true);
         }
 
-        [CommandMethod("LANRETIA_ADDAREA")]
+        [CommandMethod("LANRETIA_ADDAREA", CommandFlags.UsePickSet)]
         public static void AddAreaCommand()
         {
             LanretiaBootstrap.EnsureInitialized();
@@ -58,7 +58,7 @@ namespace RaldaRix.Services
             _ = AddAreaCommandAsync(ed, db, useTextHeight, useUnits);
         }
 
-        [CommandMethod("LANRETIA_ADDROOMDIMENSIONS")]
+        [CommandMethod("LANRETIA_ADDROOMDIMENSIONS", CommandFlags.UsePickSet)]
         public static void AddRoomDimensionsCommand()
         {
             LanretiaBootstrap.EnsureInitialized();
@@ -72,7 +72,7 @@ namespace RaldaRix.Services
             _ = AddRoomDimensionsCommandAsync(ed, db, useTextHeight, useOffset, useUnitsSuffix, useSelectedGeometry);
         }
 
-        [CommandMethod("LANRETIA_CREATEDOUBLELINEPLAN")]
+        [CommandMethod("LANRETIA_CREATEDOUBLELINEPLAN", CommandFlags.UsePickSet)]
         public static void CreateDoubleLinePlanCommand()
         {
             LanretiaBootstrap.EnsureInitialized();
@@ -91,7 +91,7 @@ namespace RaldaRix.Services
             _ = CreateDoubleLinePlanAsync(ed, db, useExteriorThickness, useInteriorThickness, useAlignmentMode, useTargetLayer, useSelectedGeometry);
         }
 
-        [CommandMethod("LANRETIA_CREATECENTERLINEPLAN")]
+        [CommandMethod("LANRETIA_CREATECENTERLINEPLAN", CommandFlags.UsePickSet)]
         public static void CreateCenterLinePlanCommand()
         {
             LanretiaBootstrap.EnsureInitialized();
@@ -162,37 +162,40 @@ namespace RaldaRix.Services
 
                 var roomNamesSw = Stopwatch.StartNew();
                 // ConfigureAwait(false) means the code after this may run off the AutoCAD thread,
-                // including the text placement and editor writes.
+                // so the text placement and editor writes go through AutoCadMainThread.
                 var response = await CallRoomNamesApiAsync(
                     geometry,
                     textHeight,
                     "Room",
                     useSelectedGeometry).ConfigureAwait(false);
-                if (!response.Success)
+                await AutoCadMainThread.RunAsync(() =>
                 {
-                    ed.WriteMessage("\n[Lanretia] Room naming failed: " + response.Message);
-                    return;
-                }
+                    if (!response.Success)
+                    {
+                        ed.WriteMessage("\n[Lanretia] Room naming failed: " + response.Message);
+                        return;
+                    }
 
-                if (response.Labels == null || response.Labels.Count == 0)
-                {
-                    ed.WriteMessage("\n[Lanretia] Room naming returned 0 labels for the selected geometry.");
-                    return;
-                }
+                    if (response.Labels == null || response.Labels.Count == 0)
+                    {
+                        ed.WriteMessage("\n[Lanretia] Room naming returned 0 labels for the selected geometry.");
+                        return;
+                    }
 
-                // Placement counts reported by the server are not trusted; success is judged by
-                // how many labels were actually placed.
-                var placed = TextPlacement.ApplyServerRoomNames(ed, db, response.Labels, textHeight, "AI_TEXT");
-                if (placed <= 0)
-                {
-                    ed.WriteMessage("\n[Lanretia] Rooms were detected, but no room names could be placed.");
-                    return;
-                }
+                    // Placement counts reported by the server are not trusted; success is judged by
+                    // how many labels were actually placed.
+                    var placed = TextPlacement.ApplyServerRoomNames(ed, db, response.Labels, textHeight, "AI_TEXT");
+                    if (placed <= 0)
+                    {
+                        ed.WriteMessage("\n[Lanretia] Rooms were detected, but no room names could be placed.");
+                        return;
+                    }
 
-                roomNamesSw.Stop();
-                RecordTimeSavedFromManualEstimate("add_room_names", 300, roomNamesSw.Elapsed.TotalSeconds);
-                UsageTracker.Instance.AddTask(1);
-                ed.WriteMessage($"\n[Lanretia] Added {placed} room name label(s) via cloud room detection.");
+                    roomNamesSw.Stop();
+                    RecordTimeSavedFromManualEstimate("add_room_names", 300, roomNamesSw.Elapsed.TotalSeconds);
+                    UsageTracker.Instance.AddTask(1);
+                    ed.WriteMessage($"\n[Lanretia] Added {placed} room name label(s) via cloud room detection.");
+                }, "Add Room Names").ConfigureAwait(false);
             }
             catch (Exception ex)
             {
@@ -463,8 +466,8 @@ namespace RaldaRix.Services
         }
 
         /// <summary>
-        /// Completes at once without doing anything, so the command and the chat entry for room
-        /// dimensions produce no output.
+        /// Dimensions the rooms found in the pre-selected curves when useSelectedGeometry, falling
+        /// back to the whole drawing when nothing is pre-selected.
         /// </summary>
         public static async Task AddRoomDimensionsCommandAsync(
             Editor ed,
@@ -474,7 +477,24 @@ namespace RaldaRix.Services
             string unitsSuffix = "",
             bool useSelectedGeometry = false)
         {
-            await Task.CompletedTask;
+            if (!FeatureAccessService.TryBeginTaskFeature("Add Room Dimensions"))
+            {
+                ed.WriteMessage("\n[Lanretia] Trial credits are low. Open the Upgrade tab in Lanretia to continue.");
+                return;
+            }
+
+            List<ObjectId> sourceIds = null;
+            if (useSelectedGeometry)
+            {
+                sourceIds = CollectRoomDimensionSourceGeometryIds(ed, db);
+                if (sourceIds.Count == 0)
+                {
+                    ed.WriteMessage("\n[Lanretia] Selected geometry unavailable. Falling back to all drawing geometry.");
+                    sourceIds = null;
+                }
+            }
+
+            await DimensionPlacer.AddDimsForRoomsAsync(ed, db, textHeight, offset, unitsSuffix, sourceIds);
         }
 
         /// <summary>

@@ -245,16 +245,15 @@ namespace RaldaRix.Services
         }
 
         /// <summary>
-        /// Touching edges count as intersecting because the comparisons are inclusive.
+        /// Touching edges count as intersecting because the comparisons are inclusive. Only X and
+        /// Y are compared, since queries are flat boxes at Z = 0 and walls may sit at any elevation.
         /// </summary>
         private static bool BoundsIntersect(Extents3d bounds1, Extents3d bounds2)
         {
             return bounds1.MinPoint.X <= bounds2.MaxPoint.X &&
                    bounds1.MaxPoint.X >= bounds2.MinPoint.X &&
                    bounds1.MinPoint.Y <= bounds2.MaxPoint.Y &&
-                   bounds1.MaxPoint.Y >= bounds2.MinPoint.Y &&
-                   bounds1.MinPoint.Z <= bounds2.MaxPoint.Z &&
-                   bounds1.MaxPoint.Z >= bounds2.MinPoint.Z;
+                   bounds1.MaxPoint.Y >= bounds2.MinPoint.Y;
         }
 
         private void BuildGridIndex()

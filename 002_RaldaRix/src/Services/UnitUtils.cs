@@ -83,7 +83,7 @@ namespace RaldaRix.Services
         /// <summary>
         /// 从 INSUNITS 值获取单位信息
         /// </summary>
-        private static (string unitName, double toMeters) GetUnitInfoFromInsUnits(int insUnits)
+        internal static (string unitName, double toMeters) GetUnitInfoFromInsUnits(int insUnits)
         {
             // The codes follow AutoCAD INSUNITS values. Unknown codes map to unitless with scale
             // 1.0, so conversions pass values through unchanged.
