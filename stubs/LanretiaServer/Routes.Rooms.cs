@@ -34,14 +34,22 @@ namespace LanretiaServer
                 var height = Num(options, "textHeight", 2.5);
                 return rooms.Select((r, i) =>
                 {
-                    // Below the room name's point, so both fit, unless that leaves the room.
-                    var at = new Pt(r.LabelPoint.X, r.LabelPoint.Y - 1.5 * height);
+                    // Below the room name's point, as far as 1.5 text heights while that stays in
+                    // the room, so both labels fit.
+                    var at = r.LabelPoint;
+                    for (double d = 1.5 * height; d > 0.01 * height; d /= 2)
+                    {
+                        var below = new Pt(r.LabelPoint.X, r.LabelPoint.Y - d);
+                        if (!r.Contains(below)) continue;
+                        at = below;
+                        break;
+                    }
                     var converted = r.Area * factor;
                     return (JToken)new JObject
                     {
                         ["roomId"] = Id(i),
                         ["text"] = converted.ToString("0.00", CultureInfo.InvariantCulture) + " " + units,
-                        ["position"] = (r.Contains(at) ? at : r.LabelPoint).ToJson(),
+                        ["position"] = at.ToJson(),
                         ["area"] = r.Area,
                         ["convertedArea"] = converted,
                         ["units"] = units,
