@@ -53,8 +53,8 @@ namespace RaldaRix.Tests
         [Fact]
         public void AreaCommandWritesEachRoomsAreaInTheChosenUnits()
         {
-            FeatureRunPreferences.SaveAreaSettings(2.5, "sq.ft");
             var (host, output) = Open(TwoRooms, "ALL");
+            FeatureRunPreferences.SaveAreaSettings(2.5, "sq.ft");
             Run(host, output, "LANRETIA_ADDAREA", "area label(s)");
 
             // 12 m² and 15 m² in square feet.
@@ -106,8 +106,8 @@ namespace RaldaRix.Tests
         [Fact]
         public void ChatRoomNamesAndAreasLabelEveryRoom()
         {
-            FeatureRunPreferences.SaveAreaSettings(2.5, "sq.m");
             var (host, _) = Open(TwoRooms);
+            FeatureRunPreferences.SaveAreaSettings(2.5, "sq.m");
             var log = new List<string>();
             ViewRoomsAndAreas.CreateRoomNamesAndAreas(host.Document.Editor, host.Document.Database, log.Add, skipPrompts: true, bubbleAllRooms: true, textHeight: 0);
 
@@ -260,6 +260,10 @@ namespace RaldaRix.Tests
                 server.RegisterAreas();
                 new Thread(server.Run) { IsBackground = true }.Start();
                 var baseUrl = "http://127.0.0.1:" + port;
+                // Sign-in files and preferences go to a folder of this run, not the user's own.
+                var home = Path.Combine(Path.GetTempPath(), "rooms-home-" + port);
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, "config"));
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, "data"));
                 foreach (var name in new[] { "LANRETIA_API_BASE", "LANRETIA_AUTH_BASE", "LANRETIA_UPDATE_BASE", "LANRETIA_VECTOR_BASE" })
                     Environment.SetEnvironmentVariable(name, baseUrl);
                 Environment.SetEnvironmentVariable("LANRETIA_TELEMETRY_URL", baseUrl + "/telemetry/ingest");

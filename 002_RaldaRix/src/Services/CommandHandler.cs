@@ -477,12 +477,6 @@ namespace RaldaRix.Services
             string unitsSuffix = "",
             bool useSelectedGeometry = false)
         {
-            if (!FeatureAccessService.TryBeginTaskFeature("Add Room Dimensions"))
-            {
-                ed.WriteMessage("\n[Lanretia] Trial credits are low. Open the Upgrade tab in Lanretia to continue.");
-                return;
-            }
-
             List<ObjectId> sourceIds = null;
             if (useSelectedGeometry)
             {
