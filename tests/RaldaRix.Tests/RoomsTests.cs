@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Threading;
 using AcadHost;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
@@ -234,7 +231,7 @@ namespace RaldaRix.Tests
         /// <summary>A host with the plug-in loaded, on the drawing given, signed in at the service stand-in.</summary>
         private static (Host, StringWriter) Open(string drawing, string input = "")
         {
-            Service.EnsureStarted();
+            SignIn();
             var path = Path.Combine(Path.GetTempPath(), "rooms-" + Guid.NewGuid().ToString("N") + ".json");
             File.WriteAllText(path, drawing);
             var output = new StringWriter();
@@ -244,34 +241,15 @@ namespace RaldaRix.Tests
             return (host, output);
         }
 
-        private static class Service
+        private static bool _signedIn;
+
+        private static void SignIn()
         {
-            private static bool _started;
-
-            public static void EnsureStarted()
-            {
-                if (_started) return;
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
-
-                var server = new LanretiaServer.Server(port, "1.0.0", Path.Combine(Path.GetTempPath(), "rooms-outbox"));
-                server.RegisterAreas();
-                new Thread(server.Run) { IsBackground = true }.Start();
-                var baseUrl = "http://127.0.0.1:" + port;
-                // Sign-in files and preferences go to a folder of this run, not the user's own.
-                var home = Path.Combine(Path.GetTempPath(), "rooms-home-" + port);
-                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, "config"));
-                Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, "data"));
-                foreach (var name in new[] { "LANRETIA_API_BASE", "LANRETIA_AUTH_BASE", "LANRETIA_UPDATE_BASE", "LANRETIA_VECTOR_BASE" })
-                    Environment.SetEnvironmentVariable(name, baseUrl);
-                Environment.SetEnvironmentVariable("LANRETIA_TELEMETRY_URL", baseUrl + "/telemetry/ingest");
-
-                var signIn = AuthenticationService.AuthenticateAsync("rooms@example.test", "secret", staySignedIn: false).GetAwaiter().GetResult();
-                Assert.True(signIn.Success, signIn.Message);
-                _started = true;
-            }
+            TestService.Start();
+            if (_signedIn) return;
+            var signIn = AuthenticationService.AuthenticateAsync("rooms@example.test", "secret", staySignedIn: false).GetAwaiter().GetResult();
+            Assert.True(signIn.Success, signIn.Message);
+            _signedIn = true;
         }
     }
 }
