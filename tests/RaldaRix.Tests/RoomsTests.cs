@@ -65,7 +65,8 @@ namespace RaldaRix.Tests
         [Fact]
         public void RoomDimensionsCommandMeasuresEachRoomOnTheDimensionLayer()
         {
-            var (host, output) = Open(TwoRooms);
+            // Measured in the plug-in: no sign-in needed.
+            var (host, output) = Open(TwoRooms, signIn: false);
             Run(host, output, "LANRETIA_ADDROOMDIMENSIONS", "Added dimensions for");
 
             var dims = Dimensions(host);
@@ -228,10 +229,11 @@ namespace RaldaRix.Tests
             }
         }
 
-        /// <summary>A host with the plug-in loaded, on the drawing given, signed in at the service stand-in.</summary>
-        private static (Host, StringWriter) Open(string drawing, string input = "")
+        /// <summary>A host with the plug-in loaded, on the drawing given, signed in at the service stand-in unless asked not to.</summary>
+        private static (Host, StringWriter) Open(string drawing, string input = "", bool signIn = true)
         {
-            SignIn();
+            TestService.Start();
+            if (signIn) SignIn();
             var path = Path.Combine(Path.GetTempPath(), "rooms-" + Guid.NewGuid().ToString("N") + ".json");
             File.WriteAllText(path, drawing);
             var output = new StringWriter();
@@ -245,7 +247,6 @@ namespace RaldaRix.Tests
 
         private static void SignIn()
         {
-            TestService.Start();
             if (_signedIn) return;
             var signIn = AuthenticationService.AuthenticateAsync("rooms@example.test", "secret", staySignedIn: false).GetAwaiter().GetResult();
             Assert.True(signIn.Success, signIn.Message);
