@@ -21,58 +21,6 @@ namespace RaldaRix.Ui
     }
 }
 
-// ---------------------------------------------------------------- issue 5
-namespace RaldaRix.Services
-{
-    public static class Units
-    {
-        public enum AreaUnits { SquareMeters, SquareFeet, SquareYards, SquareCentimeters, SquareMillimeters, SquareInches, ModelUnitsSquared }
-        public static double AreaFactor(Database db, AreaUnits units) => throw new NotImplementedException("issue 5");
-        public static double LengthUnitToMeters(UnitsValue units) => throw new NotImplementedException("issue 5");
-    }
-
-    public static class TextPlacement
-    {
-        public static int ApplyServerRoomNames(Editor ed, Database db, List<ServerRoomNameInstruction> labels, double textHeight, string layer) => throw new NotImplementedException("issue 5");
-    }
-
-    public static class AreaLabeler
-    {
-        public static int ApplyServerAreaLabels(Editor ed, Database db, List<ServerAreaLabelInstruction> labels, double textHeight) => throw new NotImplementedException("issue 5");
-    }
-
-    public static class ViewRoomsAndAreas
-    {
-        public static void CreateRoomNamesAndAreas(Editor ed, Database db, Action<string> log, bool skipPrompts, bool bubbleAllRooms, double textHeight) => throw new NotImplementedException("issue 5");
-    }
-}
-
-namespace RaldaRix
-{
-    public partial class PaletteHost
-    {
-        private static Task RunRoomNamesWorkflowAsync(Document doc, double textHeight) => throw new NotImplementedException("issue 5");
-        private static Task RunAreaWorkflowAsync(Document doc, double textHeight, string units) => throw new NotImplementedException("issue 5");
-    }
-}
-
-// ---------------------------------------------------------------- issue 6
-namespace RaldaRix.Services
-{
-    public static class RoomDetector
-    {
-        public static List<RoomRegion> DetectRooms(Database db, GeometryIndex index) => throw new NotImplementedException("issue 6");
-    }
-}
-
-namespace RaldaRix
-{
-    public partial class PaletteHost
-    {
-        private static Task RunRoomDimensionsWorkflowAsync(Document doc, double textHeight, double offset, string unitsSuffix, bool useSelectedGeometry) => throw new NotImplementedException("issue 6");
-    }
-}
-
 // ---------------------------------------------------------------- issue 12
 namespace RaldaRix.Services
 {
