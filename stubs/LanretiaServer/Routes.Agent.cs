@@ -60,14 +60,14 @@ namespace LanretiaServer
             // A reply to the last question is read together with the messages it answers.
             var request = text;
             var conversation = (body["conversation"] as JArray ?? new JArray()).OfType<JObject>().ToList();
-            if (conversation.Count > 0 && ((string)conversation.Last()["content"] ?? "").TrimEnd().EndsWith("?"))
+            if (conversation.Count > 0 && ((string)conversation.Last()["content"] ?? "").Contains("?"))
             {
                 var asked = new List<string>();
                 for (int i = conversation.Count - 1; i >= 0; i--)
                 {
                     var content = (string)conversation[i]["content"] ?? "";
                     if ((string)conversation[i]["role"] == "user") asked.Insert(0, content);
-                    else if (!content.TrimEnd().EndsWith("?")) break;
+                    else if (!content.Contains("?")) break;
                 }
                 request = string.Join(" ", asked.Concat(new[] { text }));
             }

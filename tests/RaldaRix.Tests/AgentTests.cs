@@ -60,7 +60,14 @@ namespace RaldaRix.Tests
         {
             var (host, output) = Open(@"{""units"":""Millimeters"",""layers"":[{""name"":""COLUMNS""}],""entities"":[
                 {""type"":""circle"",""layer"":""COLUMNS"",""center"":[10000,10000],""radius"":200}]}");
-            Assert.True(Turn(host, "draw a room 4 m by 3 m 230 mm thick at 0,0").Result.Success);
+            // The answer to the question is read with the request it answers.
+            var ask = Turn(host, "draw a room at 0,0").Schema.AskUser.Question;
+            var conversation = new List<Dictionary<string, string>>
+            {
+                new Dictionary<string, string> { ["role"] = "user", ["content"] = "draw a room at 0,0" },
+                new Dictionary<string, string> { ["role"] = "assistant", ["content"] = ask },
+            };
+            Assert.True(Turn(host, "4 m by 3 m, 230 mm thick", null, "room", conversation).Result.Success);
             Assert.Equal(8, Lines(host).Count);
 
             Assert.True(Turn(host, "how many rooms").Result.Success);
@@ -158,9 +165,9 @@ namespace RaldaRix.Tests
         }
 
         /// <summary>One turn: DrawingAgent, then the interactive call RunAgentTurnAsync schedules for the reply.</summary>
-        private static TurnResult Turn(Host host, string text, List<string> handles = null, string openTask = null)
+        private static TurnResult Turn(Host host, string text, List<string> handles = null, string openTask = null, List<Dictionary<string, string>> conversation = null)
         {
-            var turn = new TurnResult { Schema = DrawingAgent.ExtractAsync(text, openTask ?? TaskKindAgent.InferTaskId(text), null, handles).Result };
+            var turn = new TurnResult { Schema = DrawingAgent.ExtractAsync(text, openTask ?? TaskKindAgent.InferTaskId(text), null, handles, conversation).Result };
             Assert.NotNull(turn.Schema);
             if (turn.Schema.AskUser != null) return turn;
             var doc = host.Document;
