@@ -75,7 +75,7 @@ namespace LanretiaServer
             var kind = Kinds.FirstOrDefault(k => Regex.IsMatch(request, @"\b" + k + @"s?\b", Ci));
             var intent = Regex.IsMatch(request, @"\b(delete|erase|remove)\b", Ci) ? "delete"
                 : Regex.IsMatch(request, @"\b(move|shift|nudge)\b", Ci) ? "move"
-                : Regex.IsMatch(request, @"\b(how many|count|query|describe|what|which)\b", Ci) ? "query"
+                : Regex.IsMatch(request, @"\b(how many|count|query|what|which)\b|\bdescribe\b.*\b(selection|these|selected|entities)\b", Ci) ? "query"
                 : Regex.IsMatch(request, @"\b(show|highlight|mark|where)\b", Ci) && kind != null ? "show"
                 : Regex.IsMatch(request, @"\b(create|draw|place|add|make|put|insert)\b", Ci) || kind != null ? "create" : "";
             var direction = Regex.Match(request, @"\b(north|south|east|west|up|down|left|right)\b", Ci).Value.ToLowerInvariant();

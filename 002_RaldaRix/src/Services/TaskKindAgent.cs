@@ -19,15 +19,15 @@ namespace RaldaRix.Services
         private const RegexOptions Ci = RegexOptions.IgnoreCase;
 
         /// <summary>
-        /// Delete, move, count and describe requests are "edit"; show or highlight with an element
-        /// is "show"; otherwise the first element named picks the task, doors and windows before
-        /// the walls they sit in ("add a door to this wall" is a door). Null when no element or
-        /// edit word is named, e.g. "draw a bench".
+        /// Delete, move and count requests and describing the selection are "edit"; show or
+        /// highlight with an element is "show"; otherwise the first element named picks the task,
+        /// doors and windows before the walls they sit in ("add a door to this wall" is a door).
+        /// Null when no element or edit word is named, e.g. "draw a bench".
         /// </summary>
         public static string InferTaskId(string text)
         {
             var t = text ?? "";
-            if (Regex.IsMatch(t, @"\b(delete|erase|remove|move|shift|nudge|query|count|describe)\b|\bhow many\b", Ci)) return "edit";
+            if (Regex.IsMatch(t, @"\b(delete|erase|remove|move|shift|nudge|query|count)\b|\bhow many\b|\bdescribe\b.*\b(selection|these|selected|entities)\b", Ci)) return "edit";
             string element = null;
             foreach (var pair in new[] { ("doors?", "door_placement"), ("windows?", "window_placement"), ("dimensions?", "dimension"),
                                          ("columns?", "column"), ("grids?", "grid"), ("rooms?", "room"), ("walls?", "wall") })
