@@ -2,7 +2,6 @@
 // NotImplementedException naming its issue. None may remain when that issue is resolved.
 namespace RaldaRix.Services
 {
-    public class AiClient { public AiClient(string baseUrl) { throw new System.NotImplementedException("issue 3"); } }
 }
 namespace RaldaRix.Ui
 {
