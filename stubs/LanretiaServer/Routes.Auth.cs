@@ -153,6 +153,8 @@ namespace LanretiaServer
                 if (session != null)
                 {
                     if (!string.IsNullOrWhiteSpace(req.Query["email"])) session.Email = req.Query["email"].Trim();
+                    // The page's own "create account" choice (?intent=signup), as on the provider's page.
+                    if (string.Equals(req.Query["intent"], "signup", StringComparison.OrdinalIgnoreCase)) session.Signup = true;
                     Complete(session);
                 }
             }

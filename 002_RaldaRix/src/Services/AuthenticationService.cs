@@ -19,6 +19,11 @@ namespace RaldaRix.Services
         private const string USER_FILE = "lanretia_user.json";
         public const string WebsiteSignupFallbackUrl = "https://www.service.example/us/?signup=1";
         public const string WebsitePricingUrl = "https://www.service.example/us/#pricing";
+        /// <summary>Sign-in service root; LANRETIA_AUTH_BASE overrides the fixed address.</summary>
+        internal static string AuthBase =>
+            (Environment.GetEnvironmentVariable("LANRETIA_AUTH_BASE") ?? "https://api.service.example").TrimEnd('/');
+        /// <summary>Where the Google sign-in page returns with code and state (watched by OAuthWindow).</summary>
+        internal static Uri GoogleOAuthCallbackUri => new Uri(AuthBase + "/auth/oauth/google/callback");
         /// <summary>
         /// Tokens are treated as expired five minutes before their real "exp", so a refresh happens
         /// before a request can fail. For example, a token with exp at 12:00 UTC already counts as
@@ -257,7 +262,7 @@ namespace RaldaRix.Services
                 return true;
             }
 
-            ShowAuthenticationRequiredDialog(featureName);
+            ShowAuthenticationRequired(featureName);
             return IsAuthenticatedCached();
         }
 
@@ -424,10 +429,10 @@ namespace RaldaRix.Services
                 // timeout, plus one profile check for every 2xx answer.
                 string[] refreshEndpoints = new string[]
                 {
-                    "https://api.service.example/auth/refresh",
-                    "https://api.service.example/auth/refresh-token",
-                    "https://api.service.example/auth/token/refresh",
-                    "https://api.service.example/auth/refresh-session"
+                    AuthBase + "/auth/refresh",
+                    AuthBase + "/auth/refresh-token",
+                    AuthBase + "/auth/token/refresh",
+                    AuthBase + "/auth/refresh-session"
                 };
 
                 // An exception from any shape ends the attempts for that endpoint only. The loop
@@ -654,7 +659,7 @@ namespace RaldaRix.Services
         {
             try
             {
-                using (var req = new HttpRequestMessage(HttpMethod.Get, "https://api.service.example/auth/profile"))
+                using (var req = new HttpRequestMessage(HttpMethod.Get, AuthBase + "/auth/profile"))
                 {
                     req.Headers.TryAddWithoutValidation("Authorization", "Bearer " + accessToken);
                     using (var resp = await httpClient.SendAsync(req).ConfigureAwait(false))
@@ -819,7 +824,7 @@ namespace RaldaRix.Services
                     var json = JsonConvert.SerializeObject(requestData);
                     var content = new StringContent(json, Encoding.UTF8, "application/json");
 
-                    var response = await httpClient.PostAsync("https://api.service.example/auth/login", content);
+                    var response = await httpClient.PostAsync(AuthBase + "/auth/login", content);
 
                     if (response.IsSuccessStatusCode)
                     {
@@ -914,7 +919,7 @@ namespace RaldaRix.Services
 
                     using (var content = new StringContent(json, Encoding.UTF8, "application/json"))
                     {
-                        var response = await httpClient.PostAsync("https://api.service.example/auth/forgot-password", content);
+                        var response = await httpClient.PostAsync(AuthBase + "/auth/forgot-password", content);
 
                         if (response.IsSuccessStatusCode)
                         {
@@ -972,7 +977,7 @@ namespace RaldaRix.Services
                     var json = JsonConvert.SerializeObject(payload);
                     using (var content = new StringContent(json, Encoding.UTF8, "application/json"))
                     {
-                        var response = await httpClient.PostAsync("https://api.service.example/auth/reset-password", content);
+                        var response = await httpClient.PostAsync(AuthBase + "/auth/reset-password", content);
 
                         if (response.IsSuccessStatusCode)
                         {
@@ -1039,8 +1044,8 @@ namespace RaldaRix.Services
                 httpClient.Timeout = TimeSpan.FromSeconds(15);
 
                 var endpoint = signup
-                    ? "https://api.service.example/auth/desktop-signin/start?intent=signup"
-                    : "https://api.service.example/auth/desktop-signin/start";
+                    ? AuthBase + "/auth/desktop-signin/start?intent=signup"
+                    : AuthBase + "/auth/desktop-signin/start";
 
                 var response = await httpClient.GetAsync(endpoint);
                 var responseBody = await response.Content.ReadAsStringAsync();
@@ -1092,7 +1097,7 @@ namespace RaldaRix.Services
                     while (DateTime.UtcNow - start < maxWait)
                     {
                         var statusResponse = await httpClient.GetAsync(
-                            $"https://api.service.example/auth/oauth/session/{sessionId}");
+                            $"{AuthBase}/auth/oauth/session/{sessionId}");
                         var responseContent = await statusResponse.Content.ReadAsStringAsync();
 
                         // Any non-2xx status ends the wait at once; it is not retried.
@@ -1226,7 +1231,7 @@ namespace RaldaRix.Services
                 {
                     httpClient.Timeout = TimeSpan.FromSeconds(30);
 
-                    var response = await httpClient.GetAsync("https://api.service.example/auth/oauth/google");
+                    var response = await httpClient.GetAsync(AuthBase + "/auth/oauth/google");
                     var responseContent = await response.Content.ReadAsStringAsync();
 
                     if (!response.IsSuccessStatusCode)
@@ -1286,6 +1291,12 @@ namespace RaldaRix.Services
 
             try
             {
+                // A callback whose state is not the one recorded with the URL is not ours.
+                if (!string.IsNullOrEmpty(_pendingOAuthState) && !string.Equals(state, _pendingOAuthState, StringComparison.Ordinal))
+                {
+                    return new GoogleAuthCompletionResult(false, "Google sign-in could not be verified. Please try again.", false);
+                }
+
                 using (var httpClient = new HttpClient())
                 {
                     httpClient.Timeout = TimeSpan.FromSeconds(30);
@@ -1297,7 +1308,7 @@ namespace RaldaRix.Services
 
                     while (DateTime.UtcNow - start < maxWait)
                     {
-                        var statusResponse = await httpClient.GetAsync($"https://api.service.example/auth/oauth/session/{_pendingOAuthSessionId}");
+                        var statusResponse = await httpClient.GetAsync($"{AuthBase}/auth/oauth/session/{_pendingOAuthSessionId}");
                         var responseContent = await statusResponse.Content.ReadAsStringAsync();
 
                         if (!statusResponse.IsSuccessStatusCode)
@@ -1360,7 +1371,7 @@ namespace RaldaRix.Services
 
                             EnsurePreferencesInitializedForCurrentUser();
 
-                            return new GoogleAuthCompletionResult(true, "Signed in with Google successfully!", false);
+                            return new GoogleAuthCompletionResult(true, "Signed in with Google successfully!", loginData.NeedsProfileCompletion);
                         }
 
                         await Task.Delay(1500);
@@ -1408,10 +1419,25 @@ namespace RaldaRix.Services
                 return true;
             }
 
-            ShowAuthenticationRequiredDialog(featureName);
+            ShowAuthenticationRequired(featureName);
             // Returns false even if the user signs in through the dialog, so the caller has to
             // invoke the feature again.
             return false;
+        }
+
+        /// <summary>
+        /// Where WPF cannot load (the host stand-in under Mono) nothing is shown, and the caller's
+        /// check refuses as if the dialog had been closed.
+        /// </summary>
+        private static void ShowAuthenticationRequired(string featureName)
+        {
+            try
+            {
+                ShowAuthenticationRequiredDialog(featureName);
+            }
+            catch (Exception)
+            {
+            }
         }
 
         private static void ShowAuthenticationRequiredDialog(string featureName)
