@@ -1,10 +1,7 @@
 using System;
 using System.IO;
-using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Reflection;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using RaldaRix.Services;
@@ -13,35 +10,23 @@ using Xunit;
 namespace RaldaRix.Tests
 {
     /// <summary>
-    /// The sign-in flows of AuthenticationService against the in-process service stand-in.
-    /// Under Mono the stored files go to $XDG_CONFIG_HOME/Lanretia, here a temp folder.
+    /// The sign-in flows of AuthenticationService against the in-process service stand-in. Under
+    /// Mono the stored files go to $XDG_CONFIG_HOME/Lanretia, which TestService moves to a temp folder.
+    /// Each test starts signed out and leaves signed out.
     /// </summary>
     public class AuthenticationTests : IDisposable
     {
-        private static readonly Lazy<string> ServerBase = new Lazy<string>(StartServer);
-        private static readonly string[] EnvNames = { "LANRETIA_AUTH_BASE", "LANRETIA_API_BASE", "XDG_CONFIG_HOME", "XDG_DATA_HOME" };
-        private readonly string[] _savedEnv = new string[EnvNames.Length];
-        private readonly string _home = Path.Combine(Path.GetTempPath(), "lanretia-auth-" + Guid.NewGuid().ToString("N"));
-
         public AuthenticationTests()
         {
-            for (int i = 0; i < EnvNames.Length; i++) _savedEnv[i] = Environment.GetEnvironmentVariable(EnvNames[i]);
-            Environment.SetEnvironmentVariable("LANRETIA_AUTH_BASE", ServerBase.Value);
-            Environment.SetEnvironmentVariable("LANRETIA_API_BASE", ServerBase.Value);
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_home, "config"));
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_home, "data"));
+            TestService.Start();
+            Environment.SetEnvironmentVariable("LANRETIA_API_BASE", TestService.BaseUrl);
             AuthenticationService.SignOut();
             Restart();
         }
 
-        public void Dispose()
-        {
-            AuthenticationService.SignOut();
-            for (int i = 0; i < EnvNames.Length; i++) Environment.SetEnvironmentVariable(EnvNames[i], _savedEnv[i]);
-            try { Directory.Delete(_home, true); } catch { }
-        }
+        public void Dispose() => AuthenticationService.SignOut();
 
-        private string StoreDir => Path.Combine(_home, "config", "Lanretia");
+        private static string StoreDir => Path.Combine(TestService.Root, "config", "Lanretia");
 
         [Fact]
         public async Task SignInStoresSessionThatSurvivesRestart()
@@ -73,7 +58,7 @@ namespace RaldaRix.Tests
         public async Task ExpiringTokenIsRefreshedThroughRefreshEndpoint()
         {
             // Tokens living 60 s count as expired at once (five-minute skew).
-            await Post("/__test/token-ttl", "{\"seconds\":60}");
+            TestService.Post("/__test/token-ttl", "{\"seconds\":60}");
             try
             {
                 Assert.True((await AuthenticationService.AuthenticateAsync("ann@example.com", "secret")).Success);
@@ -88,7 +73,7 @@ namespace RaldaRix.Tests
             }
             finally
             {
-                await Post("/__test/token-ttl", "{\"seconds\":0}");
+                TestService.Post("/__test/token-ttl", "{\"seconds\":0}");
             }
 
             Assert.True(await AuthenticationService.TryRefreshSessionAsync(forceRefresh: true));
@@ -107,7 +92,7 @@ namespace RaldaRix.Tests
         public async Task BrowserSignInAndSignupCompleteByPolling()
         {
             var (sessionId, redirectUrl) = await AuthenticationService.StartBrowserSignInAsync();
-            Assert.StartsWith(ServerBase.Value, redirectUrl);
+            Assert.StartsWith(TestService.BaseUrl, redirectUrl);
             var result = await AuthenticationService.CompleteBrowserSignInAsync(sessionId);
             Assert.True(result.Success, result.Message);
             Assert.False(result.NeedsProfileCompletion);
@@ -194,18 +179,10 @@ namespace RaldaRix.Tests
         private static async Task<bool> ProfileAccepts(string token)
         {
             using (var http = new HttpClient())
-            using (var req = new HttpRequestMessage(HttpMethod.Get, ServerBase.Value + "/auth/profile"))
+            using (var req = new HttpRequestMessage(HttpMethod.Get, TestService.BaseUrl + "/auth/profile"))
             {
                 req.Headers.TryAddWithoutValidation("Authorization", "Bearer " + token);
                 return (await http.SendAsync(req)).IsSuccessStatusCode;
-            }
-        }
-
-        private static async Task Post(string path, string json)
-        {
-            using (var http = new HttpClient())
-            {
-                (await http.PostAsync(ServerBase.Value + path, new StringContent(json, Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
             }
         }
 
@@ -213,28 +190,6 @@ namespace RaldaRix.Tests
         {
             for (int i = 0; i < 100 && !condition(); i++) Thread.Sleep(50);
             return condition();
-        }
-
-        private static string StartServer()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-
-            var server = new LanretiaServer.Server(port, "1.0.0", Path.Combine(Path.GetTempPath(), "lanretia-auth-outbox"));
-            server.RegisterAreas();
-            new Thread(server.Run) { IsBackground = true }.Start();
-            var baseUrl = "http://127.0.0.1:" + port;
-            using (var http = new HttpClient())
-            {
-                for (int i = 0; i < 100; i++)
-                {
-                    try { if (http.GetAsync(baseUrl + "/health").Result.IsSuccessStatusCode) break; } catch { }
-                    Thread.Sleep(50);
-                }
-            }
-            return baseUrl;
         }
     }
 }
