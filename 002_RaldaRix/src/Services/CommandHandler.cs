@@ -23,7 +23,7 @@ namespace RaldaRix.Services
     {
         private static readonly Version MinDoubleLineApiVersion = new Version(0, 8, 0);
 
-        [CommandMethod("LANRETIA_ADDROOMNAMES")]
+        [CommandMethod("LANRETIA_ADDROOMNAMES", CommandFlags.UsePickSet)]
         public static void AddRoomNamesCommand()
         {
             LanretiaBootstrap.EnsureInitialized();
@@ -44,7 +44,7 @@ namespace RaldaRix.Services
             _ = AddRoomNamesCommandAsync(ed, db, textHeight, true);
         }
 
-        [CommandMethod("LANRETIA_ADDAREA")]
+        [CommandMethod("LANRETIA_ADDAREA", CommandFlags.UsePickSet)]
         public static void AddAreaCommand()
         {
             LanretiaBootstrap.EnsureInitialized();
@@ -58,7 +58,7 @@ namespace RaldaRix.Services
             _ = AddAreaCommandAsync(ed, db, useTextHeight, useUnits);
         }
 
-        [CommandMethod("LANRETIA_ADDROOMDIMENSIONS")]
+        [CommandMethod("LANRETIA_ADDROOMDIMENSIONS", CommandFlags.UsePickSet)]
         public static void AddRoomDimensionsCommand()
         {
             LanretiaBootstrap.EnsureInitialized();
@@ -162,37 +162,40 @@ namespace RaldaRix.Services
 
                 var roomNamesSw = Stopwatch.StartNew();
                 // ConfigureAwait(false) means the code after this may run off the AutoCAD thread,
-                // including the text placement and editor writes.
+                // so the text placement and editor writes go through AutoCadMainThread.
                 var response = await CallRoomNamesApiAsync(
                     geometry,
                     textHeight,
                     "Room",
                     useSelectedGeometry).ConfigureAwait(false);
-                if (!response.Success)
+                await AutoCadMainThread.RunAsync(() =>
                 {
-                    ed.WriteMessage("\n[Lanretia] Room naming failed: " + response.Message);
-                    return;
-                }
+                    if (!response.Success)
+                    {
+                        ed.WriteMessage("\n[Lanretia] Room naming failed: " + response.Message);
+                        return;
+                    }
 
-                if (response.Labels == null || response.Labels.Count == 0)
-                {
-                    ed.WriteMessage("\n[Lanretia] Room naming returned 0 labels for the selected geometry.");
-                    return;
-                }
+                    if (response.Labels == null || response.Labels.Count == 0)
+                    {
+                        ed.WriteMessage("\n[Lanretia] Room naming returned 0 labels for the selected geometry.");
+                        return;
+                    }
 
-                // Placement counts reported by the server are not trusted; success is judged by
-                // how many labels were actually placed.
-                var placed = TextPlacement.ApplyServerRoomNames(ed, db, response.Labels, textHeight, "AI_TEXT");
-                if (placed <= 0)
-                {
-                    ed.WriteMessage("\n[Lanretia] Rooms were detected, but no room names could be placed.");
-                    return;
-                }
+                    // Placement counts reported by the server are not trusted; success is judged by
+                    // how many labels were actually placed.
+                    var placed = TextPlacement.ApplyServerRoomNames(ed, db, response.Labels, textHeight, "AI_TEXT");
+                    if (placed <= 0)
+                    {
+                        ed.WriteMessage("\n[Lanretia] Rooms were detected, but no room names could be placed.");
+                        return;
+                    }
 
-                roomNamesSw.Stop();
-                RecordTimeSavedFromManualEstimate("add_room_names", 300, roomNamesSw.Elapsed.TotalSeconds);
-                UsageTracker.Instance.AddTask(1);
-                ed.WriteMessage($"\n[Lanretia] Added {placed} room name label(s) via cloud room detection.");
+                    roomNamesSw.Stop();
+                    RecordTimeSavedFromManualEstimate("add_room_names", 300, roomNamesSw.Elapsed.TotalSeconds);
+                    UsageTracker.Instance.AddTask(1);
+                    ed.WriteMessage($"\n[Lanretia] Added {placed} room name label(s) via cloud room detection.");
+                }, "Add Room Names").ConfigureAwait(false);
             }
             catch (Exception ex)
             {
@@ -463,8 +466,8 @@ namespace RaldaRix.Services
         }
 
         /// <summary>
-        /// Completes at once without doing anything, so the command and the chat entry for room
-        /// dimensions produce no output.
+        /// Dimensions the rooms found in the pre-selected curves when useSelectedGeometry, falling
+        /// back to the whole drawing when nothing is pre-selected.
         /// </summary>
         public static async Task AddRoomDimensionsCommandAsync(
             Editor ed,
@@ -474,7 +477,18 @@ namespace RaldaRix.Services
             string unitsSuffix = "",
             bool useSelectedGeometry = false)
         {
-            await Task.CompletedTask;
+            List<ObjectId> sourceIds = null;
+            if (useSelectedGeometry)
+            {
+                sourceIds = CollectRoomDimensionSourceGeometryIds(ed, db);
+                if (sourceIds.Count == 0)
+                {
+                    ed.WriteMessage("\n[Lanretia] Selected geometry unavailable. Falling back to all drawing geometry.");
+                    sourceIds = null;
+                }
+            }
+
+            await DimensionPlacer.AddDimsForRoomsAsync(ed, db, textHeight, offset, unitsSuffix, sourceIds);
         }
 
         /// <summary>
@@ -2246,9 +2260,64 @@ namespace RaldaRix.Services
             }
         }
 
-        // Temporary (issue 2, item 7): written by issue 11.
-        public static Task CreateDoorInteractiveAsync(Editor ed, Database db, string text) => throw new NotImplementedException("issue 11");
-        public static Task CreateWindowInteractiveAsync(Editor ed, Database db, string text) => throw new NotImplementedException("issue 11");
-        public static void CreateWallsInteractive(Editor ed, Database db, string text, string taskId, bool doorOver, bool windowOver, Action<PendingWallResult, PendingWallContext> onResult) => throw new NotImplementedException("issue 11");
+        /// <summary>
+        /// Carries out the agent's reply to this text (the turn DrawingAgent read for it) on the
+        /// AutoCAD main thread: delete, move and query through AgentEditExecutor, everything else
+        /// through AgentCreateExecutor; doorOver / windowOver cut a door or window into the walls
+        /// of the open request instead. A yes / no to "Delete those too?" becomes the hosted
+        /// choice. The outcome goes to the command line and to onResult; a call that did nothing
+        /// hands back its task and the walls it is about.
+        /// </summary>
+        public static void CreateWallsInteractive(Editor ed, Database db, string text, string taskId, bool doorOver, bool windowOver, Action<AgentWallResult, AgentWallContext> onResult)
+        {
+            AutoCadMainThread.Schedule(() =>
+            {
+                var turn = DrawingAgent.TurnFor(text, db);
+                var intent = (turn?.Response.Intent ?? "").Trim().ToLowerInvariant();
+                AgentEditResult result;
+                if (turn == null) result = LostTurn();
+                else if (intent == "delete" || intent == "move" || intent == "query")
+                    result = AgentEditExecutor.Apply(ed, db, turn.Response, turn.Scene, text, HostedChoice(text));
+                else
+                {
+                    if (doorOver || windowOver) turn.Response.Kind = doorOver ? "door" : "window";
+                    result = AgentCreateExecutor.Apply(ed, db, turn.Response, turn.Scene, text);
+                }
+                ReportAgentResult(ed, result);
+                onResult?.Invoke(new AgentWallResult { Success = result.Acted, Message = result.Message },
+                    new AgentWallContext { TaskId = taskId, ExistingWallHandles = result.PendingWallHandles ?? turn?.Handles ?? new List<string>() });
+            }, "Create (agent)");
+        }
+
+        public static Task CreateDoorInteractiveAsync(Editor ed, Database db, string text) => CreateOpeningInteractiveAsync(ed, db, text, "door");
+
+        public static Task CreateWindowInteractiveAsync(Editor ed, Database db, string text) => CreateOpeningInteractiveAsync(ed, db, text, "window");
+
+        private static Task CreateOpeningInteractiveAsync(Editor ed, Database db, string text, string kind)
+        {
+            return AutoCadMainThread.RunAsync(() =>
+            {
+                var turn = DrawingAgent.TurnFor(text, db);
+                if (turn != null) turn.Response.Kind = kind;
+                ReportAgentResult(ed, turn == null ? LostTurn() : AgentCreateExecutor.Apply(ed, db, turn.Response, turn.Scene, text));
+            }, "Create " + kind);
+        }
+
+        private static AgentEditResult LostTurn() =>
+            new AgentEditResult { KeepTaskOpen = true, Message = "I have no answer for that request in this drawing. Tell me again." };
+
+        /// <summary>"yes" / "include" also deletes a wall's doors and windows, "no" / "faces" only its faces.</summary>
+        private static string HostedChoice(string text)
+        {
+            var t = (text ?? "").Trim();
+            if (System.Text.RegularExpressions.Regex.IsMatch(t, @"^(yes|yeah|yep|sure|ok|okay|include|both|all)\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase)) return "include";
+            if (System.Text.RegularExpressions.Regex.IsMatch(t, @"^(no|nope|faces|only the wall|just the wall)\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase)) return "faces";
+            return null;
+        }
+
+        private static void ReportAgentResult(Editor ed, AgentEditResult result)
+        {
+            if (!string.IsNullOrWhiteSpace(result.Message)) ed.WriteMessage("\n[Lanretia] " + result.Message + "\n");
+        }
     }
 }
