@@ -11,16 +11,6 @@ using Autodesk.AutoCAD.EditorInput;
 using RaldaRix.Models;
 using RaldaRix.Services;
 
-// ---------------------------------------------------------------- issue 4
-namespace RaldaRix.Ui
-{
-    public class AuthenticationDialog
-    {
-        public AuthenticationDialog(string featureName) => throw new NotImplementedException("issue 4");
-        public bool? ShowDialog() => throw new NotImplementedException("issue 4");
-    }
-}
-
 // ---------------------------------------------------------------- issue 12
 namespace RaldaRix.Services
 {

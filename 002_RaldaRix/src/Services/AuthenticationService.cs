@@ -22,6 +22,8 @@ namespace RaldaRix.Services
         /// <summary>Sign-in service root; LANRETIA_AUTH_BASE overrides the fixed address.</summary>
         internal static string AuthBase =>
             (Environment.GetEnvironmentVariable("LANRETIA_AUTH_BASE") ?? "https://api.service.example").TrimEnd('/');
+        /// <summary>Where the Google sign-in page returns with code and state (watched by OAuthWindow).</summary>
+        internal static Uri GoogleOAuthCallbackUri => new Uri(AuthBase + "/auth/oauth/google/callback");
         /// <summary>
         /// Tokens are treated as expired five minutes before their real "exp", so a refresh happens
         /// before a request can fail. For example, a token with exp at 12:00 UTC already counts as
@@ -260,7 +262,7 @@ namespace RaldaRix.Services
                 return true;
             }
 
-            ShowAuthenticationRequiredDialog(featureName);
+            ShowAuthenticationRequired(featureName);
             return IsAuthenticatedCached();
         }
 
@@ -1289,6 +1291,12 @@ namespace RaldaRix.Services
 
             try
             {
+                // A callback whose state is not the one recorded with the URL is not ours.
+                if (!string.IsNullOrEmpty(_pendingOAuthState) && !string.Equals(state, _pendingOAuthState, StringComparison.Ordinal))
+                {
+                    return new GoogleAuthCompletionResult(false, "Google sign-in could not be verified. Please try again.", false);
+                }
+
                 using (var httpClient = new HttpClient())
                 {
                     httpClient.Timeout = TimeSpan.FromSeconds(30);
@@ -1363,7 +1371,7 @@ namespace RaldaRix.Services
 
                             EnsurePreferencesInitializedForCurrentUser();
 
-                            return new GoogleAuthCompletionResult(true, "Signed in with Google successfully!", false);
+                            return new GoogleAuthCompletionResult(true, "Signed in with Google successfully!", loginData.NeedsProfileCompletion);
                         }
 
                         await Task.Delay(1500);
@@ -1411,10 +1419,25 @@ namespace RaldaRix.Services
                 return true;
             }
 
-            ShowAuthenticationRequiredDialog(featureName);
+            ShowAuthenticationRequired(featureName);
             // Returns false even if the user signs in through the dialog, so the caller has to
             // invoke the feature again.
             return false;
+        }
+
+        /// <summary>
+        /// Where WPF cannot load (the host stand-in under Mono) nothing is shown, and the caller's
+        /// check refuses as if the dialog had been closed.
+        /// </summary>
+        private static void ShowAuthenticationRequired(string featureName)
+        {
+            try
+            {
+                ShowAuthenticationRequiredDialog(featureName);
+            }
+            catch (Exception)
+            {
+            }
         }
 
         private static void ShowAuthenticationRequiredDialog(string featureName)
