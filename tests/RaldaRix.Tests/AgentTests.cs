@@ -17,7 +17,7 @@ namespace RaldaRix.Tests
     /// </summary>
     public class AgentTests
     {
-        private static readonly Lazy<bool> SignedIn = new Lazy<bool>(() => AuthenticationService.AuthenticateAsync("agent@lanretia.test", "agent").Result.Success);
+        private static bool SignedIn => AuthenticationService.IsAuthenticatedCached() || AuthenticationService.AuthenticateAsync("agent@lanretia.test", "agent").Result.Success;
 
         public AgentTests() => TestService.Start();
 
@@ -153,7 +153,7 @@ namespace RaldaRix.Tests
 
         private static (Host, StringWriter) Open(string drawing)
         {
-            Assert.True(SignedIn.Value);
+            Assert.True(SignedIn);
             var output = new StringWriter();
             var host = new Host(new StringReader(""), output);
             string path = null;

@@ -243,14 +243,11 @@ namespace RaldaRix.Tests
             return (host, output);
         }
 
-        private static bool _signedIn;
-
         private static void SignIn()
         {
-            if (_signedIn) return;
+            if (AuthenticationService.IsAuthenticatedCached()) return;
             var signIn = AuthenticationService.AuthenticateAsync("rooms@example.test", "secret", staySignedIn: false).GetAwaiter().GetResult();
             Assert.True(signIn.Success, signIn.Message);
-            _signedIn = true;
         }
     }
 }

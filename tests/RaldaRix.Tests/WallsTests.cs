@@ -38,7 +38,7 @@ namespace RaldaRix.Tests
             {""type"":""circle"",""layer"":""COLUMNS"",""center"":[6.02,5],""radius"":0.25},
             {""type"":""polyline"",""layer"":""COLUMNS"",""closed"":true,""vertices"":[[11.75,4.75],[12.25,4.75],[12.25,5.25],[11.75,5.25]]}]}";
 
-        private static readonly Lazy<bool> SignedIn = new Lazy<bool>(() => AuthenticationService.AuthenticateAsync("walls@lanretia.test", "walls").Result.Success);
+        private static bool SignedIn => AuthenticationService.IsAuthenticatedCached() || AuthenticationService.AuthenticateAsync("walls@lanretia.test", "walls").Result.Success;
 
         public WallsTests() => TestService.Start();
 
@@ -139,7 +139,7 @@ namespace RaldaRix.Tests
         /// <summary>Opens the drawing in a new host, pre-selects, types the command and pumps until the output shows done.</summary>
         private static (string, Database) Run(string drawing, string select, string command, string done, string service = null)
         {
-            Assert.True(SignedIn.Value);
+            Assert.True(SignedIn);
             Environment.SetEnvironmentVariable("LANRETIA_API_BASE", service ?? TestService.BaseUrl);
             var path = Path.Combine(Path.GetTempPath(), "walls-" + Guid.NewGuid().ToString("N") + ".json");
             File.WriteAllText(path, drawing);
