@@ -383,9 +383,9 @@ namespace RaldaRix.Services
         }
 
         /// <summary>
-        /// A single shared client is used for every vectorize call; LANRETIA_VECTOR_BASE points it
-        /// at another service.
+        /// Each vectorize call gets a client (they share one HTTP connection pool), so
+        /// LANRETIA_VECTOR_BASE, which points it at another service, is read when the call is made.
         /// </summary>
-        static readonly AiClient _ai = new AiClient(Environment.GetEnvironmentVariable("LANRETIA_VECTOR_BASE") ?? "https://api.vector-service.example");
+        static AiClient _ai => new AiClient(Environment.GetEnvironmentVariable("LANRETIA_VECTOR_BASE") ?? "https://api.vector-service.example");
     }
 }
