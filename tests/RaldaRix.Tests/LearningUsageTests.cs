@@ -84,9 +84,9 @@ namespace RaldaRix.Tests
             Assert.Equal(start.QueriesAnswered + 2, local.QueriesAnswered);
 
             var usageDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Lanretia", "usage");
-            Assert.Contains(Directory.GetFiles(usageDir, "*.json"), f => (double)JObject.Parse(File.ReadAllText(f))["TotalSecondsSaved"] == local.TotalSecondsSaved);
+            Assert.Contains(Directory.GetFiles(usageDir, "*.json"), f => Math.Abs((double)JObject.Parse(File.ReadAllText(f))["TotalSecondsSaved"] - local.TotalSecondsSaved) < 1e-6);
             var remote = PluginUsageRemoteClient.TryGetRemoteAsync().Result;
-            Assert.Equal(local.TotalSecondsSaved, remote.TotalSecondsSaved);
+            Assert.Equal(local.TotalSecondsSaved, remote.TotalSecondsSaved, 6);
             Assert.Equal(local.QueriesAnswered, remote.QueriesAnswered);
 
             // Another machine saved more time and ran more tasks, but answered fewer queries.
@@ -102,7 +102,7 @@ namespace RaldaRix.Tests
             {
                 UsageTracker.TotalsChanged -= chip;
             }
-            Assert.Equal(local.TotalSecondsSaved + 1000, shown.TotalSecondsSaved);
+            Assert.Equal(local.TotalSecondsSaved + 1000, shown.TotalSecondsSaved, 6);
             Assert.Equal(local.QueriesAnswered, shown.QueriesAnswered);
             Assert.Equal(local.TasksExecuted + 5, shown.TasksExecuted);
         }
