@@ -63,11 +63,13 @@ namespace RaldaRix.Tests
             {
                 Assert.True((await AuthenticationService.AuthenticateAsync("ann@example.com", "secret")).Success);
                 var first = AuthenticationService.GetAuthTokenCached();
+                // The refreshed token lives an hour, so no background work refreshes it again.
+                TestService.Post("/__test/token-ttl", "{\"seconds\":0}");
                 var fresh = AuthenticationService.GetAuthTokenForApi();
                 Assert.NotEqual(first, fresh);
                 Assert.True(await ProfileAccepts(fresh));
 
-                // The refreshed session is the stored one (background work may refresh it again).
+                // The refreshed session is the stored one.
                 Restart();
                 Assert.NotEqual(first, AuthenticationService.GetAuthTokenCached());
             }
