@@ -83,9 +83,11 @@ namespace RaldaRix.Tests
             Assert.Contains(File.ReadAllLines(log).Select(JObject.Parse), j => (string)j["command"] == "LANRETIA_CHAT" && (string)j["phase"] == "end");
 
             JArray sent = null;
-            for (int i = 0; i < 50 && !(sent?.Any(e => e.ToString().Contains("LANRETIA_CHAT")) ?? false); i++)
+            for (int i = 0; i < 40 && !(sent?.Any(e => e.ToString().Contains("LANRETIA_CHAT")) ?? false); i++)
             {
-                Thread.Sleep(200);
+                // Each command's events may start a flush too (at most one every 5 s).
+                Thread.Sleep(500);
+                host.Execute("LANRETIA");
                 using (var http = new HttpClient())
                     sent = (JArray)JObject.Parse(http.GetStringAsync(TestService.BaseUrl + "/telemetry/ingest").Result)["events"];
             }

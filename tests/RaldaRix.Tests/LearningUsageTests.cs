@@ -148,8 +148,12 @@ namespace RaldaRix.Tests
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static void FailOnPoolThread(string message)
         {
-            var task = Task.Run(() => throw new InvalidOperationException(message));
-            while (!task.IsCompleted) Thread.Sleep(10);
+            // Several tasks, since Mono's conservative collector may keep one of them alive.
+            for (int i = 0; i < 10; i++)
+            {
+                var task = Task.Run(() => throw new InvalidOperationException(message));
+                while (!task.IsCompleted) Thread.Sleep(10);
+            }
         }
     }
 }
