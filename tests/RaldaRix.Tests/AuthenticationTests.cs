@@ -176,6 +176,9 @@ namespace RaldaRix.Tests
             type.GetField("_isInitialized", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
             type.GetMethod("ClearInMemoryCredentials", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
             AuthenticationService.Initialize();
+            // A background caller (usage tracking) may have claimed the start first and still be
+            // loading: read the stored session on this thread too.
+            type.GetMethod("LoadStoredCredentials", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
         }
 
         private static async Task<bool> ProfileAccepts(string token)
