@@ -79,7 +79,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             if (IsErased == erase) return;
             IsErased = erase;
-            Database?.TransactionManager.TopTransactionInternal?.NoteErased(this, erase);
+            Database?.TransactionManager.TopTransaction?.NoteErased(this, erase);
         }
         public virtual object Clone() => MemberwiseClone();
         internal DBObject Detached()
@@ -177,7 +177,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             obj.Database = this;
             obj.ObjectId = id;
             _objects[id.Handle.Value] = obj;
-            TransactionManager.TopTransactionInternal?.NoteAdded(obj);
+            TransactionManager.TopTransaction?.NoteAdded(obj);
             return id;
         }
 
@@ -207,7 +207,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Transaction StartTransaction() { var t = new Transaction(_db, this); _stack.Push(t); return t; }
         public Transaction StartOpenCloseTransaction() => StartTransaction();
         public Transaction TopTransaction => _stack.Count > 0 ? _stack.Peek() : null;
-        internal Transaction TopTransactionInternal => TopTransaction;
         public int NumberOfActiveTransactions => _stack.Count;
         public DBObject GetObject(ObjectId id, OpenMode mode) => id.GetObject(mode);
         public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased) => id.GetObject(mode);

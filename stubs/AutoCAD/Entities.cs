@@ -145,7 +145,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return (best, bf);
         }
 
-        /// <summary>Lines and polylines offset to the left of the drawing direction for a positive distance; arcs and circles grow.</summary>
+        /// <summary>Offset to the left of the drawing direction for a positive distance, corners joined (lines and polylines); arcs and circles grow.</summary>
         public virtual DBObjectCollection GetOffsetCurves(double offsetDist)
         {
             var segs = Segs.Select(s => s.Offset(offsetDist)).ToList();
@@ -161,13 +161,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
             for (int i = 0; i < segs.Count; i++) pl.AddVertexAt(i, segs[i].A, segs[i].Bulge, 0, 0);
             if (!Closed && segs.Count > 0) pl.AddVertexAt(segs.Count, segs[segs.Count - 1].B, 0, 0, 0);
             pl.Closed = Closed; pl.Elevation = Z;
-            CopyProps(pl);
-            var result = new DBObjectCollection();
-            if (this is Line && segs.Count == 1) { var l = new Line(To3(segs[0].A), To3(segs[0].B)); CopyProps(l); result.Add(l); }
-            else if (this is Arc a2) { var n = new Arc(a2.Center, Math.Max(0, a2.Radius + offsetDist), a2.StartAngle, a2.EndAngle); CopyProps(n); result.Add(n); }
-            else if (this is Circle c2) { var n = new Circle(c2.Center, c2.Normal, Math.Max(0, c2.Radius + offsetDist)); CopyProps(n); result.Add(n); }
-            else result.Add(pl);
-            return result;
+            return Single(pl);
+        }
+
+        internal DBObjectCollection Single(Curve c)
+        {
+            CopyProps(c);
+            return new DBObjectCollection { c };
         }
 
         internal static bool LineLine(Point2d a, Point2d b, Point2d c, Point2d d, out Point2d x)
@@ -234,6 +234,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override double ParamOf(int seg, double f) => f * Length;
         public override double Area => 0;
         internal override IEnumerable<Point3d> ExtentPoints() => new[] { _start, _end };
+        public override DBObjectCollection GetOffsetCurves(double offsetDist) { var o = Segs[0].Offset(offsetDist); return Single(new Line(To3(o.A), To3(o.B))); }
         public override void TransformBy(Matrix3d m) { _start = _start.TransformBy(m); _end = _end.TransformBy(m); }
     }
 
@@ -261,6 +262,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override (int seg, double f) Locate(double param) { var t = param / Math.PI; return t >= 1 ? (1, Math.Min(1, t - 1)) : (0, Math.Max(0, t)); }
         internal override double ParamOf(int seg, double f) => (seg + f) * Math.PI;
         public override double Area => Math.PI * Radius * Radius;
+        public override DBObjectCollection GetOffsetCurves(double offsetDist) => Single(new Circle(Center, Normal, Math.Max(0, Radius + offsetDist)));
         public override void TransformBy(Matrix3d m) { var p = Center.TransformBy(m); Radius *= m.GetScale(); Center = p; }
         internal override IEnumerable<Point3d> ExtentPoints() => new[] { Center - new Vector3d(Radius, Radius, 0), Center + new Vector3d(Radius, Radius, 0) };
     }
@@ -285,6 +287,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override List<Seg> Segs => new List<Seg> { new Seg(P(_sa), P(_sa + TotalAngle), Math.Tan(TotalAngle / 4)) };
         public override double StartParam => _sa;
         public override double EndParam => _sa + TotalAngle;
+        public override DBObjectCollection GetOffsetCurves(double offsetDist) => Single(new Arc(Center, Math.Max(0, Radius + offsetDist), StartAngle, EndAngle));
         internal override (int seg, double f) Locate(double param) => (0, Math.Max(0, Math.Min(1, (param - _sa) / TotalAngle)));
         internal override double ParamOf(int seg, double f) => _sa + f * TotalAngle;
         public override void TransformBy(Matrix3d m)
@@ -383,14 +386,19 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public enum Poly2dType { SimplePoly = 0, FitCurvePoly = 1, QuadSplinePoly = 2, CubicSplinePoly = 3 }
 
-    public partial class Vertex2d : Entity
+    /// <summary>A vertex of an old-style polyline: a position.</summary>
+    public abstract partial class Vertex : Entity
+    {
+        public Point3d Position { get; set; }
+        internal override IEnumerable<Point3d> ExtentPoints() => new[] { Position };
+        public override void TransformBy(Matrix3d m) => Position = Position.TransformBy(m);
+    }
+
+    public partial class Vertex2d : Vertex
     {
         public Vertex2d() { }
         public Vertex2d(Point3d position, double bulge, double startWidth, double endWidth, double tangent) { Position = position; Bulge = bulge; }
-        public Point3d Position { get; set; }
         public double Bulge { get; set; }
-        internal override IEnumerable<Point3d> ExtentPoints() => new[] { Position };
-        public override void TransformBy(Matrix3d m) => Position = Position.TransformBy(m);
     }
 
     /// <summary>Old-style 2D polyline; enumerating it yields its Vertex2d objects in order.</summary>
@@ -427,13 +435,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public enum Poly3dType { SimplePoly = 0, QuadSplinePoly = 1, CubicSplinePoly = 2 }
 
-    public partial class PolylineVertex3d : Entity
+    public partial class PolylineVertex3d : Vertex
     {
         public PolylineVertex3d() { }
         public PolylineVertex3d(Point3d position) { Position = position; }
-        public Point3d Position { get; set; }
-        internal override IEnumerable<Point3d> ExtentPoints() => new[] { Position };
-        public override void TransformBy(Matrix3d m) => Position = Position.TransformBy(m);
     }
 
     /// <summary>3D polyline; enumerating it yields the ObjectIds of its vertices (registered in the drawing).</summary>
