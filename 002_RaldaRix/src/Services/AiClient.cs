@@ -305,7 +305,7 @@ namespace RaldaRix.Services
 
         // ── helpers ──────────────────────────────────────────────────────────
 
-        private HttpRequestMessage NewRequest(HttpMethod method, string path, HttpContent content = null)
+        internal HttpRequestMessage NewRequest(HttpMethod method, string path, HttpContent content = null)
         {
             var req = new HttpRequestMessage(method, BaseUrl + path) { Content = content };
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Text;
 using System.Threading.Tasks;
 using Autodesk.AutoCAD.ApplicationServices;
@@ -117,16 +116,11 @@ namespace RaldaRix.Services
                     payload["image_base64"] = Convert.ToBase64String(File.ReadAllBytes(imagePath));
                 }
                 var apiBase = Environment.GetEnvironmentVariable("LANRETIA_API_BASE")?.TrimEnd('/') ?? "https://api.lanretia.example";
-                using (var req = new HttpRequestMessage(HttpMethod.Post, apiBase + "/api/v1/agent/turn"))
+                // AiClient's request carries the same headers as the credits call: the session
+                // token, the user id and the machine anchor.
+                using (var req = new AiClient(apiBase).NewRequest(HttpMethod.Post, "/api/v1/agent/turn",
+                    new StringContent(JsonConvert.SerializeObject(payload), Encoding.UTF8, "application/json")))
                 {
-                    req.Content = new StringContent(JsonConvert.SerializeObject(payload), Encoding.UTF8, "application/json");
-                    // The same headers as the credits call: the session token, the user id and the machine anchor.
-                    var token = AuthenticationService.GetAuthTokenForApi();
-                    if (!string.IsNullOrWhiteSpace(token)) req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-                    var userId = AuthenticationService.GetApiUserId();
-                    if (!string.IsNullOrWhiteSpace(userId)) req.Headers.TryAddWithoutValidation("X-User-Id", userId);
-                    var machineAnchor = GuestDeviceService.GetMachineAnchor();
-                    if (!string.IsNullOrWhiteSpace(machineAnchor)) req.Headers.TryAddWithoutValidation("X-Machine-Anchor", machineAnchor);
                     using (var res = await Http.SendAsync(req).ConfigureAwait(false))
                     {
                         CreditsService.ApplyResponseHeaders(res.Headers);
