@@ -155,10 +155,7 @@ namespace RaldaRix.Tests
         {
             Assert.True(SignedIn);
             var output = new StringWriter();
-            var host = new Host(new StringReader(""), output);
-            string path = null;
-            if (drawing != null) File.WriteAllText(path = Path.Combine(TestService.Root, "agent-" + Guid.NewGuid().ToString("N") + ".json"), drawing);
-            host.Open(path);
+            var host = HostTests.Start(drawing, output);
             // This test's thread is the host's main thread.
             AutoCadMainThread.RegisterMainThread();
             return (host, output);

@@ -234,13 +234,8 @@ namespace RaldaRix.Tests
         {
             TestService.Start();
             if (signIn) SignIn();
-            var path = Path.Combine(Path.GetTempPath(), "rooms-" + Guid.NewGuid().ToString("N") + ".json");
-            File.WriteAllText(path, drawing);
             var output = new StringWriter();
-            var host = new Host(new StringReader(input), output);
-            host.Open(path);
-            host.NetLoad(typeof(CommandHandler).Assembly);
-            return (host, output);
+            return (HostTests.Start(drawing, output, input), output);
         }
 
         private static void SignIn()

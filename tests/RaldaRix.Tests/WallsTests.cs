@@ -141,12 +141,9 @@ namespace RaldaRix.Tests
         {
             Assert.True(SignedIn);
             Environment.SetEnvironmentVariable("LANRETIA_API_BASE", service ?? TestService.BaseUrl);
-            var path = Path.Combine(Path.GetTempPath(), "walls-" + Guid.NewGuid().ToString("N") + ".json");
-            File.WriteAllText(path, drawing);
             var output = new StringWriter();
-            var host = new Host(new StringReader(""), output);
-            var doc = host.Open(path);
-            host.NetLoad(typeof(CommandHandler).Assembly);
+            var host = HostTests.Start(drawing, output);
+            var doc = host.Document;
             if (select != null) host.Select(select);
             host.Execute(command);
             for (int i = 0; i < 100 && !output.ToString().Contains(done); i++) host.Pump();
