@@ -23,7 +23,7 @@ namespace LanretiaServer
 
         private static void Turn(Request req, Response res)
         {
-            if (Tokens.RequireUser(req, res) == null) return;
+            if (CoreRoutes.RequireCredits(req, res) == null) return;
             var body = req.Json();
             var text = ((string)body["message"] ?? "").Trim();
             if (text.Length == 0)

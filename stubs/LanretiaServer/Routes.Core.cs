@@ -18,10 +18,12 @@ namespace LanretiaServer
     {
         private const string ApiVersion = "1.0.0";
         private const string LearningModelVersion = "1.1.0";
+        /// <summary>Credits a task feature needs left, as the plug-in's FeatureAccessService.TaskCreditCost.</summary>
+        private const int TaskCreditCost = 600;
         private static readonly string StartedUtc = DateTime.UtcNow.ToString("o");
 
         private readonly object _gate = new object();
-        private readonly Dictionary<string, JObject> _credits = new Dictionary<string, JObject>();
+        private static readonly Dictionary<string, JObject> _credits = new Dictionary<string, JObject>();
         private readonly Dictionary<string, JObject> _usage = new Dictionary<string, JObject>();
         private readonly JArray _installations = new JArray();
         private readonly JArray _learningBatches = new JArray();
@@ -212,7 +214,7 @@ namespace LanretiaServer
         // ── Billing ─────────────────────────────────────────────────────────
 
         /// <summary>Unpaid: free plan, no credits, unless a test set this user's answer.</summary>
-        private JObject CreditsFor(string userId)
+        private static JObject CreditsFor(string userId)
         {
             var summary = new JObject
             {
@@ -229,7 +231,7 @@ namespace LanretiaServer
                 ["agent_chat_credits_standard"] = 1000,
                 ["agent_chat_credits_thinking"] = 4000,
             };
-            lock (_gate)
+            lock (_credits)
             {
                 if (_credits.TryGetValue(userId, out var set))
                 {
@@ -237,6 +239,20 @@ namespace LanretiaServer
                 }
             }
             return summary;
+        }
+
+        /// <summary>
+        /// The caller of a task feature: signed in, with TaskCreditCost credits left. Otherwise this
+        /// answers 401 or 402 INSUFFICIENT_CREDITS and returns null, so a handler just returns.
+        /// </summary>
+        public static string RequireCredits(Request req, Response res)
+        {
+            var user = Tokens.RequireUser(req, res);
+            if (user == null) return null;
+            var remaining = (int)CreditsFor(user)["remaining_credits"];
+            if (remaining >= TaskCreditCost) return user;
+            res.Error(402, "INSUFFICIENT_CREDITS", $"Not enough credits: this task needs {TaskCreditCost}, {remaining} left");
+            return null;
         }
 
         /// <summary>
@@ -255,7 +271,7 @@ namespace LanretiaServer
             }
             body.Remove("user_id");
             body.Remove("email");
-            lock (_gate)
+            lock (_credits)
             {
                 _credits[userId] = body;
             }

@@ -73,12 +73,12 @@ namespace LanretiaServer
         }
 
         /// <summary>
-        /// Signed-in callers only. Rooms smaller than minRoomArea (square drawing units) or longer
-        /// than maxAspectRatio times their width are left out.
+        /// Signed-in callers with credits only. Rooms smaller than minRoomArea (square drawing units)
+        /// or longer than maxAspectRatio times their width are left out.
         /// </summary>
         private static void Answer(Request req, Response res, string listName, Func<List<Room>, JObject, IEnumerable<JToken>> build)
         {
-            if (Tokens.RequireUser(req, res) == null) return;
+            if (CoreRoutes.RequireCredits(req, res) == null) return;
             var body = req.Json();
             var entities = body["entities"] as JArray ?? new JArray();
             var options = body["options"] as JObject ?? new JObject();

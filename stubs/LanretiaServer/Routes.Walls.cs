@@ -57,7 +57,7 @@ namespace LanretiaServer
 
         private void DoubleLinePlan(Request req, Response res)
         {
-            if (Tokens.RequireUser(req, res) == null) return;
+            if (CoreRoutes.RequireCredits(req, res) == null) return;
             var body = req.Json();
             var geometry = body["geometry"] as JArray ?? new JArray();
             var options = body["options"] as JObject ?? new JObject();
@@ -108,7 +108,7 @@ namespace LanretiaServer
 
         private void JobStatus(Request req, Response res)
         {
-            if (Tokens.RequireUser(req, res) == null) return;
+            if (CoreRoutes.RequireCredits(req, res) == null) return;
             JObject job;
             lock (_gate) _jobs.TryGetValue(req.RouteValues["id"], out job);
             if (job == null) res.Error(404, "JOB_NOT_FOUND", "No double-line job with this id.");
@@ -319,7 +319,7 @@ namespace LanretiaServer
 
         private static void CenterLinePlan(Request req, Response res)
         {
-            if (Tokens.RequireUser(req, res) == null) return;
+            if (CoreRoutes.RequireCredits(req, res) == null) return;
             var received = (req.Json()["columns"] as JArray ?? new JArray()).OfType<JObject>().ToList();
             var columns = received
                 .Select(c => new { X = (double?)c["centroidX"] ?? 0, Y = (double?)c["centroidY"] ?? 0, MinX = (double?)c["minX"] ?? 0, MinY = (double?)c["minY"] ?? 0, MaxX = (double?)c["maxX"] ?? 0, MaxY = (double?)c["maxY"] ?? 0 })

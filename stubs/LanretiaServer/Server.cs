@@ -20,7 +20,8 @@
 //   POST /learning/events, GET /learning/model-version   LearningManager
 //   POST /telemetry/ingest                      TelemetryUploader
 //   /auth/...                                   AuthenticationService (Routes.Auth.cs)
-// Feature endpoints (room names ... vectorize) live in their own Routes.*.cs files.
+// Feature endpoints (room names ... vectorize, agent turn) live in their own Routes.*.cs files and
+// answer 402 INSUFFICIENT_CREDITS while the caller has fewer credits left than a task costs.
 //
 // Adding an area: write a class implementing IRouteArea in a new Routes.*.cs file; Program finds
 // it by reflection and calls Register once. Nothing else needs to change.

@@ -24,13 +24,12 @@ namespace LanretiaServer
             set => _accessTtlSeconds = value > 0 ? value : DefaultAccessTtlSeconds;
         }
 
-        /// <summary>The same e-mail always gives the same user id.</summary>
+        /// <summary>The same e-mail always gives the same user id, a GUID.</summary>
         public static string UserIdFor(string email)
         {
-            using (var sha = SHA1.Create())
+            using (var md5 = MD5.Create())
             {
-                var hash = sha.ComputeHash(Encoding.UTF8.GetBytes((email ?? "").Trim().ToLowerInvariant()));
-                return "u_" + BitConverter.ToString(hash, 0, 8).Replace("-", "").ToLowerInvariant();
+                return new Guid(md5.ComputeHash(Encoding.UTF8.GetBytes((email ?? "").Trim().ToLowerInvariant()))).ToString();
             }
         }
 

@@ -17,7 +17,7 @@ namespace RaldaRix.Tests
     /// </summary>
     public class AgentTests
     {
-        private static bool SignedIn => AuthenticationService.IsAuthenticatedCached() || AuthenticationService.AuthenticateAsync("agent@lanretia.test", "agent").Result.Success;
+        private static bool SignedIn => TestService.SignInWithCredits("agent@lanretia.test");
 
         public AgentTests() => TestService.Start();
 

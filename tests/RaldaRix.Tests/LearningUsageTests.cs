@@ -84,7 +84,9 @@ namespace RaldaRix.Tests
             Assert.Equal(start.QueriesAnswered + 2, local.QueriesAnswered);
 
             var usageDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Lanretia", "usage");
-            Assert.Contains(Directory.GetFiles(usageDir, "*.json"), f => Math.Abs((double)JObject.Parse(File.ReadAllText(f))["TotalSecondsSaved"] - local.TotalSecondsSaved) < 1e-6);
+            // The signed-in account's own file.
+            var file = Path.Combine(usageDir, AuthenticationService.GetCurrentUserCached().Id + ".json");
+            Assert.Equal(local.TotalSecondsSaved, (double)JObject.Parse(File.ReadAllText(file))["TotalSecondsSaved"], 6);
             var remote = PluginUsageRemoteClient.TryGetRemoteAsync().Result;
             Assert.Equal(local.TotalSecondsSaved, remote.TotalSecondsSaved, 6);
             Assert.Equal(local.QueriesAnswered, remote.QueriesAnswered);

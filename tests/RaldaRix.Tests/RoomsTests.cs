@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using AcadHost;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
@@ -60,6 +61,27 @@ namespace RaldaRix.Tests
             Assert.All(texts, t => Assert.Equal("AI_AREA", t.Layer));
             Assert.Equal("129.17 sq.ft", Assert.Single(texts, t => Inside(RoomA, t.AlignmentPoint)).TextString);
             Assert.Equal("161.46 sq.ft", Assert.Single(texts, t => Inside(RoomB, t.AlignmentPoint)).TextString);
+        }
+
+        [Fact]
+        public void UnpaidUserGetsTheOutOfCreditsMessageUntilCreditsAreSet()
+        {
+            // A new user is unpaid. With no summary loaded the service refuses the task; with the
+            // unpaid summary loaded the plug-in refuses it before asking.
+            TestService.Start();
+            Assert.True(Task.Run(() => AuthenticationService.AuthenticateAsync("unpaid@example.test", "secret")).Result.Success);
+            CreditsService.Clear();
+            var output = new StringWriter();
+            var host = HostTests.Start(TwoRooms, output, "ALL\nALL");
+            Run(host, output, "LANRETIA_ADDAREA", "Not enough credits");
+            Task.Run(CreditsService.RefreshAsync).Wait();
+            Run(host, output, "LANRETIA_ADDAREA", "Trial credits are low");
+            Assert.Empty(Texts(host));
+
+            TestService.Post("/__test/credits", "{\"email\":\"unpaid@example.test\",\"remaining_credits\":600}");
+            Task.Run(CreditsService.RefreshAsync).Wait();
+            Run(host, output, "LANRETIA_ADDAREA", "Added 2 area label(s)");
+            Assert.Equal(2, Texts(host).Count);
         }
 
         [Fact]
@@ -233,16 +255,9 @@ namespace RaldaRix.Tests
         private static (Host, StringWriter) Open(string drawing, string input = "", bool signIn = true)
         {
             TestService.Start();
-            if (signIn) SignIn();
+            if (signIn) Assert.True(TestService.SignInWithCredits("rooms@example.test"));
             var output = new StringWriter();
             return (HostTests.Start(drawing, output, input), output);
-        }
-
-        private static void SignIn()
-        {
-            if (AuthenticationService.IsAuthenticatedCached()) return;
-            var signIn = AuthenticationService.AuthenticateAsync("rooms@example.test", "secret", staySignedIn: false).GetAwaiter().GetResult();
-            Assert.True(signIn.Success, signIn.Message);
         }
     }
 }

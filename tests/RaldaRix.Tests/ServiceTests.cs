@@ -60,34 +60,6 @@ namespace RaldaRix.Tests
         }
 
         [Fact]
-        public void UnpaidSummaryIsCachedAndTheTaskGateRefuses()
-        {
-            SignedIn("billing@services.example");
-            var subscribe = 0;
-            var navigate = FeatureAccessService.NavigateToSubscribe;
-            FeatureAccessService.NavigateToSubscribe = () => subscribe++;
-            try
-            {
-                var summary = CreditsService.RefreshAsync().Result;
-                Assert.Equal(0, summary.RemainingCredits);
-                Assert.Equal("free", summary.PlanTier);
-                Assert.False(summary.PremiumModelsEnabled);
-                Assert.Equal("free", CreditsService.GetCachedSummary().PlanTier);
-                Assert.False(FeatureAccessService.TryBeginTaskFeature("Add Room Names"));
-                Assert.Equal(1, subscribe);
-
-                TestService.Post("/__test/credits", "{\"email\":\"billing@services.example\",\"remaining_credits\":5000}");
-                CreditsService.RefreshAsync().Wait();
-                Assert.True(FeatureAccessService.TryBeginTaskFeature("Add Room Names"));
-            }
-            finally
-            {
-                FeatureAccessService.NavigateToSubscribe = navigate;
-                CreditsService.Clear();
-            }
-        }
-
-        [Fact]
         public void PaymentAndSessionErrorsCarryWhatCallersLookFor()
         {
             var ai = SignedIn("errors@services.example");

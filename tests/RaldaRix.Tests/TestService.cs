@@ -5,7 +5,9 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using LanretiaServer;
+using RaldaRix.Services;
 
 namespace RaldaRix.Tests
 {
@@ -59,6 +61,23 @@ namespace RaldaRix.Tests
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             return port;
+        }
+
+        /// <summary>
+        /// Lifts the stand-in's credits limit for <paramref name="email"/> with its own test call, signs
+        /// in as that user and loads the user's credits summary, as the palette does at start.
+        /// </summary>
+        public static bool SignInWithCredits(string email)
+        {
+            Start();
+            Post("/__test/credits", "{\"email\":\"" + email + "\",\"remaining_credits\":100000}");
+            // On the pool: a host's main-thread context runs continuations only while it pumps.
+            return Task.Run(async () =>
+            {
+                var signedIn = (await AuthenticationService.AuthenticateAsync(email, "secret").ConfigureAwait(false)).Success;
+                await CreditsService.RefreshAsync().ConfigureAwait(false);
+                return signedIn;
+            }).Result;
         }
 
         /// <summary>Calls one of the stand-in's own test endpoints (/__test/...).</summary>

@@ -54,7 +54,7 @@ namespace RaldaRix.Tests
             var host = HostTests.Start(null, new StringWriter());
             // The host's main-thread context runs continuations only while it pumps: await on the pool.
             T Await<T>(Func<System.Threading.Tasks.Task<T>> call) => System.Threading.Tasks.Task.Run(call).Result;
-            Assert.True(Await(() => AuthenticationService.AuthenticateAsync("vector@test.example", "pw")).Success);
+            Assert.True(TestService.SignInWithCredits("vector@test.example"));
             var png = Path.Combine(TestService.Root, "sketch.png");
             File.WriteAllBytes(png, Sketch());
 

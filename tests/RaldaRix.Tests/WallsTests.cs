@@ -38,7 +38,7 @@ namespace RaldaRix.Tests
             {""type"":""circle"",""layer"":""COLUMNS"",""center"":[6.02,5],""radius"":0.25},
             {""type"":""polyline"",""layer"":""COLUMNS"",""closed"":true,""vertices"":[[11.75,4.75],[12.25,4.75],[12.25,5.25],[11.75,5.25]]}]}";
 
-        private static bool SignedIn => AuthenticationService.IsAuthenticatedCached() || AuthenticationService.AuthenticateAsync("walls@lanretia.test", "walls").Result.Success;
+        private static bool SignedIn => TestService.SignInWithCredits("walls@lanretia.test");
 
         public WallsTests() => TestService.Start();
 
