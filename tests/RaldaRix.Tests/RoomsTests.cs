@@ -186,12 +186,16 @@ namespace RaldaRix.Tests
         [Fact]
         public void RoomDetectorMeasuresAreaAxesAndAPointInside()
         {
-            // An L-shaped room whose centroid lies outside it, and a rectangle turned by 30°.
+            // An L-shaped room whose centroid lies outside it, and a rectangle turned by 30°; an L with
+            // legs 6 and 5, and a rectangle with an extra vertex on its bottom wall, both along the axes.
             var rooms = Detect(@"{ ""layers"": [ { ""name"": ""WALLS"" } ], ""entities"": [
                 { ""type"": ""polyline"", ""layer"": ""WALLS"", ""vertices"": [[0,0],[10,0],[10,1],[1,1],[1,10],[0,10]], ""closed"": true },
-                { ""type"": ""polyline"", ""layer"": ""WALLS"", ""vertices"": [[20,0],[23.4641,2],[22.4641,3.7321],[19,1.7321]], ""closed"": true } ] }");
+                { ""type"": ""polyline"", ""layer"": ""WALLS"", ""vertices"": [[20,0],[23.4641,2],[22.4641,3.7321],[19,1.7321]], ""closed"": true },
+                { ""type"": ""polyline"", ""layer"": ""WALLS"", ""vertices"": [[30,0],[36,0],[36,2],[32,2],[32,5],[30,5]], ""closed"": true },
+                { ""type"": ""polyline"", ""layer"": ""WALLS"", ""vertices"": [[40,0],[41.5,0],[44,0],[44,3],[40,3]], ""closed"": true } ] }");
 
-            var l = rooms.Single(r => r.Boundary.NumberOfVertices == 6);
+            Assert.All(rooms.Where(r => r.Centroid.X > 29), r => Assert.Equal(0.0, Math.Sin(2 * r.AxisAngle), 9));
+            var l = rooms.Single(r => r.Boundary.NumberOfVertices == 6 && r.Centroid.X < 15);
             Assert.Equal(19.0, l.Area, 9);
             Assert.True(PolygonUtils.ContainsPoint(l.Boundary, l.Centroid));
             var turned = rooms.Single(r => r.Boundary.NumberOfVertices == 4);

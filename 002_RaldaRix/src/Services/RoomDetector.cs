@@ -52,7 +52,8 @@ namespace RaldaRix.Services
                 var area = PolygonUtils.Area2D(boundary);
                 if (area <= tol * tol) continue;
 
-                var (major, minor) = PolygonUtils.GetPrincipalAxes(boundary);
+                var major = WallAxis(loop);
+                var minor = new Vector2d(-major.Y, major.X);
                 rooms.Add(new RoomRegion
                 {
                     Boundary = boundary,
@@ -65,6 +66,43 @@ namespace RaldaRix.Services
             }
 
             return rooms;
+        }
+
+        /// <summary>
+        /// The direction of the room's longest straight wall. Straight edges running on along one
+        /// line count as one wall, so extra vertices along a wall do not change the axis.
+        /// </summary>
+        private static Vector2d WallAxis(List<(Point2d P, double Bulge)> loop)
+        {
+            int n = loop.Count;
+            Vector2d Edge(int i) => loop[(i + 1) % n].P - loop[i].P;
+            bool Straight(int i) => Math.Abs(loop[i].Bulge) < 1e-9 && Edge(i).Length > 0;
+            bool Continues(int i)
+            {
+                int h = (i - 1 + n) % n;
+                Vector2d a = Edge(h), b = Edge(i);
+                return Straight(h) && Straight(i) && a.DotProduct(b) > 0
+                       && Math.Abs(a.X * b.Y - a.Y * b.X) <= 1e-9 * a.Length * b.Length;
+            }
+
+            // Walked from the start of a wall, so no wall is split where the loop begins.
+            int first = Enumerable.Range(0, n).FirstOrDefault(i => !Continues(i));
+            var best = Vector2d.XAxis;
+            double bestLength = 0;
+            var wall = new Vector2d(0, 0);
+            for (int k = 0; k < n; k++)
+            {
+                int i = (first + k) % n;
+                if (!Straight(i)) continue;
+                wall = Continues(i) ? wall + Edge(i) : Edge(i);
+                if (wall.Length > bestLength)
+                {
+                    bestLength = wall.Length;
+                    best = wall.GetNormal();
+                }
+            }
+
+            return best;
         }
 
         /// <summary>
