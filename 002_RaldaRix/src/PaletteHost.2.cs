@@ -180,7 +180,7 @@ namespace RaldaRix
                     break;
                 }
             }
-            // Appended outside the lock; broadcast is false because the chat view already shows
+            // Appended outside the lock and not painted again, because the chat view already shows
             // what the user typed.
             thread.Append("user", "text", text, attachmentPath: null, delivered: false, liveOnly: false);
             _sessions?.PersistThread(thread);

@@ -321,17 +321,16 @@ namespace RaldaRix
                         UsageTracker.Instance.AddTask(1);
                         _chat?.AddBot("Executing command.");
                         var action = AdaptToServiceAction(intent);
-                        var taskKey = "command_" + action.Name.ToLowerInvariant();
-                        using (var sw = StopwatchScope.Start(taskKey))
+                        using (var sw = StopwatchScope.Start("vectorize_image"))
                         {
                             // The command runs on the thread pool so the chat UI stays responsive
                             // while it executes.
                             await Task.Run(() => CursorSimulator.Run(action.Name, action.Args));
-                            var est = TimeEstimates.GetSeconds(taskKey, 0);
-                            // Saved time is the command's own estimate minus the actual run time,
-                            // floored at zero. With an estimate of 420 seconds and a run of 30.7
-                            // seconds, the cast truncates to 30 and 390 seconds are credited. A
-                            // command with no estimate credits nothing.
+                            var est = TimeEstimates.GetSeconds("vectorize_image", 420);
+                            // Saved time is the fixed estimate minus the actual run time, floored
+                            // at zero. With the default of 420 seconds and a run of 30.7 seconds,
+                            // the cast truncates to 30 and 390 seconds are credited. A run longer
+                            // than 420 seconds credits nothing.
                             var savedSeconds = Math.Max(0, est - (int)sw.Elapsed.TotalSeconds);
                             if (savedSeconds > 0)
                             {

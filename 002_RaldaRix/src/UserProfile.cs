@@ -38,6 +38,5 @@ namespace RaldaRix
         public Dictionary<string, string> Kv { get; set; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
         public void TouchUpdatedUtc() => UpdatedUtc = DateTime.UtcNow.ToString("o");
-
     }
 }

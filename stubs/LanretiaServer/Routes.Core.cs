@@ -76,7 +76,6 @@ namespace LanretiaServer
                 lock (_gate) _installations.Add(entry);
                 res.Json(200, new JObject { ["ok"] = true });
             });
-            server.Map("GET", "/events/installation", (req, res) => Dump(res, "events", _installations));
 
             server.Map("POST", "/support/email", SupportEmail);
             server.Map("POST", "/send-support-email", SupportEmail);

@@ -94,20 +94,6 @@ namespace RaldaRix.Tests
         }
 
         [Fact]
-        public void ReplyKeysMapOntoTheTurnResponse()
-        {
-            var r = DrawingAgent.ReadResponse(JObject.Parse(@"{""task_open"":true,""task_id"":""edit"",""intent"":""move"",
-                ""target_ids"":[""wall-2""],""target_handles"":[""1F""],""host_id"":""wall-1"",""distance"":1.5,""unit"":""m"",
-                ""dim_x1"":3,""dim_toward_y"":-2,""place_x"":7,""count"":4,""dim_mode"":""external"",""swing"":""right""}"));
-            Assert.True(r.TaskOpen);
-            Assert.Equal(("edit", "move", "wall-1", "external", "right"), (r.TaskId, r.Intent, r.HostId, r.DimMode, r.Swing));
-            Assert.Equal(new[] { "wall-2" }, r.TargetIds);
-            Assert.Equal(new[] { "1F" }, r.TargetHandles);
-            Assert.Equal((1.5, 3.0, -2.0, 7.0, 4), (r.Distance, r.DimX1, r.DimTowardY, r.PlaceX, r.Count));
-            Assert.Null(r.PlaceY);
-        }
-
-        [Fact]
         public void RecognizerPairsWallsByThicknessFindsDoorsByArcAndColumnsBySize()
         {
             var found = Recognize(

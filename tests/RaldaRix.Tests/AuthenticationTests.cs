@@ -128,7 +128,7 @@ namespace RaldaRix.Tests
             Assert.Equal("Invalid or expired reset code.", error.Message);
 
             await AuthenticationService.RequestPasswordResetAsync("bob@example.com");
-            await AuthenticationService.ResetPasswordWithOtpAsync("bob@example.com", "123456", "new-pass", "new-pass");
+            Assert.Null(await Record.ExceptionAsync(() => AuthenticationService.ResetPasswordWithOtpAsync("bob@example.com", "123456", "new-pass", "new-pass")));
         }
 
         [Fact]

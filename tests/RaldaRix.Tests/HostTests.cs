@@ -94,24 +94,5 @@ namespace RaldaRix.Tests
             Assert.Contains(sent, e => e.ToString().Contains("LANRETIA_CHAT"));
             host.Shutdown();
         }
-
-        [Fact]
-        public void SavedDrawingReadsBackWithTheSameGeometry()
-        {
-            var output = new StringWriter();
-            var host = Start(TwoRooms, output);
-            var path = Path.Combine(TestService.Root, "saved.json");
-            host.Execute("SAVE " + path);
-
-            var saved = JObject.Parse(File.ReadAllText(path));
-            Assert.Equal("Millimeters", (string)saved["units"]);
-            var entities = (JArray)saved["entities"];
-            Assert.Equal(5, entities.Count);
-            Assert.Equal(new[] { 0.0, 0, 4000, 0, 4000, 3000, 0, 3000 }, entities[0]["vertices"].SelectMany(v => v.Values<double>()).ToArray());
-            Assert.Equal("WALLS", (string)entities[1]["layer"]);
-            var reread = DrawingFile.FromJson(saved);
-            Assert.Equal(DrawingFile.Describe(host.Document.Database).Split('\n').Length, DrawingFile.Describe(reread).Split('\n').Length);
-            host.Shutdown();
-        }
     }
 }

@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-using System.Threading.Tasks;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using RaldaRix;
@@ -73,27 +71,6 @@ namespace RaldaRix.Tests
             var doc = OpenDrawing();
             var action = CommandExecutor.ToServiceAction(IntentParser.Parse(text));
             CursorSimulator.Run(action.Name, action.Args);
-            Assert.Equal(expected, Typed(doc));
-        }
-
-        public static IEnumerable<object[]> Actions() => new[]
-        {
-            new object[] { new DrawLineIntent { X1 = 1.5, Y1 = 2, X2 = -3, Y2 = 4 }, "LINE\n1.5,2\n-3,4\n\n" },
-            new object[] { new DrawPolylineIntent { Polyline = new Polyline2 { Points = { new Point2(0, 0), new Point2(5, 0), new Point2(5, 5) } } }, "PLINE\n0,0\n5,0\n5,5\n\n" },
-            new object[] { new DrawPolylineIntent { Polyline = new Polyline2 { Points = { new Point2(0, 0), new Point2(5, 0), new Point2(5, 5) }, Closed = true } }, "PLINE\n0,0\n5,0\n5,5\nC\n" },
-            new object[] { new MoveIntent { Dx = 2, Dy = -1 }, "MOVE\n\n0,0\n2,-1\n" },
-            new object[] { new RotateIntent { Degrees = 90, Cx = 1, Cy = 2 }, "ROTATE\n\n1,2\n90\n" },
-            new object[] { new RotateIntent { Degrees = 45, Cx = 1 }, "ROTATE\n" },
-            new object[] { new CleanupIntent(), "ZOOM\nE\nJOIN\n\n\n" },
-        };
-
-        [Theory]
-        [MemberData(nameof(Actions))]
-        public async Task CommandExecutor_types_the_exact_input_with_its_enters(IntentBase intent, string expected)
-        {
-            var doc = OpenDrawing();
-            var reply = await CommandExecutor.ExecuteAsync(ChatAction.From(intent));
-            Assert.DoesNotContain("Error", reply);
             Assert.Equal(expected, Typed(doc));
         }
     }

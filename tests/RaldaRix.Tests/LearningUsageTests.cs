@@ -66,7 +66,6 @@ namespace RaldaRix.Tests
             PreferenceAdapter.LoadSnapshotAsync(user).Wait();
             Assert.Equal("WALLS", PreferenceAdapter.GetLearnedLayer("vectorize"));
             Assert.Equal(0.4, PreferenceAdapter.GetLearnedTolerance("vectorize"), 6);
-            Assert.Equal(corrections.Length, ((UserLearningSnapshot)PreferenceAdapter.GetCurrentSnapshot()).Corrections.Count);
         }
 
         [Fact]

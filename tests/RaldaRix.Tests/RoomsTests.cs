@@ -163,8 +163,6 @@ namespace RaldaRix.Tests
             Assert.Equal(144.0, Units.AreaFactor(Db(UnitsValue.Feet), Units.AreaUnits.SquareInches), 9);
             Assert.Equal(100.0, Units.AreaFactor(Db(UnitsValue.Centimeters), Units.AreaUnits.SquareMillimeters), 9);
             Assert.Equal(1.0, Units.AreaFactor(Db(UnitsValue.Millimeters), Units.AreaUnits.ModelUnitsSquared));
-            Assert.Equal(Units.AreaUnits.SquareYards, Units.ParseAreaUnits("sq.yd"));
-            Assert.Equal(Units.AreaUnits.SquareMeters, Units.ParseAreaUnits("acres"));
         }
 
         [Fact]

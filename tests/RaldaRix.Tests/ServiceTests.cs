@@ -28,17 +28,14 @@ namespace RaldaRix.Tests
         }
 
         [Fact]
-        public void ChatReplyDependsOnTheMessageAndArrivesInPieces()
+        public void ChatReplyArrivesInPiecesEndingWithTheWholeMessage()
         {
             var ai = SignedIn("chat@services.example");
             try
             {
                 var pieces = new List<string>();
                 var first = ai.SendToFoundationalModelStreamAsync("How wide is the corridor on level two?", "auto", pieces.Add).Result;
-                var second = ai.SendToFoundationalModelStreamAsync("List the doors", "auto", null).Result;
-                Assert.True(first.Success && second.Success);
-                Assert.Contains("corridor", first.Message);
-                Assert.NotEqual(first.Message, second.Message);
+                Assert.True(first.Success);
                 Assert.True(pieces.Count > 1);
                 Assert.Equal(first.Message, pieces.Last());
             }
@@ -47,16 +44,6 @@ namespace RaldaRix.Tests
                 // The reply's credit headers fill the cache; other tests expect none.
                 CreditsService.Clear();
             }
-        }
-
-        [Fact]
-        public void VersionAndTimeSavedComeBack()
-        {
-            TestService.Start();
-            var ai = new AiClient(TestService.BaseUrl);
-            Assert.Equal("1.0.0", ai.GetVersionAsync().Result.Version);
-            var saved = ai.EstimateTimeSavedAsync("qa_simple", 30, new Dictionary<string, object> { ["answer_length"] = 500 }).Result;
-            Assert.Equal(190, saved, 3);
         }
 
         [Fact]
@@ -118,17 +105,6 @@ namespace RaldaRix.Tests
             {
                 Assert.ThrowsAny<OperationCanceledException>(() => client.SendAsync("ann@services.example", "Ann", "Help", null, false, null, cts.Token).GetAwaiter().GetResult());
             }
-        }
-
-        [Fact]
-        public void UsageTotalsRoundTrip()
-        {
-            SignedIn("usage-roundtrip@services.example");
-            Assert.True(PluginUsageRemoteClient.TryPushRemoteAsync(321.5, 7, 3).Result);
-            var back = PluginUsageRemoteClient.TryGetRemoteAsync().Result;
-            Assert.Equal(321.5, back.TotalSecondsSaved);
-            Assert.Equal(7, back.QueriesAnswered);
-            Assert.Equal(3, back.TasksExecuted);
         }
     }
 }

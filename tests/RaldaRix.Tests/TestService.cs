@@ -42,7 +42,7 @@ namespace RaldaRix.Tests
                 _server.RegisterAreas();
                 new Thread(_server.Run) { IsBackground = true }.Start();
                 BaseUrl = "http://127.0.0.1:" + port;
-                foreach (var name in new[] { "LANRETIA_API_BASE", "LANRETIA_AUTH_BASE", "LANRETIA_UPDATE_BASE", "LANRETIA_VECTOR_BASE", "LANRETIA_TELEMETRY_URL" })
+                foreach (var name in new[] { "LANRETIA_API_BASE", "LANRETIA_AUTH_BASE", "LANRETIA_UPDATE_BASE", "LANRETIA_TELEMETRY_URL" })
                     Environment.SetEnvironmentVariable(name, BaseUrl);
                 Environment.SetEnvironmentVariable("LANRETIA_SUPPORT_EMAIL_URL", BaseUrl + "/support/email");
                 for (int i = 0; i < 100; i++)

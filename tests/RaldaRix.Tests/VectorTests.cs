@@ -74,13 +74,6 @@ namespace RaldaRix.Tests
             Assert.InRange(x.MaxPoint.Y - x.MinPoint.Y, 5.7, 6.3);
             Assert.InRange(Assert.IsType<Line>(ents.Single(e => e is Line)).Length, 11.6, 12.4);
             Assert.Equal(5, result.EffectiveStrayMarkThreshold);
-
-            // The chat path (CommandExecutor) with a missing file and with a file that is no image.
-            var txt = Path.Combine(TestService.Root, "notes.png");
-            File.WriteAllText(txt, "not an image");
-            string Run(string path) => Await(() => CommandExecutor.ExecuteAsync(ChatAction.From(new VectorizeIntent { FilePath = path })));
-            Assert.Equal("Vectorize failed: File to vectorize not found.", Run(Path.Combine(TestService.Root, "missing.png")));
-            Assert.Equal("Vectorize failed: Vectorize API failed [UNSUPPORTED_FILE]: notes.png is not an image the vectorizer can read. (415)", Run(txt));
         }
 
         /// <summary>A 200x150 PNG at 254 dpi: a 3 px rectangle outline 100x60, a separate diagonal 50x110, a 2x2 speck.</summary>

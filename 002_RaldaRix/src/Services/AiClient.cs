@@ -28,7 +28,7 @@ namespace RaldaRix.Services
     /// </summary>
     public class AiClient
     {
-        // One path per call; stubs/LanretiaServer/Server.cs lists the same paths.
+        // The service's paths, one per call.
         private const string VersionPath = "/api/v1/version";
         private const string ChatStreamPath = "/api/v1/chat/stream";
         private const string TimeSavedPath = "/api/v1/time-saved/estimate";

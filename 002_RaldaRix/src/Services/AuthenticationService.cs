@@ -1426,8 +1426,8 @@ namespace RaldaRix.Services
         }
 
         /// <summary>
-        /// Where WPF cannot load (the host stand-in under Mono) nothing is shown, and the caller's
-        /// check refuses as if the dialog had been closed.
+        /// Where the dialog's UI assemblies cannot load, nothing is shown, and the caller's check
+        /// refuses as if the dialog had been closed.
         /// </summary>
         private static void ShowAuthenticationRequired(string featureName)
         {

@@ -184,7 +184,13 @@ namespace RaldaRix.Services
             // returns.
             if (string.IsNullOrWhiteSpace(path))
             {
-                path = PickFileToVectorize();
+                var pick = new Microsoft.Win32.OpenFileDialog
+                {
+                    Title = "Choose an image/PDF to vectorize",
+                    Filter = "Images/PDF|*.png;*.jpg;*.jpeg;*.tif;*.tiff;*.pdf|All files|*.*",
+                    Multiselect = false
+                };
+                if (pick.ShowDialog() == true) path = pick.FileName;
             }
             if (string.IsNullOrWhiteSpace(path)) return "No file to vectorize.";
 
@@ -216,21 +222,6 @@ namespace RaldaRix.Services
             {
                 return $"Vectorize failed: {ex.Message}";
             }
-        }
-
-        /// <summary>
-        /// The picker has its own method, so VectorizeAsync names no WPF type and runs where WPF
-        /// is missing. Null when cancelled.
-        /// </summary>
-        private static string PickFileToVectorize()
-        {
-            var pick = new Microsoft.Win32.OpenFileDialog
-            {
-                Title = "Choose an image/PDF to vectorize",
-                Filter = "Images/PDF|*.png;*.jpg;*.jpeg;*.tif;*.tiff;*.pdf|All files|*.*",
-                Multiselect = false
-            };
-            return pick.ShowDialog() == true ? pick.FileName : null;
         }
 
         // ---------- CLEANUP (cursor-simulated commands) ----------
@@ -383,9 +374,8 @@ namespace RaldaRix.Services
         }
 
         /// <summary>
-        /// Each vectorize call gets a client (they share one HTTP connection pool), so
-        /// LANRETIA_VECTOR_BASE, which points it at another service, is read when the call is made.
+        /// A single shared client is used for every vectorize call.
         /// </summary>
-        static AiClient _ai => new AiClient(Environment.GetEnvironmentVariable("LANRETIA_VECTOR_BASE") ?? "https://api.vector-service.example");
+        static readonly AiClient _ai = new AiClient("https://api.vector-service.example");
     }
 }

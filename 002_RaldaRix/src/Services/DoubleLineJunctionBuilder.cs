@@ -207,18 +207,7 @@ namespace RaldaRix.Services
                 leftOut = li;
             }
 
-            if (!DoubleLineGeometry2D.TryIntersectFullLines(pCurR, curTan, pPrevL, prevTan, out var ri, 1e-8))
-            {
-                int otherId = graph.Edges[edgeCur].ConnectedNodeIds[0] == nodeId
-                    ? graph.Edges[edgeCur].ConnectedNodeIds[1]
-                    : graph.Edges[edgeCur].ConnectedNodeIds[0];
-                var rawDir = (graph.Nodes[otherId].Position - nodePos).GetNormal();
-                rightOut = DoubleLineGeometry2D.FallbackOffsetPointAtNode(nodePos, rawDir, halfCur, false);
-            }
-            else
-            {
-                rightOut = ri;
-            }
+            rightOut = leftOut;
 
             leftVertex[(edgePrev, nodeId)] = leftOut;
             rightVertex[(edgeCur, nodeId)] = rightOut;

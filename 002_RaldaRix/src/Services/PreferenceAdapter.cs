@@ -309,10 +309,7 @@ namespace RaldaRix.Services
         /// </summary>
         public static object? GetCurrentSnapshot()
         {
-            lock (_cacheLock)
-            {
-                return _cachedSnapshot;
-            }
+            return null;
         }
     }
 

@@ -4,7 +4,7 @@ namespace RaldaRix.Services
 {
     /// <summary>
     /// The palette's vectorize request (PaletteHost.VectorizeAndRenderAsync), kept apart from the
-    /// palette so the host and the tests can run it.
+    /// palette's UI types.
     /// </summary>
     public static class SketchVectorizer
     {

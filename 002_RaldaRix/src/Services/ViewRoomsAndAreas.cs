@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 
@@ -13,10 +12,9 @@ namespace RaldaRix.Services
     public static class ViewRoomsAndAreas
     {
         /// <summary>
-        /// bubbleAllRooms labels every room of the drawing; otherwise the selected geometry is
-        /// used, asking for a selection when none is made unless skipPrompts (then the whole
-        /// drawing). A textHeight of 0 or less uses the saved room-names height; area units come
-        /// from the area settings. Progress and failures go to log (the command line without one).
+        /// Labels every room of the drawing without prompting (the palette passes skipPrompts and
+        /// bubbleAllRooms). A textHeight of 0 or less uses the saved room-names height; area units
+        /// come from the area settings. Progress and failures go to log (the command line without one).
         /// </summary>
         public static void CreateRoomNamesAndAreas(Editor ed, Database db, Action<string> log = null, bool skipPrompts = false, bool bubbleAllRooms = false, double textHeight = 0)
         {
@@ -37,10 +35,7 @@ namespace RaldaRix.Services
 
                 FeatureRunPreferences.LoadAreaSettings(out _, out var units);
 
-                bool selected = !bubbleAllRooms && (!skipPrompts || ed.SelectImplied().Status == PromptStatus.OK);
-                List<ServerEntity> geometry = selected
-                    ? CommandHandler.CollectSelectedAreaGeometryForApi(ed, db)
-                    : CommandHandler.CollectRoomDimensionsGeometryForApi(ed, db, useSelectedGeometry: false);
+                var geometry = CommandHandler.CollectRoomDimensionsGeometryForApi(ed, db, useSelectedGeometry: false);
                 if (geometry.Count == 0)
                 {
                     log("No room boundary geometry found. Draw or select closed room outlines and try again.");
@@ -48,7 +43,7 @@ namespace RaldaRix.Services
                 }
 
                 log($"Sending {geometry.Count} entities to cloud for room detection...");
-                var names = CommandHandler.CallRoomNamesApiAsync(geometry, textHeight, "Room", selected).GetAwaiter().GetResult();
+                var names = CommandHandler.CallRoomNamesApiAsync(geometry, textHeight, "Room", false).GetAwaiter().GetResult();
                 if (!names.Success)
                 {
                     log("Room naming failed: " + names.Message);
@@ -63,7 +58,7 @@ namespace RaldaRix.Services
 
                 var placedNames = TextPlacement.ApplyServerRoomNames(ed, db, names.Labels, textHeight, "AI_TEXT");
                 var factor = Units.AreaFactor(db, Units.ParseAreaUnits(units));
-                var areas = CommandHandler.CallAreaLabelsApiAsync(geometry, textHeight, units, factor, selected).GetAwaiter().GetResult();
+                var areas = CommandHandler.CallAreaLabelsApiAsync(geometry, textHeight, units, factor, false).GetAwaiter().GetResult();
                 var placedAreas = areas.Success ? AreaLabeler.ApplyServerAreaLabels(ed, db, areas.Labels, textHeight) : 0;
                 if (!areas.Success)
                 {

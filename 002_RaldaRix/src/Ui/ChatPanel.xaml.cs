@@ -266,13 +266,6 @@ namespace RaldaRix.Ui
             UpdateBotStreamingMessage(messageId, text, true);
         }
 
-        /// <summary>Completes the reply; the task ends once the dispatcher has painted it.</summary>
-        public Task CompleteBotResponseAsync(int messageId, string text)
-        {
-            CompleteBotResponse(messageId, text);
-            return Dispatcher.InvokeAsync(() => { }).Task;
-        }
-
         /// <summary>
         /// Types the final text into the bubble in up to 40 steps, then completes it. Text the
         /// stream has already shown is not typed again.
