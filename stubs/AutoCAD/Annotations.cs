@@ -22,12 +22,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Height { get; set; } = 2.5;
         public double Rotation { get; set; }
         public double WidthFactor { get; set; } = 1;
-        public double Oblique { get; set; }
-        public double Thickness { get; set; }
         public TextHorizontalMode HorizontalMode { get; set; }
         public TextVerticalMode VerticalMode { get; set; }
         public ObjectId TextStyleId { get; set; }
-        public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public string TextStyleName => (TextStyleId.Target as TextStyleTableRecord)?.Name ?? "";
         /// <summary>Sets the horizontal and vertical modes from an attachment point.</summary>
         public AttachmentPoint Justify
@@ -74,7 +71,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string Text => System.Text.RegularExpressions.Regex.Replace(Contents ?? "", @"\\[A-Za-z][^;\\{}]*;|\\P|[{}]", m => m.Value == "\\P" ? "\n" : "");
         public Point3d Location { get; set; }
         public double TextHeight { get; set; } = 2.5;
-        public double Height { get; set; }
         public double Width { get; set; }
         public double Rotation { get; set; }
         public AttachmentPoint Attachment { get; set; } = AttachmentPoint.TopLeft;
@@ -82,7 +78,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string TextStyleName => (TextStyleId.Target as TextStyleTableRecord)?.Name ?? "";
         public LineSpacingStyle LineSpacingStyle { get; set; } = LineSpacingStyle.AtLeast;
         public double LineSpacingFactor { get; set; } = 1;
-        public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public double ActualWidth => Math.Max(Width, TextHeight * 0.8 * Text.Split('\n').Max(l => l.Length));
         public double ActualHeight => TextHeight * 1.5 * Text.Split('\n').Length;
         public override void SetDatabaseDefaults() { base.SetDatabaseDefaults(); var db = Database ?? HostApplicationServices.WorkingDatabase; if (db != null) TextStyleId = db.Textstyle; }
@@ -106,20 +101,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         public string DimensionText { get; set; } = "";
         public ObjectId DimensionStyle { get; set; }
-        public string DimensionStyleName => (DimensionStyle.Target as DimStyleTableRecord)?.Name ?? "";
         public double Dimtxt { get; set; } = 2.5;
         public double Dimasz { get; set; } = 2.5;
         public double Dimexo { get; set; } = 0.625;
         public double Dimexe { get; set; } = 1.25;
         public double Dimscale { get; set; } = 1;
-        public double Dimgap { get; set; } = 0.625;
         public int Dimdec { get; set; } = 2;
-        public int Dimtad { get; set; }
-        public string Dimpost { get; set; } = "";
-        public Point3d TextPosition { get; set; }
-        public double TextRotation { get; set; }
         public abstract double Measurement { get; }
-        public void RecomputeDimensionBlock(bool forceUpdate) { }
         public override void SetDatabaseDefaults()
         {
             base.SetDatabaseDefaults();
@@ -138,7 +126,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point3d XLine1Point { get; set; }
         public Point3d XLine2Point { get; set; }
         public Point3d DimLinePoint { get; set; }
-        public double Oblique { get; set; }
         public override double Measurement => XLine1Point.GetDistanceTo(XLine2Point);
         /// <summary>The two extension-line ends on the dimension line.</summary>
         internal (Point3d, Point3d) DimLineEnds()
@@ -153,9 +140,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public partial class RotatedDimension : Dimension
     {
-        public RotatedDimension() { }
-        public RotatedDimension(double rotation, Point3d xLine1, Point3d xLine2, Point3d dimLine, string text, ObjectId style)
-        { Rotation = rotation; XLine1Point = xLine1; XLine2Point = xLine2; DimLinePoint = dimLine; DimensionText = text ?? ""; DimensionStyle = style; }
         public double Rotation { get; set; }
         public Point3d XLine1Point { get; set; }
         public Point3d XLine2Point { get; set; }
@@ -196,7 +180,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public partial class DBPoint : Entity
     {
-        public DBPoint() { }
         public DBPoint(Point3d position) { Position = position; }
         public Point3d Position { get; set; }
         internal override IEnumerable<Point3d> ExtentPoints() => new[] { Position };
@@ -228,16 +211,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal List<HatchLoop> Loops = new List<HatchLoop>();
         public string PatternName { get; private set; } = "SOLID";
         public HatchPatternType PatternType { get; private set; } = HatchPatternType.PreDefined;
-        public double PatternScale { get; set; } = 1;
-        public double PatternAngle { get; set; }
-        public bool Associative { get; set; }
         public int NumberOfLoops => Loops.Count;
-        public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public double Elevation { get; set; }
         public void SetHatchPattern(HatchPatternType type, string name) { PatternType = type; PatternName = name; }
         public HatchLoop GetLoopAt(int index) => Loops[index];
         public void AppendLoop(HatchLoop loop) => Loops.Add(loop);
-        public void EvaluateHatch(bool underEstimateNumLines) { }
         public double Area => Loops.Select((l, i) => Math.Abs(SegMath.SignedArea(SegsOf(l))) * (i == 0 ? 1 : -1)).Sum();
         internal static List<Seg> SegsOf(HatchLoop l)
         {
@@ -273,7 +251,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId BlockTableRecord { get; set; }
         public double Rotation { get; set; }
         public Scale3d ScaleFactors { get; set; } = new Scale3d(1);
-        public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public string Name => (BlockTableRecord.Target as BlockTableRecord)?.Name ?? "";
         public AttributeCollection AttributeCollection { get; } = new AttributeCollection();
         public Matrix3d BlockTransform =>
@@ -307,8 +284,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public partial class AttributeCollection : IEnumerable
     {
         private readonly List<ObjectId> _ids = new List<ObjectId>();
-        public int Count => _ids.Count;
-        public ObjectId AppendAttribute(AttributeReference a) { _ids.Add(a.ObjectId); return a.ObjectId; }
         public IEnumerator GetEnumerator() => _ids.GetEnumerator();
     }
 
@@ -336,7 +311,6 @@ namespace Autodesk.AutoCAD.Colors
         public bool IsByAci => ColorMethod == ColorMethod.ByAci;
         public static Color FromColorIndex(ColorMethod m, short index) =>
             new Color(m, m == ColorMethod.ByLayer ? (short)256 : m == ColorMethod.ByBlock ? (short)0 : index, 0, 0, 0);
-        public static Color FromRgb(byte r, byte g, byte b) => new Color(ColorMethod.ByColor, -1, r, g, b);
         public override string ToString() => IsByLayer ? "BYLAYER" : IsByBlock ? "BYBLOCK" : IsByAci ? ColorIndex.ToString() : $"{Red},{Green},{Blue}";
     }
 }

@@ -52,8 +52,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public Database Database { get; }
         public Editor Editor { get; }
         public string Name { get; internal set; }
-        public bool IsActive => Application.DocumentManager.MdiActiveDocument == this;
-        public Hashtable UserData { get; } = new Hashtable();
         /// <summary>The document window; its title is the drawing's path.</summary>
         public MainWindowInfo Window { get; } = new MainWindowInfo();
 
@@ -74,7 +72,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
         // The host raises the command events around each command it runs.
         public void RaiseCommandWillStart(string name) => CommandWillStart?.Invoke(this, new CommandEventArgs(name));
         public void RaiseCommandEnded(string name) => CommandEnded?.Invoke(this, new CommandEventArgs(name));
-        public void RaiseCommandCancelled(string name) => CommandCancelled?.Invoke(this, new CommandEventArgs(name));
         public void RaiseCommandFailed(string name) => CommandFailed?.Invoke(this, new CommandEventArgs(name));
     }
 
@@ -88,7 +85,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
     {
         private readonly List<Document> _docs = new List<Document>();
         public Document MdiActiveDocument { get; private set; }
-        public int Count => _docs.Count;
 
         public event DocumentCollectionEventHandler DocumentCreated;
         public event DocumentCollectionEventHandler DocumentActivated;
@@ -132,12 +128,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
     public static partial class Application
     {
         public static DocumentCollection DocumentManager => Core.Application.DocumentManager;
-        public static event EventHandler Idle { add => Core.Application.Idle += value; remove => Core.Application.Idle -= value; }
-        public static event SystemVariableChangedEventHandler SystemVariableChanged { add => Core.Application.SystemVariableChanged += value; remove => Core.Application.SystemVariableChanged -= value; }
-        public static object GetSystemVariable(string name) => Core.Application.GetSystemVariable(name);
-        public static void SetSystemVariable(string name, object value) => Core.Application.SetSystemVariable(name, value);
-        public static MainWindowInfo MainWindow => Core.Application.MainWindow;
-        public static Version Version => Core.Application.Version;
     }
 }
 
@@ -189,6 +179,5 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
 
         /// <summary>The host calls this when it is idle.</summary>
         public static void RaiseIdle() => Idle?.Invoke(null, EventArgs.Empty);
-        public static bool HasIdleHandlers => Idle != null;
     }
 }

@@ -25,8 +25,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override string ToString() => Value.ToString("X");
         public override bool Equals(object o) => o is Handle h && h.Value == Value;
         public override int GetHashCode() => Value.GetHashCode();
-        public static bool operator ==(Handle a, Handle b) => a.Value == b.Value;
-        public static bool operator !=(Handle a, Handle b) => a.Value != b.Value;
     }
 
     public partial struct ObjectId : IComparable<ObjectId>
@@ -39,8 +37,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsNull => Database == null || _handle == 0;
         public bool IsValid => !IsNull && Database.Find(_handle) != null;
         public bool IsErased => IsValid && Database.Find(_handle).IsErased;
-        public bool IsEffectivelyErased => IsErased;
-        public RXClass ObjectClass => IsValid ? RXClass.GetClass(Database.Find(_handle).GetType()) : null;
         internal DBObject Target => Database?.Find(_handle);
         public DBObject GetObject(OpenMode mode) => Target ?? throw new Autodesk.AutoCAD.Runtime.Exception(ErrorStatus.InvalidInput);
         public int CompareTo(ObjectId other) => _handle.CompareTo(other._handle);
@@ -49,12 +45,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public static bool operator ==(ObjectId a, ObjectId b) => a._handle == b._handle && (a._handle == 0 || a.Database == b.Database);
         public static bool operator !=(ObjectId a, ObjectId b) => !(a == b);
         public override string ToString() => "(" + _handle + ")";
-    }
-
-    public partial class ObjectIdCollection : List<ObjectId>
-    {
-        public ObjectIdCollection() { }
-        public ObjectIdCollection(ObjectId[] ids) : base(ids) { }
     }
 
     public partial class DBObjectCollection : List<DBObject>, IDisposable
@@ -69,11 +59,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId OwnerId { get; internal set; }
         public Handle Handle => ObjectId.Handle;
         public bool IsErased { get; internal set; }
-        public bool IsNewObject => ObjectId.IsNull;
-        public bool IsWriteEnabled => true;
-        public bool IsReadEnabled => true;
         public void UpgradeOpen() { }
-        public void DowngradeOpen() { }
         public void Erase() => Erase(true);
         public void Erase(bool erase)
         {
@@ -128,9 +114,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId Celtype { get; set; }
         public UnitsValue Insunits { get; set; } = UnitsValue.Millimeters;
         public int Lunits { get; set; } = 2;
-        public int Luprec { get; set; } = 4;
         public double Textsize { get; set; } = 2.5;
-        public double Dimscale { get; set; } = 1.0;
         public string Filename { get; set; } = "";
         public ObjectId ContinuousLinetype => ((LinetypeTable)LinetypeTableId.Target)["Continuous"];
         public Geometry.Point3d Extmin => ModelExtents().MinPoint;
@@ -154,19 +138,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public event DatabaseIOEventHandler SaveComplete;
         /// <summary>The host saves the drawing and then calls this.</summary>
         public void RaiseSaveComplete(string fileName) { Filename = fileName; SaveComplete?.Invoke(this, new DatabaseIOEventArgs(fileName)); }
-        public string OriginalFileName { get; set; } = "";
-
-        /// <summary>Every live object of the drawing, in handle order (the host's save walks it).</summary>
-        public IEnumerable<DBObject> Objects => _objects.OrderBy(k => k.Key).Select(k => k.Value).Where(o => !o.IsErased);
 
         public ObjectId GetObjectId(bool createIfNotFound, Handle handle, int reserved) =>
             _objects.ContainsKey(handle.Value) ? new ObjectId(this, handle.Value) : ObjectId.Null;
-
-        public bool TryGetObjectId(Handle handle, out ObjectId id)
-        {
-            id = GetObjectId(false, handle, 0);
-            return !id.IsNull;
-        }
 
         internal DBObject Find(long handle) => _objects.TryGetValue(handle, out var o) ? o : null;
 
@@ -205,12 +179,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private readonly Stack<Transaction> _stack = new Stack<Transaction>();
         internal TransactionManager(Database db) { _db = db; }
         public Transaction StartTransaction() { var t = new Transaction(_db, this); _stack.Push(t); return t; }
-        public Transaction StartOpenCloseTransaction() => StartTransaction();
         public Transaction TopTransaction => _stack.Count > 0 ? _stack.Peek() : null;
-        public int NumberOfActiveTransactions => _stack.Count;
-        public DBObject GetObject(ObjectId id, OpenMode mode) => id.GetObject(mode);
-        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased) => id.GetObject(mode);
-        public void AddNewlyCreatedDBObject(DBObject obj, bool add) => TopTransaction?.AddNewlyCreatedDBObject(obj, add);
         public void QueueForGraphicsFlush() { }
         internal Transaction OuterOf(Transaction t)
         {
@@ -281,8 +250,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public abstract partial class SymbolTableRecord : DBObject
     {
         public string Name { get; set; } = "";
-        public bool IsDependent => false;
-        public bool IsResolved => true;
     }
 
     public abstract partial class SymbolTable : DBObject, IEnumerable<ObjectId>
@@ -290,7 +257,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private readonly List<ObjectId> _ids = new List<ObjectId>();
 
         public bool Has(string name) => Lookup(name) != null;
-        public bool Has(ObjectId id) => _ids.Contains(id);
         public ObjectId this[string name] => Lookup(name)?.ObjectId ?? throw new Autodesk.AutoCAD.Runtime.Exception(ErrorStatus.KeyNotFound, "eKeyNotFound");
         public ObjectId Add(SymbolTableRecord record) => AddRecord(record);
 
@@ -326,9 +292,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal readonly List<ObjectId> Ids = new List<ObjectId>();
         public bool IsLayout { get; set; }
         public bool IsFromExternalReference => false;
-        public bool IsAnonymous => Name.StartsWith("*") && !IsLayout;
-        public bool HasAttributeDefinitions => false;
-        public Geometry.Point3d Origin { get; set; }
 
         public ObjectId AppendEntity(Entity entity)
         {
@@ -348,7 +311,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsFrozen { get; set; }
         public bool IsOff { get; set; }
         public bool IsLocked { get; set; }
-        public bool IsPlottable { get; set; } = true;
         public ObjectId LinetypeObjectId { get; set; }
         public LineWeight LineWeight { get; set; } = LineWeight.ByLineWeightDefault;
     }
@@ -358,11 +320,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string AsciiDescription { get; set; } = "";
     }
 
-    public partial class TextStyleTableRecord : SymbolTableRecord
-    {
-        public double TextSize { get; set; }
-        public string FileName { get; set; } = "txt";
-    }
+    public partial class TextStyleTableRecord : SymbolTableRecord { }
 
     public partial class DimStyleTableRecord : SymbolTableRecord
     {

@@ -38,18 +38,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
             set { if (value.Target is LayerTableRecord r) _layer = r.Name; }
         }
         public Color Color { get; set; } = Color.FromColorIndex(ColorMethod.ByLayer, 256);
-        public int ColorIndex { get => Color.ColorIndex; set => Color = Color.FromColorIndex(ColorMethod.ByAci, (short)value); }
         public string Linetype { get; set; } = "ByLayer";
         public ObjectId LinetypeId
         {
             get { var db = Database ?? HostApplicationServices.WorkingDatabase; var t = (LinetypeTable)db?.LinetypeTableId.Target; return t != null && t.Has(Linetype) ? t[Linetype] : ObjectId.Null; }
             set { if (value.Target is LinetypeTableRecord r) Linetype = r.Name; }
         }
-        public double LinetypeScale { get; set; } = 1;
         public LineWeight LineWeight { get; set; } = LineWeight.ByLayer;
         public bool Visible { get; set; } = true;
-        public ObjectId BlockId => OwnerId;
-        public string BlockName => (OwnerId.Target as BlockTableRecord)?.Name ?? "";
 
         /// <summary>Resets layer, colour and line type to the drawing's current ones (and style for texts and dimensions).</summary>
         public virtual void SetDatabaseDefaults()
@@ -88,61 +84,22 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public virtual double StartParam => 0;
         public virtual double EndParam => Segs.Count;
         public virtual double Area => Math.Abs(SegMath.SignedArea(Segs));
-        public bool IsPeriodic => false;
         internal Point3d To3(Point2d p) => new Point3d(p.X, p.Y, Z);
         internal static Point2d To2(Point3d p) => new Point2d(p.X, p.Y);
 
-        // parameter <-> (segment, fraction); subclasses with other parameterisations override these two
+        // parameter -> (segment, fraction); subclasses with other parameterisations override it
         internal virtual (int seg, double f) Locate(double param)
         {
             var segs = Segs; if (segs.Count == 0) return (0, 0);
             int i = (int)Math.Floor(param); if (i >= segs.Count) i = segs.Count - 1; if (i < 0) i = 0;
             return (i, Math.Max(0, Math.Min(1, param - i)));
         }
-        internal virtual double ParamOf(int seg, double f) => seg + f;
 
         public Point3d GetPointAtParameter(double param) { var (i, f) = Locate(param); return To3(Segs[i].At(f)); }
-        public Vector3d GetFirstDerivative(double param)
-        {
-            var (i, f) = Locate(param); var s = Segs[i];
-            var t = s.Tangent(f) * (s.Length / Math.Max(1e-12, ParamOf(i, 1) - ParamOf(i, 0)));
-            return new Vector3d(t.X, t.Y, 0);
-        }
-        public Vector3d GetFirstDerivative(Point3d p) => GetFirstDerivative(GetParameterAtPoint(p));
         public double GetDistanceAtParameter(double param)
         {
             var (i, f) = Locate(param); var segs = Segs;
             return segs.Take(i).Sum(s => s.Length) + segs[i].Length * f;
-        }
-        public double GetParameterAtDistance(double dist)
-        {
-            var segs = Segs; double acc = 0;
-            for (int i = 0; i < segs.Count; i++)
-            {
-                var l = segs[i].Length;
-                if (dist <= acc + l || i == segs.Count - 1) return ParamOf(i, l == 0 ? 0 : Math.Max(0, Math.Min(1, (dist - acc) / l)));
-                acc += l;
-            }
-            return StartParam;
-        }
-        public Point3d GetPointAtDist(double dist) => GetPointAtParameter(GetParameterAtDistance(dist));
-        public double GetDistAtPoint(Point3d p) => GetDistanceAtParameter(GetParameterAtPoint(p));
-        public double GetParameterAtPoint(Point3d p)
-        {
-            var (i, f) = ClosestOn(To2(p));
-            return ParamOf(i, f);
-        }
-        public Point3d GetClosestPointTo(Point3d p, bool extend) { var (i, f) = ClosestOn(To2(p)); return To3(Segs[i].At(f)); }
-        public Point3d GetClosestPointTo(Point3d p, Vector3d dir, bool extend) => GetClosestPointTo(p, extend);
-        internal (int, double) ClosestOn(Point2d p)
-        {
-            var segs = Segs; int best = 0; double bf = 0, bd = double.MaxValue;
-            for (int i = 0; i < segs.Count; i++)
-            {
-                var f = segs[i].Closest(p); var d = segs[i].At(f).GetDistanceTo(p);
-                if (d < bd) { bd = d; best = i; bf = f; }
-            }
-            return (best, bf);
         }
 
         /// <summary>Offset to the left of the drawing direction for a positive distance, corners joined (lines and polylines); arcs and circles grow.</summary>
@@ -196,7 +153,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     if (!points.Any(q => q.GetDistanceTo(p) < 1e-9)) points.Add(p);
                 }
         }
-        public void IntersectWith(Entity other, Intersect mode, Plane plane, Point3dCollection points, IntPtr a, IntPtr b) => IntersectWith(other, mode, points, a, b);
         private IEnumerable<(Point2d A, Point2d B)> Pieces(List<Seg> segs)
         {
             foreach (var s in segs)
@@ -217,21 +173,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public partial class Line : Curve
     {
-        public Line() { }
         public Line(Point3d start, Point3d end) { _start = start; _end = end; }
         private Point3d _start, _end;
         public override Point3d StartPoint { get => _start; set => _start = value; }
         public override Point3d EndPoint { get => _end; set => _end = value; }
         public double Length => _start.GetDistanceTo(_end);
-        public double Angle { get { var a = Math.Atan2(_end.Y - _start.Y, _end.X - _start.X); return a < 0 ? a + 2 * Math.PI : a; } }
-        public Vector3d Delta => _end - _start;
-        public Vector3d Normal => Vector3d.ZAxis;
-        public double Thickness { get; set; }
         internal override double Z => _start.Z;
         internal override List<Seg> Segs => new List<Seg> { new Seg(To2(_start), To2(_end), 0) };
         public override double EndParam => Length;
         internal override (int seg, double f) Locate(double param) => (0, Length == 0 ? 0 : Math.Max(0, Math.Min(1, param / Length)));
-        internal override double ParamOf(int seg, double f) => f * Length;
         public override double Area => 0;
         internal override IEnumerable<Point3d> ExtentPoints() => new[] { _start, _end };
         public override DBObjectCollection GetOffsetCurves(double offsetDist) { var o = Segs[0].Offset(offsetDist); return Single(new Line(To3(o.A), To3(o.B))); }
@@ -240,14 +190,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public partial class Circle : Curve
     {
-        public Circle() { }
         public Circle(Point3d center, Vector3d normal, double radius) { Center = center; Normal = normal; Radius = radius; }
         public Point3d Center { get; set; }
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public double Radius { get; set; }
-        public double Diameter { get => 2 * Radius; set => Radius = value / 2; }
         public double Thickness { get; set; }
-        public double Circumference => 2 * Math.PI * Radius;
         public override bool Closed => true;
         internal override double Z => Center.Z;
         internal override List<Seg> Segs
@@ -260,7 +207,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
         public override double EndParam => 2 * Math.PI;
         internal override (int seg, double f) Locate(double param) { var t = param / Math.PI; return t >= 1 ? (1, Math.Min(1, t - 1)) : (0, Math.Max(0, t)); }
-        internal override double ParamOf(int seg, double f) => (seg + f) * Math.PI;
         public override double Area => Math.PI * Radius * Radius;
         public override DBObjectCollection GetOffsetCurves(double offsetDist) => Single(new Circle(Center, Normal, Math.Max(0, Radius + offsetDist)));
         public override void TransformBy(Matrix3d m) { var p = Center.TransformBy(m); Radius *= m.GetScale(); Center = p; }
@@ -269,7 +215,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public partial class Arc : Curve
     {
-        public Arc() { }
         public Arc(Point3d center, double radius, double startAngle, double endAngle) { Center = center; Radius = radius; StartAngle = startAngle; EndAngle = endAngle; }
         public Arc(Point3d center, Vector3d normal, double radius, double startAngle, double endAngle) : this(center, radius, startAngle, endAngle) { Normal = normal; }
         public Point3d Center { get; set; }
@@ -278,9 +223,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private double _sa, _ea;
         public double StartAngle { get => _sa; set => _sa = Norm(value); }
         public double EndAngle { get => _ea; set => _ea = Norm(value); }
-        public double Thickness { get; set; }
         public double TotalAngle { get { var t = _ea - _sa; return t <= 0 ? t + 2 * Math.PI : t; } }
-        public double Length => Radius * TotalAngle;
         private static double Norm(double a) { a %= 2 * Math.PI; return a < 0 ? a + 2 * Math.PI : a; }
         internal override double Z => Center.Z;
         private Point2d P(double a) => new Point2d(Center.X + Radius * Math.Cos(a), Center.Y + Radius * Math.Sin(a));
@@ -289,7 +232,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override double EndParam => _sa + TotalAngle;
         public override DBObjectCollection GetOffsetCurves(double offsetDist) => Single(new Arc(Center, Math.Max(0, Radius + offsetDist), StartAngle, EndAngle));
         internal override (int seg, double f) Locate(double param) => (0, Math.Max(0, Math.Min(1, (param - _sa) / TotalAngle)));
-        internal override double ParamOf(int seg, double f) => _sa + f * TotalAngle;
         public override void TransformBy(Matrix3d m)
         {
             var s = GetPointAtParameter(StartParam).TransformBy(m); var e = GetPointAtParameter(EndParam).TransformBy(m);
@@ -313,7 +255,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public int NumberOfVertices => Verts.Count;
         public override bool Closed { get => _closed; set => _closed = value; }
         public double Elevation { get; set; }
-        public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public double Thickness { get; set; }
         public double ConstantWidth
         {
@@ -321,22 +262,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
             set { foreach (var v in Verts) { v.Sw = value; v.Ew = value; } }
         }
         public bool HasBulges => Verts.Any(v => v.Bulge != 0);
-        public bool IsOnlyLines => !HasBulges;
-        public double Length => SegMath.TotalLength(Segs);
         internal override double Z => Elevation;
 
         public void AddVertexAt(int index, Point2d pt, double bulge, double startWidth, double endWidth) =>
             Verts.Insert(index, new Vertex { P = pt, Bulge = bulge, Sw = startWidth, Ew = endWidth });
-        public void RemoveVertexAt(int index) => Verts.RemoveAt(index);
         public Point2d GetPoint2dAt(int index) => Verts[index].P;
         public Point3d GetPoint3dAt(int index) => To3(Verts[index].P);
-        public void SetPointAt(int index, Point2d pt) => Verts[index].P = pt;
         public double GetBulgeAt(int index) => Verts[index].Bulge;
-        public void SetBulgeAt(int index, double bulge) => Verts[index].Bulge = bulge;
         public double GetStartWidthAt(int index) => Verts[index].Sw;
         public double GetEndWidthAt(int index) => Verts[index].Ew;
-        public void SetStartWidthAt(int index, double w) => Verts[index].Sw = w;
-        public void SetEndWidthAt(int index, double w) => Verts[index].Ew = w;
 
         internal override List<Seg> Segs
         {
@@ -396,7 +330,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public partial class Vertex2d : Vertex
     {
-        public Vertex2d() { }
         public Vertex2d(Point3d position, double bulge, double startWidth, double endWidth, double tangent) { Position = position; Bulge = bulge; }
         public double Bulge { get; set; }
     }
@@ -406,7 +339,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         internal List<Vertex2d> Vertices = new List<Vertex2d>();
         private bool _closed;
-        public Polyline2d() { }
         public Polyline2d(Poly2dType type, Point3dCollection vertices, double elevation, bool closed, double startWidth, double endWidth, DoubleCollection bulges)
         {
             for (int i = 0; i < vertices.Count; i++) Vertices.Add(new Vertex2d(vertices[i], bulges != null && i < bulges.Count ? bulges[i] : 0, 0, 0, 0));
@@ -415,9 +347,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override bool Closed { get => _closed; set => _closed = value; }
         public double Elevation { get; set; }
         public double Thickness { get; set; }
-        public double Length => SegMath.TotalLength(Segs);
         internal override double Z => Elevation;
-        public void AppendVertex(Vertex2d v) => Vertices.Add(v);
         internal override List<Seg> Segs
         {
             get
@@ -437,7 +367,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public partial class PolylineVertex3d : Vertex
     {
-        public PolylineVertex3d() { }
         public PolylineVertex3d(Point3d position) { Position = position; }
     }
 
@@ -446,15 +375,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         internal List<PolylineVertex3d> Vertices = new List<PolylineVertex3d>();
         private bool _closed;
-        public Polyline3d() { }
         public Polyline3d(Poly3dType type, Point3dCollection vertices, bool closed)
         {
             foreach (var p in vertices) Vertices.Add(new PolylineVertex3d(p));
             _closed = closed;
         }
         public override bool Closed { get => _closed; set => _closed = value; }
-        public double Length => SegMath.TotalLength(Segs);
-        public void AppendVertex(PolylineVertex3d v) => Vertices.Add(v);
         internal override List<Seg> Segs
         {
             get
@@ -483,15 +409,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         internal List<Point3d> Fit = new List<Point3d>();
         private bool _closed;
-        public Spline() { }
         public Spline(Point3dCollection fitPoints, int order, double fitTolerance) { Fit.AddRange(fitPoints); Degree = Math.Max(1, order - 1); }
-        public Spline(Point3dCollection fitPoints, Vector3d startTangent, Vector3d endTangent, int order, double fitTolerance) : this(fitPoints, order, fitTolerance) { }
         public int Degree { get; set; } = 3;
         public override bool Closed { get => _closed; set => _closed = value; }
         public int NumFitPoints => Fit.Count;
         public Point3d GetFitPointAt(int i) => Fit[i];
-        public int NumControlPoints => Fit.Count;
-        public Point3d GetControlPointAt(int i) => Fit[i];
         internal override double Z => Fit.Count > 0 ? Fit[0].Z : 0;
         private const int PerSpan = 16;
         internal override List<Seg> Segs
@@ -517,7 +439,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
         public override double EndParam => Segs.Count / (double)PerSpan;
         internal override (int seg, double f) Locate(double param) => base.Locate(param * PerSpan);
-        internal override double ParamOf(int seg, double f) => (seg + f) / PerSpan;
         internal override void CloneParts() { Fit = new List<Point3d>(Fit); }
         public override void TransformBy(Matrix3d m) { Fit = Fit.Select(p => p.TransformBy(m)).ToList(); }
     }
@@ -525,13 +446,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
     /// <summary>Ellipse; the parameter is the eccentric angle, 0 on the major axis.</summary>
     public partial class Ellipse : Curve
     {
-        public Ellipse() { }
         public Ellipse(Point3d center, Vector3d unitNormal, Vector3d majorAxis, double radiusRatio, double startAngle, double endAngle)
         { Center = center; MajorAxis = majorAxis; RadiusRatio = radiusRatio; StartAngle = startAngle; EndAngle = endAngle == startAngle ? startAngle + 2 * Math.PI : endAngle; }
         public Point3d Center { get; set; }
         public Vector3d MajorAxis { get; set; } = Vector3d.XAxis;
         public Vector3d MinorAxis => Vector3d.ZAxis.CrossProduct(MajorAxis) * RadiusRatio;
-        public Vector3d Normal => Vector3d.ZAxis;
         public double RadiusRatio { get; set; } = 1;
         public double MajorRadius => MajorAxis.Length;
         public double MinorRadius => MajorAxis.Length * RadiusRatio;
@@ -553,7 +472,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override double StartParam => StartAngle;
         public override double EndParam => EndAngle;
         internal override (int seg, double f) Locate(double param) => base.Locate((param - StartAngle) / (EndAngle - StartAngle) * N);
-        internal override double ParamOf(int seg, double f) => StartAngle + (seg + f) / N * (EndAngle - StartAngle);
         public override void TransformBy(Matrix3d m) { Center = Center.TransformBy(m); MajorAxis = MajorAxis.TransformBy(m); }
     }
 }

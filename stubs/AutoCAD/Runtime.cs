@@ -18,9 +18,7 @@ namespace Autodesk.AutoCAD.Runtime
     {
         public CommandMethodAttribute(string globalName) { GlobalName = globalName; }
         public CommandMethodAttribute(string globalName, CommandFlags flags) : this(globalName) { Flags = flags; }
-        public CommandMethodAttribute(string groupName, string globalName, CommandFlags flags) : this(globalName) { GroupName = groupName; Flags = flags; }
         public string GlobalName { get; }
-        public string GroupName { get; }
         public CommandFlags Flags { get; }
     }
 
@@ -28,13 +26,6 @@ namespace Autodesk.AutoCAD.Runtime
     public sealed partial class ExtensionApplicationAttribute : Attribute
     {
         public ExtensionApplicationAttribute(Type type) { Type = type; }
-        public Type Type { get; }
-    }
-
-    [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
-    public sealed partial class CommandClassAttribute : Attribute
-    {
-        public CommandClassAttribute(Type type) { Type = type; }
         public Type Type { get; }
     }
 
@@ -57,13 +48,9 @@ namespace Autodesk.AutoCAD.Runtime
     {
         private RXClass(Type t) { Type = t; }
         internal Type Type { get; }
-        public string Name => "AcDb" + Type.Name;
         public string DxfName => Autodesk.AutoCAD.EditorInput.Editor.DxfNameOf(Type);
         public static RXClass GetClass(Type t) => new RXClass(t);
-        public bool IsDerivedFrom(RXClass other) => other.Type.IsAssignableFrom(Type);
         public override bool Equals(object o) => o is RXClass c && c.Type == Type;
         public override int GetHashCode() => Type.GetHashCode();
-        public static bool operator ==(RXClass a, RXClass b) => Equals(a, b);
-        public static bool operator !=(RXClass a, RXClass b) => !Equals(a, b);
     }
 }

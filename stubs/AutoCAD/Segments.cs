@@ -2,7 +2,6 @@
 // elevation) behind the curve entities' parameters, lengths, closest points and offsets.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using Autodesk.AutoCAD.Geometry;
 
 namespace Autodesk.AutoCAD.DatabaseServices
@@ -39,33 +38,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return new Point2d(c.X + r * Math.Cos(a), c.Y + r * Math.Sin(a));
         }
 
-        /// <summary>Unit tangent at a fraction along the segment, in the drawing direction.</summary>
-        public Vector2d Tangent(double f)
-        {
-            if (!IsArc) return A.GetVectorTo(B).GetNormal();
-            var a = StartAngle + Sweep * f; var s = Math.Sign(Sweep);
-            return new Vector2d(-Math.Sin(a) * s, Math.Cos(a) * s);
-        }
-
-        /// <summary>Fraction 0..1 of the point on the segment closest to p.</summary>
-        public double Closest(Point2d p)
-        {
-            if (!IsArc)
-            {
-                var d = A.GetVectorTo(B); var l2 = d.X * d.X + d.Y * d.Y;
-                if (l2 == 0) return 0;
-                return Math.Max(0, Math.Min(1, ((p.X - A.X) * d.X + (p.Y - A.Y) * d.Y) / l2));
-            }
-            var c = Center; var ang = Math.Atan2(p.Y - c.Y, p.X - c.X) - StartAngle;
-            var sw = Sweep;
-            if (sw > 0) { while (ang < 0) ang += 2 * Math.PI; while (ang >= 2 * Math.PI) ang -= 2 * Math.PI; }
-            else { while (ang > 0) ang -= 2 * Math.PI; while (ang <= -2 * Math.PI) ang += 2 * Math.PI; }
-            var f = ang / sw;
-            if (f <= 1) return f;
-            // outside the sweep: the nearer end
-            return p.GetDistanceTo(A) <= p.GetDistanceTo(B) ? 0 : 1;
-        }
-
         /// <summary>The segment offset to the left of its direction by d (negative: right).</summary>
         public Seg Offset(double d)
         {
@@ -90,8 +62,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     internal static class SegMath
     {
-        public static double TotalLength(IList<Seg> segs) => segs.Sum(s => s.Length);
-
         /// <summary>Shoelace area with the arc segments' circular parts (signed: counter-clockwise positive).</summary>
         public static double SignedArea(IList<Seg> segs)
         {

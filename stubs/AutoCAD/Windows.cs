@@ -26,21 +26,20 @@ namespace Autodesk.AutoCAD.Windows
 
 namespace Autodesk.Windows
 {
-    public partial class RibbonItemEventArgs : EventArgs { public RibbonItem Item { get; set; } }
+    public partial class RibbonItemEventArgs : EventArgs { }
 
     public static partial class ComponentManager
     {
         /// <summary>The ribbon control; null while no ribbon is shown (the host has none).</summary>
         public static RibbonControl Ribbon { get; set; }
         public static event EventHandler<RibbonItemEventArgs> ItemInitialized;
-        public static void RaiseItemInitialized(RibbonItem item) => ItemInitialized?.Invoke(null, new RibbonItemEventArgs { Item = item });
     }
 
     public partial class RibbonControl { public List<RibbonTab> Tabs { get; } = new List<RibbonTab>(); }
     public partial class RibbonTab { public string Title { get; set; } public string Id { get; set; } public bool IsActive { get; set; } public List<RibbonPanel> Panels { get; } = new List<RibbonPanel>(); }
     public partial class RibbonPanel { public RibbonPanelSource Source { get; set; } }
     public partial class RibbonPanelSource { public string Title { get; set; } public List<RibbonItem> Items { get; } = new List<RibbonItem>(); }
-    public partial class RibbonItem { public string Text { get; set; } public string Id { get; set; } public bool ShowText { get; set; } public bool ShowImage { get; set; } }
+    public partial class RibbonItem { public string Text { get; set; } public bool ShowText { get; set; } public bool ShowImage { get; set; } }
     public partial class RibbonButton : RibbonItem
     {
         public System.Windows.Controls.Orientation Orientation { get; set; }
