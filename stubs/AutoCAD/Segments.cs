@@ -1,5 +1,5 @@
 // Stand-in for the AutoCAD .NET API: the shared 2D segment math (lines and circular arcs at an
-// elevation) behind the curve entities' parameters, lengths, closest points and offsets.
+// elevation) behind the curve entities' parameters, lengths and offsets.
 using System;
 using System.Collections.Generic;
 using Autodesk.AutoCAD.Geometry;
