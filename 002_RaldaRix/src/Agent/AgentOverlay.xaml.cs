@@ -16,6 +16,8 @@ namespace RaldaRix.Agent
         /// </summary>
         private readonly Duration _fadeDur = new Duration(TimeSpan.FromMilliseconds(180));
 
+        private bool _hiding;
+
         public AgentOverlay()
         {
             InitializeComponent();
@@ -45,23 +47,25 @@ namespace RaldaRix.Agent
 
         public void ShowOverlay()
         {
-            // Only a hidden window fades in; calling this again while visible does nothing.
+            // A hidden window fades in from zero; a visible one fades back to full opacity.
+            _hiding = false;
             if (!IsVisible)
             {
                 // Opacity starts at zero before Show so the window does not flash at full opacity.
                 Opacity = 0;
                 this.Show();
-                var anim = new DoubleAnimation(1, _fadeDur);
-                BeginAnimation(OpacityProperty, anim);
             }
+            var anim = new DoubleAnimation(1, _fadeDur);
+            BeginAnimation(OpacityProperty, anim);
         }
 
         public void HideOverlay()
         {
+            _hiding = true;
             var anim = new DoubleAnimation(0, _fadeDur);
             // The window is hidden only after the fade ends; a fade-in started meanwhile replaces
             // this animation, so its Completed handler may not run.
-            anim.Completed += (_, __) => { try { this.Hide(); } catch { } };
+            anim.Completed += (_, __) => { try { if (_hiding) this.Hide(); } catch { } };
             BeginAnimation(OpacityProperty, anim);
         }
 
