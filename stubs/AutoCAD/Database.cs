@@ -213,6 +213,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var o = id.Target;
             if (o == null) throw new Autodesk.AutoCAD.Runtime.Exception(ErrorStatus.InvalidInput, "eInvalidInput");
             if (o.IsErased && !openErased) throw new Autodesk.AutoCAD.Runtime.Exception(ErrorStatus.WasErased, "eWasErased");
+            if (mode == OpenMode.ForWrite && o is Entity e && e.LayerId.Target is LayerTableRecord layer && layer.IsLocked)
+                throw new Autodesk.AutoCAD.Runtime.Exception(ErrorStatus.OnLockedLayer, "eOnLockedLayer");
             return o;
         }
 

@@ -29,7 +29,7 @@ namespace Autodesk.AutoCAD.Runtime
         public Type Type { get; }
     }
 
-    public enum ErrorStatus { OK = 0, NullExtents, InvalidInput, NotApplicable, KeyNotFound, WasErased, NotOpenForWrite, DuplicateKey, InvalidLayer, GeneralModelingFailure }
+    public enum ErrorStatus { OK = 0, NullExtents, InvalidInput, NotApplicable, KeyNotFound, WasErased, NotOpenForWrite, DuplicateKey, InvalidLayer, GeneralModelingFailure, OnLockedLayer }
 
     public partial class Exception : System.Exception
     {

@@ -78,6 +78,13 @@ namespace RaldaRix.Tests
             host.Select("L=COLUMNS");
             Assert.True(Turn(host, "move the selected column 1 m east").Result.Success);
             Assert.Equal(new Point3d(11000, 10000, 0), Model(host).OfType<Circle>().Single().Center);
+
+            // A column on a locked layer stays; the rest of the selection still moves.
+            (host, _) = Open(@"{""units"":""Millimeters"",""layers"":[{""name"":""COLUMNS""},{""name"":""OLD"",""locked"":true}],""entities"":[
+                {""type"":""circle"",""layer"":""COLUMNS"",""center"":[0,0],""radius"":200},{""type"":""circle"",""layer"":""OLD"",""center"":[5000,0],""radius"":200}]}");
+            host.Select("ALL");
+            Assert.True(Turn(host, "move the selected columns 1 m east").Result.Success);
+            Assert.Equal(new[] { 1000.0, 5000 }, Model(host).OfType<Circle>().Select(c => c.Center.X));
         }
 
         [Fact]

@@ -354,7 +354,17 @@ namespace RaldaRix.Services
                     {
                         // Opening with openErased false plus the IsErased check means a duplicate
                         // handle for the same entity is not counted twice after an erase.
-                        var entity = tr.GetObject(id, OpenMode.ForWrite, false) as Entity;
+                        // Entities that cannot be opened for write, such as those on a locked
+                        // layer, are skipped so the rest of the edit still goes through.
+                        Entity entity;
+                        try
+                        {
+                            entity = tr.GetObject(id, OpenMode.ForWrite, false) as Entity;
+                        }
+                        catch (Autodesk.AutoCAD.Runtime.Exception)
+                        {
+                            continue;
+                        }
                         if (entity != null && !entity.IsErased)
                         {
                             mutate(entity);
