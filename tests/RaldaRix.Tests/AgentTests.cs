@@ -116,6 +116,8 @@ namespace RaldaRix.Tests
             var door = found.Single(e => e.Kind == "door");
             Assert.Equal(("high", wall.Id), (door.Confidence, door.HostId));
             Assert.Equal(20000, found.Single(e => e.Kind == "column").CenterX);
+            // A square column of four stubs, one of them drawn the other way round.
+            Assert.Equal(250, Recognize(Line(0, 0, 500, 0), Line(500, 500, 500, 0), Line(500, 500, 0, 500), Line(0, 500, 0, 0)).Single(e => e.Kind == "column").CenterX, 6);
         }
 
         [Fact]

@@ -1327,14 +1327,15 @@ namespace RaldaRix.Services
                 if (!used.Add(start)) continue;
                 var chain = new List<int> { start };
                 var last = shorts[start];
+                double tipX = last.BX, tipY = last.BY;
                 for (int step = 0; step < 3; step++)
                 {
                     int next = -1;
                     for (int c = 0; c < shorts.Count; c++)
                     {
                         // && binds tighter than ||. A candidate is skipped if it is used, or if
-                        // both of its ends are farther than 40 mm from the last line's B end.
-                        if (used.Contains(c) || Dist(last.BX, last.BY, shorts[c].AX, shorts[c].AY) > DrawingFromMm(db, 40) && Dist(last.BX, last.BY, shorts[c].BX, shorts[c].BY) > DrawingFromMm(db, 40))
+                        // both of its ends are farther than 40 mm from the chain's free end.
+                        if (used.Contains(c) || Dist(tipX, tipY, shorts[c].AX, shorts[c].AY) > DrawingFromMm(db, 40) && Dist(tipX, tipY, shorts[c].BX, shorts[c].BY) > DrawingFromMm(db, 40))
                             continue;
                         // |cos| < 0.25 accepts angles between about 75.5° and 104.5°.
                         if (!RightAngle(last, shorts[c])) continue;
@@ -1344,6 +1345,9 @@ namespace RaldaRix.Services
                     used.Add(next);
                     chain.Add(next);
                     last = shorts[next];
+                    bool fromA = Dist(tipX, tipY, last.AX, last.AY) <= Dist(tipX, tipY, last.BX, last.BY);
+                    tipX = fromA ? last.BX : last.AX;
+                    tipY = fromA ? last.BY : last.AY;
                 }
                 // Exactly four chained stubs are needed. Lines used by a failed chain stay used.
                 if (chain.Count != 4) continue;
