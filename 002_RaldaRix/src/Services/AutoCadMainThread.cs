@@ -93,6 +93,7 @@ namespace RaldaRix.Services
                     try { Autodesk.AutoCAD.ApplicationServices.Core.Application.Idle -= DrainPendingOnIdle; }
                     catch { /* ignore */ }
                     Interlocked.Exchange(ref _idleProcessorHooked, 0);
+                    if (!_pending.IsEmpty) EnsureIdleProcessor();
                 }
             }
         }
