@@ -3,6 +3,7 @@ using Autodesk.AutoCAD.Runtime;
 using System;
 using System.Collections.Generic;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace RaldaRix.Services
 {
@@ -45,26 +46,34 @@ namespace RaldaRix.Services
             Run(tokens.ToArray());
         }
 
-        private static void TypeToken(Autodesk.AutoCAD.ApplicationServices.Document doc, string token)
+        // Lets one token finish typing before the next one starts.
+        private static readonly SemaphoreSlim TypingGate = new SemaphoreSlim(1, 1);
+
+        private static async void TypeToken(Autodesk.AutoCAD.ApplicationServices.Document doc, string token)
         {
+            await TypingGate.WaitAsync();
             try
             {
                 foreach (char c in token)
                 {
                     // Each character is queued as its own string with echo on and activation off.
                     doc.SendStringToExecute(c.ToString(), true, false, false);
-                    // Sleeps on the calling thread, which blocks it for the whole sequence.
-                    Thread.Sleep(DefaultDelayMs);
+                    // Waits without blocking the calling thread, so the editor can run each queued character.
+                    await Task.Delay(DefaultDelayMs);
                 }
 
                 // A newline ends each token, so every token is submitted on its own.
                 doc.SendStringToExecute("\n", true, false, false);
-                Thread.Sleep(DefaultDelayMs);
+                await Task.Delay(DefaultDelayMs);
             }
             catch (System.Exception ex)
             {
                 // Errors are reported in the editor and the remaining tokens still run.
                 doc.Editor.WriteMessage($"\n[CursorSimulator] Error typing '{token}': {ex.Message}");
+            }
+            finally
+            {
+                TypingGate.Release();
             }
         }
 
