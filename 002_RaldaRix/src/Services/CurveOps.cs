@@ -35,7 +35,7 @@ namespace RaldaRix.Services
                 Line line = curve as Line;
                 if (line != null)
                 {
-                    return CreateParallelLines(line, halfThickness);
+                    return CreateParallelLines(line, halfThickness).Concat(CreateParallelLines(line, -halfThickness)).ToArray();
                 }
 
                 return new Curve[0];
