@@ -73,14 +73,16 @@ namespace RaldaRix.Services
             // Always at least two segments, so even a shallow arc keeps its midpoint.
             int segs = Math.Max(2, (int)Math.Ceiling(sweep / stepAngle));
             var prev = arc.StartPoint;
+            // Arc angles are measured in the arc's own plane, so points are mapped out of it.
+            Matrix3d toWorld = Matrix3d.PlaneToWorld(arc.Normal);
             for (int i = 1; i <= segs; i++)
             {
                 double t = (double)i / segs;
                 double ang = arc.StartAngle + sweep * t;
-                var p = new Point3d(
-                    arc.Center.X + r * Math.Cos(ang),
-                    arc.Center.Y + r * Math.Sin(ang),
-                    arc.Center.Z);
+                var p = arc.Center + new Vector3d(
+                    r * Math.Cos(ang),
+                    r * Math.Sin(ang),
+                    0.0).TransformBy(toWorld);
                 result.Add(new Line(prev, p));
                 prev = p;
             }
