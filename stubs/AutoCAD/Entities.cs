@@ -326,6 +326,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point3d Position { get; set; }
         internal override IEnumerable<Point3d> ExtentPoints() => new[] { Position };
         public override void TransformBy(Matrix3d m) => Position = Position.TransformBy(m);
+
+        /// <summary>The ObjectIds of a polyline's vertices in order, registered in its drawing when first asked for.</summary>
+        internal static IEnumerator IdsOf(DBObject owner, IEnumerable<Vertex> vertices)
+        {
+            foreach (var v in vertices)
+            {
+                if (owner.Database != null && v.Database == null) { owner.Database.Register(v); v.OwnerId = owner.ObjectId; }
+                yield return v.ObjectId;
+            }
+        }
     }
 
     public partial class Vertex2d : Vertex
@@ -334,7 +344,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Bulge { get; set; }
     }
 
-    /// <summary>Old-style 2D polyline; enumerating it yields its Vertex2d objects in order.</summary>
+    /// <summary>Old-style 2D polyline; enumerating it yields the ObjectIds of its vertices (registered in the drawing).</summary>
     public partial class Polyline2d : Curve, IEnumerable
     {
         internal List<Vertex2d> Vertices = new List<Vertex2d>();
@@ -358,7 +368,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 return r;
             }
         }
-        public IEnumerator GetEnumerator() => Vertices.GetEnumerator();
+        public IEnumerator GetEnumerator() => Vertex.IdsOf(this, Vertices);
         internal override void CloneParts() { Vertices = Vertices.Select(v => new Vertex2d(v.Position, v.Bulge, 0, 0, 0)).ToList(); }
         public override void TransformBy(Matrix3d m) { foreach (var v in Vertices) v.TransformBy(m); }
     }
@@ -392,14 +402,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
         }
         internal override IEnumerable<Point3d> ExtentPoints() => Vertices.Select(v => v.Position);
-        public IEnumerator GetEnumerator()
-        {
-            foreach (var v in Vertices)
-            {
-                if (Database != null && v.Database == null) { Database.Register(v); v.OwnerId = ObjectId; }
-                yield return v.ObjectId;
-            }
-        }
+        public IEnumerator GetEnumerator() => Vertex.IdsOf(this, Vertices);
         internal override void CloneParts() { Vertices = Vertices.Select(v => new PolylineVertex3d(v.Position)).ToList(); }
         public override void TransformBy(Matrix3d m) { foreach (var v in Vertices) v.TransformBy(m); }
     }

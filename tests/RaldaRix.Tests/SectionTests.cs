@@ -58,6 +58,13 @@ namespace RaldaRix.Tests
             // A hatch larger than the area limit (0.25 m² here) is skipped too.
             host.Select("ALL");
             Assert.Equal(2, SelectionReader.ReadCurrentOrPrompt(host.Document.Editor, 0.5, 3, 0.1).Meta.SkippedCount);
+
+            // An old-style 2D polyline keeps its vertices and bulges.
+            host = HostTests.Start(@"{ ""entities"": [ { ""type"": ""polyline2d"", ""layer"": ""WALLS"", ""vertices"": [[0,0],[4000,0],[4000,3000]], ""bulges"": [0,0.5,0] } ] }", new StringWriter());
+            host.Select("ALL");
+            var pl2d = Assert.IsType<DwgPolyline>(Assert.Single(SelectionReader.ReadCurrentOrPrompt(host.Document.Editor, 0.5, 3, 0).Entities));
+            Assert.Equal(new[] { 4000.0, 3000, 0 }, pl2d.Vertices[2]);
+            Assert.Equal(new[] { 0, 0.5, 0 }, pl2d.Bulges);
         }
 
         [Fact]

@@ -147,21 +147,27 @@ namespace RaldaRix.Services
                 Thickness = polyline2d.Thickness
             };
 
-            // Enumerating a Polyline2d yields its Vertex2d objects in order.
-            foreach (Vertex2d vert in polyline2d)
+            // Enumerating a Polyline2d yields the ObjectIds of its Vertex2d objects in order. Each
+            // one is opened in a short read-only transaction to read its position and bulge.
+            foreach (ObjectId vertexId in polyline2d)
             {
-                var pt = vert.Position;
-                dwgPoly.Vertices.Add(new double[] { pt.X, pt.Y, pt.Z });
+                using (var tr = polyline2d.Database.TransactionManager.StartTransaction())
+                {
+                    var vert = (Vertex2d)tr.GetObject(vertexId, OpenMode.ForRead);
+                    var pt = vert.Position;
+                    dwgPoly.Vertices.Add(new double[] { pt.X, pt.Y, pt.Z });
 
-                // As for Polyline, 0.0 stands in for an unreadable bulge so that Bulges stays as
-                // long as Vertices.
-                try
-                {
-                    dwgPoly.Bulges.Add(vert.Bulge);
-                }
-                catch
-                {
-                    dwgPoly.Bulges.Add(0.0);
+                    // As for Polyline, 0.0 stands in for an unreadable bulge so that Bulges stays as
+                    // long as Vertices.
+                    try
+                    {
+                        dwgPoly.Bulges.Add(vert.Bulge);
+                    }
+                    catch
+                    {
+                        dwgPoly.Bulges.Add(0.0);
+                    }
+                    tr.Commit();
                 }
             }
 

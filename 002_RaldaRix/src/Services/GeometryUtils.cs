@@ -84,9 +84,10 @@ namespace RaldaRix.Services
                         break;
 
                     case Polyline2d pl2d:
-                        foreach (Vertex2d vert in pl2d)
+                        foreach (ObjectId vertId in pl2d)
                         {
-                            vertices.Add(vert.Position);
+                            using (var tr = pl2d.Database.TransactionManager.StartTransaction())
+                                vertices.Add(((Vertex2d)tr.GetObject(vertId, OpenMode.ForRead)).Position);
                         }
                         break;
 
