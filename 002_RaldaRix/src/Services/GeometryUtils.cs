@@ -305,9 +305,17 @@ namespace RaldaRix.Services
                         // Use ColorIndex property (more reliable than RGB for ACI colors)
                         try
                         {
-                            // RGB is read only if ColorIndex throws, so a successful read leaves
-                            // R, G and B at their defaults.
-                            colorInfo.Aci = (int)entityColor.ColorIndex;
+                            // ACI colours set the index; true colours set R, G and B.
+                            if (entityColor.IsByAci)
+                            {
+                                colorInfo.Aci = (int)entityColor.ColorIndex;
+                            }
+                            else
+                            {
+                                colorInfo.R = entityColor.Red;
+                                colorInfo.G = entityColor.Green;
+                                colorInfo.B = entityColor.Blue;
+                            }
                         }
                         catch
                         {
