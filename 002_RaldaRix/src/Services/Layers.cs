@@ -161,8 +161,9 @@ namespace RaldaRix.Services
                     // lineweight are not reset.
                     if (lt.Has(DimLayer))
                     {
+                        var existingId = lt[DimLayer];
                         tr.Commit();
-                        return lt[DimLayer];
+                        return existingId;
                     }
 
                     lt.UpgradeOpen();
