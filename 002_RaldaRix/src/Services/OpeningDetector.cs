@@ -298,10 +298,9 @@ namespace RaldaRix.Services
                 if (length < 1e-12)
                     return false;
 
-                // The point is projected onto the edge and clamped, so a point beyond the edge
-                // ends counts against the nearest end, and with a full 0..1 span any point maps
-                // inside it.
-                double t = Math.Max(0.0, Math.Min(1.0, toPoint.DotProduct(dx) / (length * length)));
+                // The point is projected onto the edge without clamping, so a point beyond the
+                // edge ends falls outside 0..1 and outside any span on that edge.
+                double t = toPoint.DotProduct(dx) / (length * length);
 
                 return t >= opening.StartParam && t <= opening.EndParam;
             }
