@@ -302,7 +302,7 @@ namespace RaldaRix.Services
                         // at once. This counts against maxRetries like an exception does.
                         lastException = new Exception(errorMessage);
                     }
-                    catch (TaskCanceledException)
+                    catch (TaskCanceledException) when (cancellationToken.IsCancellationRequested)
                     {
                         return new SupportEmailResult(false, "Operation was cancelled");
                     }
