@@ -90,7 +90,7 @@ namespace RaldaRix.Ui
                 // Load wall thickness
                 if (_profile.DefaultWallThicknessMm.HasValue)
                 {
-                    WallThicknessBox.Text = _profile.DefaultWallThicknessMm.Value.ToString("F1");
+                    WallThicknessBox.Text = _profile.DefaultWallThicknessMm.Value.ToString("F1", CultureInfo.InvariantCulture);
                 }
                 else
                 {
@@ -192,6 +192,7 @@ namespace RaldaRix.Ui
                 // Changes are persisted to storage only at this point.
                 PreferencesService.Save();
 
+                _isClosing = true;
                 SettingsClosed?.Invoke(this, true);
                 Close();
             }
@@ -204,6 +205,7 @@ namespace RaldaRix.Ui
 
         private void CancelButton_Click(object sender, RoutedEventArgs e)
         {
+            _isClosing = true;
             SettingsClosed?.Invoke(this, false);
             Close();
         }
