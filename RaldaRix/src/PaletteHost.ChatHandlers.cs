@@ -349,9 +349,8 @@ namespace RaldaRix
             // vectorizing; the options panel is not reopened here.
             if (!string.IsNullOrWhiteSpace(fromPanel) && File.Exists(fromPanel))
             {
-                string learnPath = fromPanel;
-                EnsureImageTurnPersisted(learnPath);
-                _pendingFilePath = learnPath;
+                EnsureImageTurnPersisted(fromPanel);
+                _pendingFilePath = fromPanel;
                 _chat?.SetStatus("Ready.");
                 // Options panel already offered when file was first dropped or attached
                 return;
@@ -440,8 +439,7 @@ namespace RaldaRix
                 string src = _lastImagePath;
                 if (!string.IsNullOrWhiteSpace(src) && File.Exists(src))
                 {
-                    string learnPath = src;
-                    _pendingFilePath = learnPath;
+                    _pendingFilePath = src;
                     RunOnChatUi(() => _chat?.ShowVectorizeOptionsPanel());
                 }
                 else

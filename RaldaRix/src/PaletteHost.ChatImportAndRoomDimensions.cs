@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.EditorInput;
@@ -26,9 +25,9 @@ namespace RaldaRix
             Editor ed = null;
             try
             {
-                // bj holds the streaming reply id and supplies the ws callback handed to the model
-                // call, so chunks that arrive during the await reach that same reply.
-                var reply = new bj();
+                // StreamingReply holds the streaming reply id and supplies the OnPartial callback
+                // handed to the model call, so chunks that arrive during the await reach that same reply.
+                var reply = new StreamingReply();
                 Document doc = Application.DocumentManager.MdiActiveDocument;
                 ed = doc?.Editor;
                 if (doc == null || ed == null)
@@ -41,12 +40,12 @@ namespace RaldaRix
                 _chat?.MarkLastUserMessageDelivered();
                 // The message text goes through Telemetry.Esc because it is spliced straight into
                 // a hand-built JSON string.
-                Telemetry.LogRaw(string.Concat(new string[] { "{\"ts\":\"", Telemetry.NowIso(), "\",\"session\":\"", Telemetry.SessionId, "\",\"event\":\"model_change\",\"model\":\"auto\",\"message\":\"", Telemetry.Esc(message), "\"}" }));
+                Telemetry.LogRaw("{\"ts\":\"" + Telemetry.NowIso() + "\",\"session\":\"" + Telemetry.SessionId + "\",\"event\":\"model_change\",\"model\":\"auto\",\"message\":\"" + Telemetry.Esc(message) + "\"}");
                 string model = "auto";
                 reply.streamingReplyId = BeginStreamingReply("Thinking");
                 try
                 {
-                    ModelReply result = await Ai.SendToFoundationalModelStreamAsync(message, model, new Action<string>(reply.ws), default(CancellationToken), CurrentTranscriptKey());
+                    ModelReply result = await Ai.SendToFoundationalModelStreamAsync(message, model, reply.OnPartial, default, CurrentTranscriptKey());
                     // An empty message counts as failure even when Success is true, so a blank
                     // reply never replaces the streaming placeholder.
                     if (!result.Success || string.IsNullOrEmpty(result.Message))
@@ -157,24 +156,24 @@ namespace RaldaRix
                     }
                     // Only the first path that exists is used; any other dropped files are
                     // ignored.
-                    string str = paths.FirstOrDefault(p => File.Exists(p));
-                    if (str == null)
+                    string filePath = paths.FirstOrDefault(p => File.Exists(p));
+                    if (filePath == null)
                     {
                         _chat?.AddBot("No valid files found.");
                         return;
                     }
-                    _lastImagePath = str;
-                    EnsureImageTurnPersisted(str);
-                    _chat?.AddBot(string.Concat("Received file: ", Path.GetFileName(str), ". Choose vectorize options."));
+                    _lastImagePath = filePath;
+                    EnsureImageTurnPersisted(filePath);
+                    _chat?.AddBot("Received file: " + Path.GetFileName(filePath) + ". Choose vectorize options.");
                     // Stores the path for the vectorize step that follows once the user picks
                     // options.
-                    _pendingFilePath = str;
+                    _pendingFilePath = filePath;
                     RunOnChatUi(() => _chat?.ShowVectorizeOptionsPanel());
                     ed.Regen();
                 }
                 catch (Exception exception)
                 {
-                    _chat?.AddBot(string.Concat("Import failed: ", exception.Message));
+                    _chat?.AddBot("Import failed: " + exception.Message);
                     try
                     {
                         ed?.WriteMessage(string.Format("\n[Lanretia] {0}", exception));
@@ -267,8 +266,8 @@ namespace RaldaRix
                 }
                 else
                 {
-                    string str = (CommandHandler.IsOfflineLikeException(apiError) ? "You are offline. Add Room Dimensions requires an internet connection." : "API call failed: " + apiError.Message);
-                    _chat?.AddBot(str);
+                    string failureMessage = (CommandHandler.IsOfflineLikeException(apiError) ? "You are offline. Add Room Dimensions requires an internet connection." : "API call failed: " + apiError.Message);
+                    _chat?.AddBot(failureMessage);
                     return;
                 }
             }
@@ -284,16 +283,12 @@ namespace RaldaRix
                 return;
             }
             _chat?.AddBot(string.Format("Received {0} dimensions for {1} rooms. Drawing...", response.Dimensions.Count, response.Rooms?.Count ?? 0));
-            // Locals are captured for the lambda that runs on the AutoCAD main thread.
-            double localTextHeight = textHeight;
-            string localUnitsSuffix = unitsSuffix;
-            ServerRoomDimensionsResponse localResponse = response;
             await AutoCadMainThread.RunAsync(() =>
             {
-                int num = DimensionPlacer.ApplyServerRoomDimensions(ed, db, localResponse.Dimensions, localTextHeight, localUnitsSuffix);
+                int placed = DimensionPlacer.ApplyServerRoomDimensions(ed, db, response.Dimensions, textHeight, unitsSuffix);
                 // A count of zero or less means nothing was drawn; no task is recorded and no time
                 // saved is logged.
-                if (num <= 0)
+                if (placed <= 0)
                 {
                     _chat?.AddBot("Dimensions were returned but could not be drawn. Check AutoCAD command line for details.");
                 }
@@ -304,8 +299,8 @@ namespace RaldaRix
                     // seconds, the reported figure is based on 600 and 45.
                     CommandHandler.RecordTimeSavedFromManualEstimate("add_room_dimensions", 600, roomDimSw.Elapsed.TotalSeconds);
                     UsageTracker.Instance.AddTask(1);
-                    _chat?.AddBot(string.Format("Added {0} room dimensions.", num));
-                    ed.WriteMessage(string.Format("\n[Lanretia] Added {0} room dimensions via cloud processing.", num));
+                    _chat?.AddBot(string.Format("Added {0} room dimensions.", placed));
+                    ed.WriteMessage(string.Format("\n[Lanretia] Added {0} room dimensions via cloud processing.", placed));
                 }
             }, "Add Room Dimensions").ConfigureAwait(false);
         }

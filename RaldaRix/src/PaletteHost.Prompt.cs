@@ -133,11 +133,11 @@ namespace RaldaRix
                             _chat?.AddBot("Vectorizing last dropped file.");
                             if (_lastImagePath != null)
                             {
-                                var modelTag_2 = _chat?.GetSelectedModel() ?? "lanretia_1_0";
+                                var vectorizeModelTag = _chat?.GetSelectedModel() ?? "lanretia_1_0";
                                 // Fixed values 0.6 and 0 are passed into the vectorize call, and
                                 // the model falls back to the default tag when no chat panel is
                                 // present.
-                                await VectorizeAndRenderAsync(_lastImagePath!, 0.6, GetCurrentLayerName(), 0, modelTag_2);
+                                await VectorizeAndRenderAsync(_lastImagePath!, 0.6, GetCurrentLayerName(), 0, vectorizeModelTag);
                             }
                         }
                         else
@@ -261,7 +261,7 @@ namespace RaldaRix
                         break;
                     case HelpIntent hi:
                         int helpStreamingReplyId = 0;
-                        var modelTag_help = ResolveSelectedModelTag(_chat?.GetSelectedModel() ?? "gpt_5");
+                        var helpModelTag = ResolveSelectedModelTag(_chat?.GetSelectedModel() ?? "gpt_5");
                         UsageTracker.Instance.AddQuery(1);
                         if (!IsOnline())
                         {
@@ -279,7 +279,7 @@ namespace RaldaRix
                             {
                                 var reply = await Ai.SendToFoundationalModelStreamAsync(
                                         helpQuestion,
-                                        modelTag_help,
+                                        helpModelTag,
                                         partial =>
                                         {
                                             if (!string.IsNullOrWhiteSpace(partial))

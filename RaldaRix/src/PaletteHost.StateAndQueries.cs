@@ -30,11 +30,11 @@ namespace RaldaRix
         /// One streamed reply of SendChatMessage: the id of its bubble, and the callback the model
         /// call hands each partial text to.
         /// </summary>
-        private sealed class bj
+        private sealed class StreamingReply
         {
             public int streamingReplyId = -1;
 
-            public void ws(string textSoFar)
+            public void OnPartial(string textSoFar)
             {
                 // Blank partials are dropped, as in OnPrompt, so the bubble never empties mid-stream.
                 if (!string.IsNullOrWhiteSpace(textSoFar))

@@ -898,9 +898,9 @@ namespace RaldaRix
                     return;
                 }
 
-                Func<Document?> beginFromMain =
+                Func<Document?> readActiveDocument =
                     () => Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
-                var active = AutoCadMainThread.Run(beginFromMain);
+                var active = AutoCadMainThread.Run(readActiveDocument);
 
                 if (active != null)
                 {
