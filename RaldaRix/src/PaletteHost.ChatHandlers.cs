@@ -373,7 +373,7 @@ namespace RaldaRix
         /// example, "create section plan" matches neither center line nor double line and opens the
         /// section panel.
         /// </summary>
-        private static async void Chat_OnModelChanged(string message, string selectedModel)
+        private static async void Chat_OnLanretiaSend(string message, string selectedModel)
         {
             var replyScope = EnterActiveReplyScope();
             try

@@ -255,7 +255,7 @@ namespace RaldaRix
             FeatureAccessService.NavigateToSubscribe = () => _chat?.ShowSubscribeTab();
 
             chat.OnSend += Chat_OnSend;
-            chat.OnModelChanged += Chat_OnModelChanged;
+            chat.OnLanretiaSend += Chat_OnLanretiaSend;
             chat.OnFilesDropped += HandleDroppedFiles;
 
             // Wire tab option handlers
@@ -378,7 +378,7 @@ namespace RaldaRix
                 _chat?.AddBot("Reading selection.");
                 // Reading the selection and prompting happen synchronously on the calling thread.
                 // Only building and serializing the payload is moved to the pool.
-                var snapshot = SelectionReader.ReadCurrentOrPrompt(ed, compactness: 0.5, gapPx: 3, hatchMaxAreaM2: 0);
+                var snapshot = SelectionReader.ReadCurrentOrPrompt(ed, splineTolerance: 0.5, gapPx: 3, hatchMaxAreaM2: 0);
                 var summary = SelectionSummary.FromSnapshot(snapshot);
 
                 if (!summary.Success)
@@ -434,7 +434,7 @@ namespace RaldaRix
 
             try
             {
-                var snapshot = SelectionReader.ReadCurrentOrPrompt(ed, compactness: 0.5, gapPx: 3, hatchMaxAreaM2: 0);
+                var snapshot = SelectionReader.ReadCurrentOrPrompt(ed, splineTolerance: 0.5, gapPx: 3, hatchMaxAreaM2: 0);
                 var summary = SelectionSummary.FromSnapshot(snapshot);
 
                 // Save debug JSON

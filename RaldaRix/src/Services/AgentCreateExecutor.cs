@@ -535,8 +535,8 @@ namespace RaldaRix.Services
         {
             try
             {
-                object app = doc.GetAcadDocument();
-                app.GetType().InvokeMember(methodName, BindingFlags.InvokeMethod, null, app, null);
+                object acadDoc = doc.GetAcadDocument();
+                acadDoc.GetType().InvokeMember(methodName, BindingFlags.InvokeMethod, null, acadDoc, null);
                 return true;
             }
             catch { return false; }

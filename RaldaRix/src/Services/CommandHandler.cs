@@ -1452,7 +1452,7 @@ namespace RaldaRix.Services
 
                 var localResult = result;
                 var localGeometry = geometry;
-                var localEffectiveThickness = exteriorThicknessMeters;
+                var localThicknessMeters = exteriorThicknessMeters;
                 // Drawing and the preference writes run through AutoCadMainThread because the
                 // awaits above use ConfigureAwait(false) and may resume off the AutoCAD thread.
                 // Values used inside are copied to locals first.
@@ -1489,7 +1489,7 @@ namespace RaldaRix.Services
                     UsageTracker.Instance.AddTask(1);
                     ed.WriteMessage("\n[Lanretia] Double-line plan created via API.");
                     ed.WriteMessage($"\n[Lanretia] Generated {written} entities on layer '{targetLayer}'");
-                    ed.WriteMessage($"\n[Lanretia] Manual pass thickness applied to all selected walls: {localEffectiveThickness:0.###}m");
+                    ed.WriteMessage($"\n[Lanretia] Manual pass thickness applied to all selected walls: {localThicknessMeters:0.###}m");
                     Report("Double line plan created successfully.");
 
                     if (localResult.Warnings != null && localResult.Warnings.Count > 0)

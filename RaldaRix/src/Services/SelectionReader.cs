@@ -14,12 +14,12 @@ namespace RaldaRix.Services
     {
         /// <summary>
         /// Takes the pick-first selection, else asks for one; nothing selected gives a snapshot
-        /// with no entities. compactness is the spline sampling tolerance (drawing units); gapPx
+        /// with no entities. splineTolerance is the spline sampling tolerance (drawing units); gapPx
         /// concerns raster previews, which this snapshot does not make. A hatch larger than
         /// hatchMaxAreaM2 square metres is skipped (0: no limit), as is an entity of a kind the
         /// serializers do not know; one that cannot be read counts as an error.
         /// </summary>
-        public static DwgSnapshot ReadCurrentOrPrompt(Editor ed, double compactness, int gapPx, double hatchMaxAreaM2)
+        public static DwgSnapshot ReadCurrentOrPrompt(Editor ed, double splineTolerance, int gapPx, double hatchMaxAreaM2)
         {
             var db = ed.Document.Database;
             var snapshot = new DwgSnapshot();
@@ -44,7 +44,7 @@ namespace RaldaRix.Services
                         var ent = (Entity)tr.GetObject(id, OpenMode.ForRead);
                         var dwg = ent is Hatch hatch && hatchMaxAreaM2 > 0 && hatch.Area * toMeters * toMeters > hatchMaxAreaM2
                             ? null
-                            : EntitySerializers.SerializeEntity(ent, compactness);
+                            : EntitySerializers.SerializeEntity(ent, splineTolerance);
                         if (dwg == null) snapshot.Meta.SkippedCount++;
                         else snapshot.Entities.Add(dwg);
                     }

@@ -376,7 +376,7 @@ namespace RaldaRix.Services
             if (template.Equals("Create Center line plan", StringComparison.OrdinalIgnoreCase))
             {
                 FeatureRunPreferences.LoadCenterLineSettings(
-                    out var existing,
+                    out var columnLayerSame,
                     out var columnLayer,
                     out var th,
                     out var geom,
@@ -386,7 +386,7 @@ namespace RaldaRix.Services
                     out var units,
                     out var incrementalDimensioning);
                 handlers.RunCenterLine?.Invoke(
-                    existing,
+                    columnLayerSame,
                     columnLayer,
                     th,
                     geom,

@@ -22,7 +22,7 @@ namespace RaldaRix.Ui
     {
         public event Action<string> OnSend;
         /// <summary>A message sent while the Lanretia model is picked, with that model's tag.</summary>
-        public event Action<string, string> OnModelChanged;
+        public event Action<string, string> OnLanretiaSend;
         public event Action<string[]> OnFilesDropped;
         public event Action<double, string, double> OnVectorizeOptionsChosen;
         public event Action<double, double, string, string, bool> OnDoubleLineOptionsChosen;
@@ -694,7 +694,7 @@ namespace RaldaRix.Ui
         }
 
         /// <summary>
-        /// Records the user's message in the chat shown, then hands it on: to OnModelChanged while
+        /// Records the user's message in the chat shown, then hands it on: to OnLanretiaSend while
         /// the Lanretia model is picked (its tools by keyword, then the drawing agent), otherwise to
         /// OnSend (tool captions, agent requests, an attached image, then the picked chat model).
         /// </summary>
@@ -709,7 +709,7 @@ namespace RaldaRix.Ui
                 // The first message names the tab.
                 RefreshTabs();
             }
-            if (lanretia) OnModelChanged?.Invoke(text, _model);
+            if (lanretia) OnLanretiaSend?.Invoke(text, _model);
             else OnSend?.Invoke(text);
         }
 
