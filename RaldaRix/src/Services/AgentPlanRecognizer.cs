@@ -170,11 +170,11 @@ namespace RaldaRix.Services
                 if (hi >= lo)
                 {
                     // The longer side of the box is used, not the true diagonal.
-                    double diagonal = Math.Max(hi - lo, hiY - loY);
+                    double longSide = Math.Max(hi - lo, hiY - loY);
                     for (int index = before; index < segs.Count; index++)
-                        if (segs[index].BlockLong <= 0 || diagonal < segs[index].BlockLong)
+                        if (segs[index].BlockLong <= 0 || longSide < segs[index].BlockLong)
                         {
-                            segs[index].BlockLong = diagonal;
+                            segs[index].BlockLong = longSide;
                             segs[index].BlockCurves = curves;
                         }
                 }
@@ -332,9 +332,9 @@ namespace RaldaRix.Services
                     double ml = Math.Sqrt(mx * mx + my * my);
                     // For a half circle the two vectors cancel, so only the endpoints are tested.
                     if (ml < 1e-9) return Inside(seg.AX, seg.AY) || Inside(seg.BX, seg.BY);
-                    double mid = seg.Sweep > 180 ? -1 : 1;
-                    double mxp = seg.CX + mid * mx / ml * seg.Radius;
-                    double myp = seg.CY + mid * my / ml * seg.Radius;
+                    double side = seg.Sweep > 180 ? -1 : 1;
+                    double mxp = seg.CX + side * mx / ml * seg.Radius;
+                    double myp = seg.CY + side * my / ml * seg.Radius;
                     return Inside(mxp, myp) || Inside(seg.AX, seg.AY) || Inside(seg.BX, seg.BY);
                 }
                 case SegKind.Circle:
@@ -546,21 +546,21 @@ namespace RaldaRix.Services
         {
             // Lines only, long, none of the furniture/fixture signals, and
             // not a decor/fixture layer once the drawing has real wall layers.
-            var shorts = segs.Where(s => s.Kind == SegKind.Line && s.Width <= 0
+            var longLines = segs.Where(s => s.Kind == SegKind.Line && s.Width <= 0
                 && Mm(db, s.Size) >= 200 && !IsFurnitureShape(db, s) && !InSmallBlock(db, s)).ToList();
-            int walledLayers = shorts.Count(item => IsWallLayer(item.Layer));
+            int wallLayerLineCount = longLines.Count(item => IsWallLayer(item.Layer));
             // Once 20 or more long lines sit on wall layers, lines on decor, fixture or annotation
             // layers are excluded from walls.
-            if (walledLayers >= 20)
-                shorts = shorts.Where(item => IsWallLayer(item.Layer) || !IsNonWallLayer(item.Layer)).ToList();
+            if (wallLayerLineCount >= 20)
+                longLines = longLines.Where(item => IsWallLayer(item.Layer) || !IsNonWallLayer(item.Layer)).ToList();
 
             // Collect every parallel pair inside the masonry distance first,
             // then assign lines to pairs by longest overlap.
             var candidates = new List<(int a, int b, double overlap, double mm, double ratio)>();
-            for (int i = 0; i < shorts.Count; i++)
-                for (int j = i + 1; j < shorts.Count; j++)
+            for (int i = 0; i < longLines.Count; i++)
+                for (int j = i + 1; j < longLines.Count; j++)
                 {
-                    if (!TryWallPair(db, shorts[i], shorts[j], out var overlap, out var mm, out var ratio))
+                    if (!TryWallPair(db, longLines[i], longLines[j], out var overlap, out var mm, out var ratio))
                         continue;
                     candidates.Add((i, j, overlap, mm, ratio));
                 }
@@ -588,7 +588,7 @@ namespace RaldaRix.Services
                 int attach = placed.Contains(c.a) ? (placed.Contains(c.b) ? -1 : c.b) : c.a;
                 if (attach < 0) continue;
                 // These extra pairings need both lines on the same layer.
-                if (!string.Equals(shorts[c.a].Layer, shorts[c.b].Layer, StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(longLines[c.a].Layer, longLines[c.b].Layer, StringComparison.OrdinalIgnoreCase))
                     continue;
                 placed.Add(attach);
                 accepted.Add(c);
@@ -596,7 +596,7 @@ namespace RaldaRix.Services
 
             foreach (var c in accepted)
             {
-                var a = shorts[c.a]; var b = shorts[c.b];
+                var a = longLines[c.a]; var b = longLines[c.b];
                 OverlapCenterline(a, b, out double ax, out double ay, out double bx, out double by);
                 var handles = new List<string>();
                 AddHandle(handles, a.Handle);
@@ -812,13 +812,13 @@ namespace RaldaRix.Services
                 double hostOffset = double.MaxValue;
                 foreach (var wall in walls)
                 {
-                    double thick = wall.ThicknessDrawing * 0.5;
-                    if (thick <= 0 || !Parallel(wall.CenterStart, wall.CenterEnd, bar)) continue;
+                    double halfThick = wall.ThicknessDrawing * 0.5;
+                    if (halfThick <= 0 || !Parallel(wall.CenterStart, wall.CenterEnd, bar)) continue;
                     double pa = DistanceToSegment(wall.CenterStart, wall.CenterEnd, bar.AX, bar.AY);
                     double pb = DistanceToSegment(wall.CenterStart, wall.CenterEnd, bar.BX, bar.BY);
                     // Both bar ends must lie within 1.15 half-thicknesses of the wall centreline.
                     // For a 240 mm wall that is 138 mm.
-                    if (pa > thick * 1.15 || pb > thick * 1.15) continue;
+                    if (pa > halfThick * 1.15 || pb > halfThick * 1.15) continue;
                     if (pa + pb < hostOffset) { host = wall; hostOffset = pa + pb; }
                 }
                 // With no host wall, the bar must be boxed in by parallel faces on both sides.
@@ -827,15 +827,15 @@ namespace RaldaRix.Services
                 if (results.Concat(existing).Any(item => item.Kind == "window" && Dist(item.CenterX, item.CenterY, midX, midY) < bar.Size * 0.4))
                     continue;
                 // Without a host, a 300 mm depth is assumed when sizing the end reach.
-                double thickM = host != null ? host.ThicknessDrawing : DrawingFromMm(db, 300);
+                double hostThickness = host != null ? host.ThicknessDrawing : DrawingFromMm(db, 300);
                 // With a 240 mm wall and a 1500 mm bar, the reach is max(180, 90) = 180.
-                double reach = Math.Max(thickM * 0.75, bar.Size * 0.06);
+                double reach = Math.Max(hostThickness * 0.75, bar.Size * 0.06);
                 var handles = new List<string> { bar.Handle };
                 foreach (var seg in plain)
                 {
                     if (wallHandles.Contains(seg.Handle)) continue;
                     if (taken.Contains(seg.Handle) || Parallel(bar, seg)) continue;
-                    if (seg.Size > thickM * 1.5) continue;
+                    if (seg.Size > hostThickness * 1.5) continue;
                     double mx = (seg.AX + seg.BX) * 0.5, my = (seg.AY + seg.BY) * 0.5;
                     if (Dist(mx, my, bar.AX, bar.AY) <= reach || Dist(mx, my, bar.BX, bar.BY) <= reach)
                         handles.Add(seg.Handle);
@@ -940,10 +940,10 @@ namespace RaldaRix.Services
             double my = arc.AY - arc.CY + (arc.BY - arc.CY);
             double ml = Math.Sqrt(mx * mx + my * my);
             if (ml < 1e-9) { x = arc.CX; y = arc.CY; return; }
-            double mid = arc.Sweep > 180 ? -1 : 1;
+            double side = arc.Sweep > 180 ? -1 : 1;
             // A point 0.6 radius from the center toward the arc's middle.
-            x = arc.CX + mid * mx / ml * arc.Radius * 0.6;
-            y = arc.CY + mid * my / ml * arc.Radius * 0.6;
+            x = arc.CX + side * mx / ml * arc.Radius * 0.6;
+            y = arc.CY + side * my / ml * arc.Radius * 0.6;
         }
 
         /// <summary>Leaf segment handles: lines hinged at the swing that end near the arc's corners.</summary>
@@ -1500,12 +1500,12 @@ namespace RaldaRix.Services
         }
 
         private static bool Parallel(Seg a, Seg b) =>
-            AngleDeg(a.BX - a.AX, a.BY - a.AY, b.BX - b.AX, b.BY - b.AY);
+            WithinParallelTolerance(a.BX - a.AX, a.BY - a.AY, b.BX - b.AX, b.BY - b.AY);
 
         private static bool Parallel(Point3d start, Point3d end, Seg line) =>
-            AngleDeg(end.X - start.X, end.Y - start.Y, line.BX - line.AX, line.BY - line.AY);
+            WithinParallelTolerance(end.X - start.X, end.Y - start.Y, line.BX - line.AX, line.BY - line.AY);
 
-        private static bool AngleDeg(double ax, double ay, double bx, double by)
+        private static bool WithinParallelTolerance(double ax, double ay, double bx, double by)
         {
             double a = Math.Sqrt(ax * ax + ay * ay), b = Math.Sqrt(bx * bx + by * by);
             if (a < 1e-9 || b < 1e-9) return false;
@@ -1525,8 +1525,8 @@ namespace RaldaRix.Services
 
         private static double PerpDistance(Seg line, double x, double y)
         {
-            double width = Math.Max(line.Size, 1e-9);
-            double nx = (line.BX - line.AX) / width, ny = (line.BY - line.AY) / width;
+            double length = Math.Max(line.Size, 1e-9);
+            double nx = (line.BX - line.AX) / length, ny = (line.BY - line.AY) / length;
             double vx = x - line.AX, vy = y - line.AY;
             // This is the distance to the infinite line through the segment, not to the segment
             // itself.
@@ -1558,8 +1558,8 @@ namespace RaldaRix.Services
             double size = longSeg.Size;
             if (size < 1e-9) { Centerline(a, b, out x0, out y0, out x1, out y1); return; }
             double ux = (longSeg.BX - longSeg.AX) / size, uy = (longSeg.BY - longSeg.AY) / size;
-            double ClampA(double x, double y) => (x - longSeg.AX) * ux + (y - longSeg.AY) * uy;
-            double p0 = ClampA(shortSeg.AX, shortSeg.AY), p1 = ClampA(shortSeg.BX, shortSeg.BY);
+            double ProjectOnLong(double x, double y) => (x - longSeg.AX) * ux + (y - longSeg.AY) * uy;
+            double p0 = ProjectOnLong(shortSeg.AX, shortSeg.AY), p1 = ProjectOnLong(shortSeg.BX, shortSeg.BY);
             // The shorter line's span is clamped to the longer line, from 0 to its length.
             double lo = Math.Max(0, Math.Min(p0, p1)), hi = Math.Min(size, Math.Max(p0, p1));
             if (hi - lo < 1e-9) { Centerline(a, b, out x0, out y0, out x1, out y1); return; }
@@ -1640,22 +1640,22 @@ namespace RaldaRix.Services
             // Each directed edge is walked once, keyed by edge and start node.
             var used = new HashSet<string>();
             for (int e = 0; e < undirected.Count; e++)
-                foreach (int dir in new[] { undirected[e].u, undirected[e].v })
+                foreach (int startNode in new[] { undirected[e].u, undirected[e].v })
                 {
                     // Each undirected edge gives two directed starts, keyed "edge:start node".
                     // Once a directed edge is used by one face, no other walk may start from it.
-                    string startKey = e + ":" + dir;
+                    string startKey = e + ":" + startNode;
                     if (!used.Add(startKey)) continue;
-                    int from = dir == undirected[e].u ? undirected[e].v : undirected[e].u;
-                    var path = new List<Point2d> { nodes[dir] };
-                    int curEdge = e, curNode = dir, nextNode = from;
+                    int from = startNode == undirected[e].u ? undirected[e].v : undirected[e].u;
+                    var path = new List<Point2d> { nodes[startNode] };
+                    int curEdge = e, curNode = startNode, nextNode = from;
                     bool closed = false;
                     // A face can use each edge at most once, so a walk longer than the edge count
                     // plus two cannot close and is abandoned.
                     for (int guard = 0; guard < undirected.Count + 2; guard++)
                     {
                         path.Add(nodes[nextNode]);
-                        if (nextNode == dir && guard > 0) { closed = true; break; }
+                        if (nextNode == startNode && guard > 0) { closed = true; break; }
                         var ring = adjacency[nextNode];
                         int idx = -1;
                         for (int r = 0; r < ring.Count; r++)

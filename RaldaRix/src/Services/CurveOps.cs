@@ -873,8 +873,8 @@ namespace RaldaRix.Services
 
                         // A crossing near an end of a line does not split that line. Only a line
                         // crossed through its middle is cut.
-                        bool midIi = ti > endpointParam && ti < 1.0 - endpointParam;
-                        bool midJj = tj > endpointParam && tj < 1.0 - endpointParam;
+                        bool firstCrossedMid = ti > endpointParam && ti < 1.0 - endpointParam;
+                        bool secondCrossedMid = tj > endpointParam && tj < 1.0 - endpointParam;
                         Point3d q = PointOnSegmentAtParameter(first, ti);
                         Point3d r = PointOnSegmentAtParameter(second, tj);
                         // The split point is the average of the two clamped points on the
@@ -884,17 +884,17 @@ namespace RaldaRix.Services
                             (q.Y + r.Y) * 0.5,
                             (q.Z + r.Z) * 0.5);
 
-                        if (midIi && midJj)
+                        if (firstCrossedMid && secondCrossedMid)
                         {
                             bool a = TrySplitLineAtPoint(lines, i, mid, minSegLen);
                             bool b = TrySplitLineAtPoint(lines, j, mid, minSegLen);
                             changed = a || b;
                         }
-                        else if (midIi)
+                        else if (firstCrossedMid)
                         {
                             changed = TrySplitLineAtPoint(lines, i, mid, minSegLen);
                         }
-                        else if (midJj)
+                        else if (secondCrossedMid)
                         {
                             changed = TrySplitLineAtPoint(lines, j, mid, minSegLen);
                         }

@@ -152,8 +152,8 @@ namespace RaldaRix.Services
                 Vector3d perp = new Vector3d(-dir.Y, dir.X, 0.0);
                 // Signed distance from the chord midpoint to the centre along the left normal.
                 // With chord 2 and bulge 1 (a semicircle) it is 0, so the centre is the midpoint.
-                double sag = chordLength * (1.0 - bulge * bulge) / (4.0 * bulge);
-                Point3d center = mid + perp * sag;
+                double centerOffset = chordLength * (1.0 - bulge * bulge) / (4.0 * bulge);
+                Point3d center = mid + perp * centerOffset;
                 double radius = center.DistanceTo(startPoint);
                 if (radius < 1e-9 || double.IsNaN(radius) || double.IsInfinity(radius))
                 {

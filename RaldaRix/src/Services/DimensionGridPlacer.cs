@@ -538,7 +538,7 @@ namespace RaldaRix.Services
             // This value is passed as the textHeight argument of both the build and draw steps, so
             // the annotation text and boxes are sized from it rather than from the caller's text
             // height.
-            double placementExtraSpacing = Math.Max(textHeight * 0.75, 0.8);
+            double annotationTextHeight = Math.Max(textHeight * 0.75, 0.8);
 
             var verticalPlacements = BuildAnnotationPlacements(
                 tr,
@@ -551,7 +551,7 @@ namespace RaldaRix.Services
                     double distance = axis - ctx.StartFaceX;
                     return BuildVerticalAnnotationContent(ctx, axis, distance);
                 },
-                placementExtraSpacing,
+                annotationTextHeight,
                 AnnotationBoxPlacement.AboveGridTop);
 
             DrawAnnotationPlacements(
@@ -560,7 +560,7 @@ namespace RaldaRix.Services
                 db,
                 layerId,
                 verticalPlacements,
-                placementExtraSpacing,
+                annotationTextHeight,
                 AnnotationBoxPlacement.AboveGridTop,
                 layout);
 
@@ -575,7 +575,7 @@ namespace RaldaRix.Services
                     double distance = axis - ctx.StartFaceY;
                     return BuildHorizontalAnnotationContent(ctx, axis, distance);
                 },
-                placementExtraSpacing,
+                annotationTextHeight,
                 AnnotationBoxPlacement.RightOfGridEnd);
 
             DrawAnnotationPlacements(
@@ -584,7 +584,7 @@ namespace RaldaRix.Services
                 db,
                 layerId,
                 horizontalPlacements,
-                placementExtraSpacing,
+                annotationTextHeight,
                 AnnotationBoxPlacement.RightOfGridEnd,
                 layout);
         }
@@ -734,8 +734,8 @@ namespace RaldaRix.Services
         {
             if (placements.Count == 0) return;
 
-            double editGap = textHeight * 0.4;
-            bool usesWidthForAxisSpacing = boxPlacement == AnnotationBoxPlacement.RightOfGridEnd;
+            double stackGap = textHeight * 0.4;
+            bool usesHeightForAxisSpacing = boxPlacement == AnnotationBoxPlacement.RightOfGridEnd;
 
             placements[0].StackLevel = 0;
             placements[0].StackOffset = 0;
@@ -748,21 +748,21 @@ namespace RaldaRix.Services
                 // Boxes placed to the right sit on horizontal lines, so their height measures
                 // crowding along the axis and their width is the stacking depth. Boxes placed
                 // above use the reverse.
-                double previousExtent = usesWidthForAxisSpacing
+                double previousExtent = usesHeightForAxisSpacing
                     ? previous.BoxHeight
                     : previous.BoxWidth;
-                double currentExtent = usesWidthForAxisSpacing
+                double currentExtent = usesHeightForAxisSpacing
                     ? current.BoxHeight
                     : current.BoxWidth;
                 double minMiddleGap = (previousExtent + currentExtent) * 0.5 + textHeight * 0.3;
 
                 if (axisDistance < minMiddleGap)
                 {
-                    double previousDepth = usesWidthForAxisSpacing
+                    double previousDepth = usesHeightForAxisSpacing
                         ? previous.BoxWidth
                         : previous.BoxHeight;
                     current.StackLevel = previous.StackLevel + 1;
-                    current.StackOffset = previous.StackOffset + previousDepth + editGap;
+                    current.StackOffset = previous.StackOffset + previousDepth + stackGap;
                 }
                 else
                 {

@@ -237,7 +237,7 @@ namespace RaldaRix.Services
                 scaledOffset = Math.Min(scaledOffset, Math.Max(0.10, maxReasonableOffset));
 
                 // Example: an offset of 0.5 gives a taper offset of 0.6.
-                double limitedOffset = scaledOffset * 1.20;  // outward offset = scaledOffset + 20%
+                double taperOffset = scaledOffset * 1.20;  // outward offset = scaledOffset + 20%
 
                 // Perpendiculars of the X and Y axis spans
                 var xOutwardNormal = new Vector3d(-xAxis.Direction.Y, xAxis.Direction.X, 0.0).GetNormal();  // Perpendicular to X axis
@@ -294,9 +294,9 @@ namespace RaldaRix.Services
                     && IsSignificantTaper(yStartSpan.Length, yEndSpan.Length, textHeight))
                 {
                     placed |= AppendDimensionAtPoint(tr, ms, yStartSpan, textHeight, unitsSuffix, dimLayerId, dimStyleId,
-                        GetOutwardOffsetPoint(yStartSpan, center, yAxisDirection, limitedOffset));
+                        GetOutwardOffsetPoint(yStartSpan, center, yAxisDirection, taperOffset));
                     placed |= AppendDimensionAtPoint(tr, ms, yEndSpan, textHeight, unitsSuffix, dimLayerId, dimStyleId,
-                        GetOutwardOffsetPoint(yEndSpan, center, yAxisDirection, limitedOffset));
+                        GetOutwardOffsetPoint(yEndSpan, center, yAxisDirection, taperOffset));
                 }
                 else
                 {
@@ -311,9 +311,9 @@ namespace RaldaRix.Services
                 if (xTaper)
                 {
                     placed |= AppendDimensionAtPoint(tr, ms, xStartSpan, textHeight, unitsSuffix, dimLayerId, dimStyleId,
-                        GetOutwardOffsetPoint(xStartSpan, center, xAxisDirection, limitedOffset));
+                        GetOutwardOffsetPoint(xStartSpan, center, xAxisDirection, taperOffset));
                     placed |= AppendDimensionAtPoint(tr, ms, xEndSpan, textHeight, unitsSuffix, dimLayerId, dimStyleId,
-                        GetOutwardOffsetPoint(xEndSpan, center, xAxisDirection, limitedOffset));
+                        GetOutwardOffsetPoint(xEndSpan, center, xAxisDirection, taperOffset));
                 }
                 else
                 {
@@ -345,21 +345,21 @@ namespace RaldaRix.Services
             var xAxis = new Vector3d(cos, sin, 0.0).GetNormal();
             var yAxis = new Vector3d(-sin, cos, 0.0).GetNormal();
 
-            var maxExtent = boundary.Bounds;
-            var maxDim = maxExtent.HasValue
-                ? Math.Max(maxExtent.Value.MaxPoint.X - maxExtent.Value.MinPoint.X,
-                           maxExtent.Value.MaxPoint.Y - maxExtent.Value.MinPoint.Y) * 1.2
+            var bounds = boundary.Bounds;
+            var maxSearchRadius = bounds.HasValue
+                ? Math.Max(bounds.Value.MaxPoint.X - bounds.Value.MinPoint.X,
+                           bounds.Value.MaxPoint.Y - bounds.Value.MinPoint.Y) * 1.2
                 : 100.0;
 
             DimensionSpan xSpan;
-            if (!TryBuildCenterSpanFromWalls(index, center, xAxis, maxDim, out xSpan)
+            if (!TryBuildCenterSpanFromWalls(index, center, xAxis, maxSearchRadius, out xSpan)
                 && !TryBuildCenterSpan(boundary, center, xAxis, out xSpan))
             {
                 xSpan = new DimensionSpan();
             }
 
             DimensionSpan ySpan;
-            if (!TryBuildCenterSpanFromWalls(index, center, yAxis, maxDim, out ySpan)
+            if (!TryBuildCenterSpanFromWalls(index, center, yAxis, maxSearchRadius, out ySpan)
                 && !TryBuildCenterSpan(boundary, center, yAxis, out ySpan))
             {
                 ySpan = new DimensionSpan();
@@ -699,8 +699,8 @@ namespace RaldaRix.Services
                 var spanMid = new Point3d((span.Start.X + span.End.X) * 0.5, (span.Start.Y + span.End.Y) * 0.5, 0.0);
                 // (-Y, X) is the left normal of the span direction. Inside negates the offset to
                 // flip to the right side.
-                var outwardAxis = new Vector3d(-span.Direction.Y, span.Direction.X, 0.0) * (inside ? -offset : offset);
-                var dimLinePoint = spanMid + outwardAxis;
+                var offsetVector = new Vector3d(-span.Direction.Y, span.Direction.X, 0.0) * (inside ? -offset : offset);
+                var dimLinePoint = spanMid + offsetVector;
 
                 dim.XLine1Point = span.Start;
                 dim.XLine2Point = span.End;

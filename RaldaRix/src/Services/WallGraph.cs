@@ -636,24 +636,24 @@ namespace RaldaRix.Services
                     // Such a loop edge is rewritten to zero length.
                     if (node1 >= node2)  // Reverse order to ensure ascending node IDs.
                     {
-                        var t1 = Nodes[node2].Position;
-                        var t2 = Nodes[node1].Position;
+                        var startPosition = Nodes[node2].Position;
+                        var endPosition = Nodes[node1].Position;
                         
                         if (edge.Geometry is Line line)
                         {
-                            line.StartPoint = t1;
-                            line.EndPoint = t2;
+                            line.StartPoint = startPosition;
+                            line.EndPoint = endPosition;
                         }
                         else
                         {
                             // A non-Line geometry is disposed and replaced by a straight Line
                             // between the nodes.
                             edge.Geometry?.Dispose();
-                            edge.Geometry = new Line(t1, t2);
+                            edge.Geometry = new Line(startPosition, endPosition);
                         }
                         
-                        edge.StartPoint = t1;
-                        edge.EndPoint = t2;
+                        edge.StartPoint = startPosition;
+                        edge.EndPoint = endPosition;
                         
                         // Swap the node references as well.
                         edge.ConnectedNodeIds[0] = node2;
@@ -669,16 +669,16 @@ namespace RaldaRix.Services
                 {
                     int node1 = edge.ConnectedNodeIds[0];
                     int node2 = edge.ConnectedNodeIds[1];
-                    var t1 = Nodes[node1].Position;
-                    var t2 = Nodes[node2].Position;
+                    var startPosition = Nodes[node1].Position;
+                    var endPosition = Nodes[node2].Position;
                     
-                    edge.StartPoint = t1;
-                    edge.EndPoint = t2;
+                    edge.StartPoint = startPosition;
+                    edge.EndPoint = endPosition;
                     
                     if (edge.Geometry is Line line)
                     {
-                        line.StartPoint = t1;
-                        line.EndPoint = t2;
+                        line.StartPoint = startPosition;
+                        line.EndPoint = endPosition;
                     }
                 }
             }

@@ -30,11 +30,11 @@ namespace RaldaRix.Services
                 int b = edge.ConnectedNodeIds[1];
                 // The lower-id node is the anchor, which makes the choice of moved node
                 // deterministic.
-                int nodeSnap = Math.Min(a, b);
-                int nodeKeep = Math.Max(a, b);
+                int anchorNode = Math.Min(a, b);
+                int movedNode = Math.Max(a, b);
 
-                var ps = graph.Nodes[nodeSnap].Position;
-                var dirVec = graph.Nodes[nodeKeep].Position - ps;
+                var ps = graph.Nodes[anchorNode].Position;
+                var dirVec = graph.Nodes[movedNode].Position - ps;
                 if (dirVec.Length < 1e-9)
                     continue;
 
@@ -51,7 +51,7 @@ namespace RaldaRix.Services
                     ps.Y + len * Math.Sin(snapped),
                     ps.Z);
 
-                MoveNodeTo(graph, nodeKeep, newPos);
+                MoveNodeTo(graph, movedNode, newPos);
             }
 
             // Final pass that pulls every edge's stored endpoints and Line geometry back in line
