@@ -294,7 +294,7 @@ namespace RaldaRix
         {
             try
             {
-                if (doc == (Document)null) return;
+                if (doc == null) return;
                 doc.CommandWillStart -= OnCommandWillStart;
                 doc.CommandEnded -= OnCommandEnded;
                 doc.CommandCancelled -= OnCommandCancelled;
@@ -304,7 +304,7 @@ namespace RaldaRix
 
         private static void TryUnhookDocument(Document doc)
         {
-            if (doc == (Document)null) return;
+            if (doc == null) return;
 
             var key = doc.GetHashCode();
             if (_hookedDocs.TryRemove(key, out var existing))

@@ -285,7 +285,7 @@ namespace RaldaRix
         {
             var pre = _preSpecified;
             _preSpecified = null;
-            return pre != null && pre.Value.Text == text ? pre.Value.Kind : (RaldaRix.Services.AgentTaskKind?)null;
+            return pre != null && pre.Value.Text == text ? pre.Value.Kind : null;
         }
     }
 }

@@ -131,15 +131,14 @@ namespace RaldaRix
                 // The button is matched by its command parameter, not its text, because the text
                 // is what this method rewrites.
                 var button = panel?.Source?.Items != null
-                    ? panel.Source.Items.OfType<RibbonButton>().FirstOrDefault(b => (b as RibbonButton)?.CommandParameter as string == ChatCommand)
+                    ? panel.Source.Items.OfType<RibbonButton>().FirstOrDefault(b => b.CommandParameter as string == ChatCommand)
                     : null;
                 if (button != null)
                 {
-                    var b = (RibbonButton)button;
                     // A possessive name such as "Sam's" becomes "Sam's AI Employee"; otherwise
                     // "Milo" becomes "Milo (SybeVik)". A null name throws here and is swallowed,
                     // leaving the label unchanged.
-                    b.Text = name.EndsWith("'s", StringComparison.Ordinal) ? name + " AI Employee" : name + " (SybeVik)";
+                    button.Text = name.EndsWith("'s", StringComparison.Ordinal) ? name + " AI Employee" : name + " (SybeVik)";
                 }
             }
             catch { }

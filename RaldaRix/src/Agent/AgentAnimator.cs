@@ -47,7 +47,6 @@ namespace RaldaRix.Agent
         {
             try
             {
-                var wa = SystemParameters.WorkArea;
                 // The overlay covers the whole primary screen, so PercentToScreen coordinates map
                 // directly to canvas coordinates.
                 ov.Left = 0; ov.Top = 0; ov.Width = SystemParameters.PrimaryScreenWidth; ov.Height = SystemParameters.PrimaryScreenHeight;

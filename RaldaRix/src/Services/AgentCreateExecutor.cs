@@ -383,8 +383,7 @@ namespace RaldaRix.Services
             AgentPlanElement host = FindHost(scene, action.HostId, null);
             if (host != null)
             {
-                Point3d derived = host.CenterStart;
-                if (derived.DistanceTo(host.CenterEnd) > 1e-6) return host.CenterEnd;
+                if (host.CenterStart.DistanceTo(host.CenterEnd) > 1e-6) return host.CenterEnd;
             }
             foreach (AgentSceneEntity candidate in scene.Selection ?? new List<AgentSceneEntity>())
             {

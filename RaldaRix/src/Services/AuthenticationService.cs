@@ -1062,9 +1062,7 @@ namespace RaldaRix.Services
                     throw new InvalidOperationException(signup ? "Invalid response from sign-up service." : "Invalid response from sign-in service.");
                 }
 
-                var sessionId = startResponse.SessionId;
-                var redirectUrl = startResponse.RedirectUrl;
-                return (sessionId, redirectUrl);
+                return (startResponse.SessionId, startResponse.RedirectUrl);
             }
         }
 

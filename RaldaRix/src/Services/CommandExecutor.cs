@@ -236,7 +236,7 @@ namespace RaldaRix.Services
                 // don't overlap.
                 await Task.Delay(500); // Let zoom settle
                 CursorSimulator.Run(input.Skip(2).ToArray());
-                return $"Cleanup completed (cursor-simulated).";
+                return "Cleanup completed (cursor-simulated).";
             }
             catch (System.Exception ex) { return $"Cleanup failed: {ex.Message}"; }
         }

@@ -1051,7 +1051,6 @@ namespace RaldaRix.Services
                 ed.WriteMessage($"\n[Lanretia] Error: {ex.Message}");
                 Report($"Center line failed: {ex.Message}");
             }
-            await Task.CompletedTask;
         }
 
         private static bool LayerExists(Database db, string layerName)

@@ -148,7 +148,7 @@ namespace RaldaRix.Services
             IList<Curve> original,
             IReadOnlyList<Line> currentLines)
         {
-            List<Curve> nonLines = original.Where(c => !(c is Line)).Cast<Curve>().ToList();
+            List<Curve> nonLines = original.Where(c => !(c is Line)).ToList();
             List<Curve> result = new List<Curve>(nonLines.Count + currentLines.Count);
             result.AddRange(nonLines);
             foreach (Line line in currentLines)

@@ -170,9 +170,7 @@ namespace RaldaRix.Services
                                 {
                                     // "<>" is the AutoCAD placeholder for the measured value, so a
                                     // suffix of " m" displays as, for example, "4.20 m".
-                                    var composedText = "<>";
-                                    composedText += suffix;
-                                    dim.DimensionText = composedText;
+                                    dim.DimensionText = "<>" + suffix;
                                 }
 
                                 ms.AppendEntity(dim);
@@ -629,17 +627,16 @@ namespace RaldaRix.Services
         {
             rayDistance = double.MaxValue;
 
-            var rayDir = rayDirection;
             var segDir = segEnd - segStart;
             var diff = segStart - rayOrigin;
 
-            var denom = Cross2D(rayDir, segDir);
+            var denom = Cross2D(rayDirection, segDir);
             // A parallel or zero-length segment has no single crossing point and is treated as a
             // miss.
             if (Math.Abs(denom) < 1e-9) return false;
 
             var t = Cross2D(diff, segDir) / denom; // parameter on ray
-            var u = Cross2D(diff, rayDir) / denom; // parameter on segment
+            var u = Cross2D(diff, rayDirection) / denom; // parameter on segment
 
             // t must be strictly positive, so a segment passing through the origin is not a hit at
             // distance 0. The tolerance on u counts the segment's endpoints as hits.
@@ -716,9 +713,7 @@ namespace RaldaRix.Services
                 // by mm.
                 if (!string.IsNullOrEmpty(unitsSuffix))
                 {
-                    var composedText = "<>";
-                    composedText += unitsSuffix;
-                    dim.DimensionText = composedText;
+                    dim.DimensionText = "<>" + unitsSuffix;
                 }
 
                 return dim;

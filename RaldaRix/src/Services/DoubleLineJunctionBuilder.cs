@@ -119,8 +119,7 @@ namespace RaldaRix.Services
 
             foreach (var key in map.Keys.ToList())
             {
-                int nodeId = key;
-                var p = graph.Nodes[nodeId].Position;
+                var p = graph.Nodes[key].Position;
                 var list = map[key];
                 // Sorts neighbours by direction angle in (-π, π], which gives the
                 // counter-clockwise order the corner pairing relies on.

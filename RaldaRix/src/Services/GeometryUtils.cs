@@ -308,7 +308,7 @@ namespace RaldaRix.Services
                             // ACI colours set the index; true colours set R, G and B.
                             if (entityColor.IsByAci)
                             {
-                                colorInfo.Aci = (int)entityColor.ColorIndex;
+                                colorInfo.Aci = entityColor.ColorIndex;
                             }
                             else
                             {
@@ -354,7 +354,7 @@ namespace RaldaRix.Services
                 var lw = entity.LineWeight;
                 // The enum value is passed through unscaled, so LineWeight035 becomes 35; special
                 // values such as ByLayer come out negative.
-                return (double)(int)lw;
+                return (int)lw;
             }
             catch
             {

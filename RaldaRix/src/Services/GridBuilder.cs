@@ -292,9 +292,7 @@ namespace RaldaRix.Services
                 double avgSize = (avgWidth + avgHeight) / 2.0;
                 // Worked number: a text height of 0.3 and an average size of 0.5 give max(0.9,
                 // 0.5) = 0.9.
-                double margin = Math.Max(3.0 * textHeight, avgSize);
-
-                return margin;
+                return Math.Max(3.0 * textHeight, avgSize);
             }
             catch
             {

@@ -123,14 +123,12 @@ namespace RaldaRix.Services
                     }
 
                     transaction.Commit();
-                    bool hasOverlap = overlapCount > 0;
-                    
                     if (overlapCount > 0)
                     {
                         ed.WriteMessage($"\n[Lanretia] Found {overlapCount} overlapping entities out of {entityCount} checked");
                     }
 
-                    return hasOverlap;
+                    return overlapCount > 0;
                 }
             }
             catch (Exception ex)

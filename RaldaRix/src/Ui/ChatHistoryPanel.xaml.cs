@@ -425,7 +425,7 @@ namespace RaldaRix.Ui
                 // reset to transparent.
                 _rows[i].Background = i == index
                     ? new SolidColorBrush(Color.FromRgb(232, 243, 255))
-                    : (Brush)Brushes.Transparent;
+                    : Brushes.Transparent;
             }
 
             // Follow the highlight so arrow navigation keeps it on screen.
