@@ -56,7 +56,7 @@ namespace RaldaRix.Services
             // the Take happens after sorting, so with more than 400 elements the lower-ranked
             // kinds are the ones dropped. A null Id sorts as an empty string.
             foreach (var e in System.Linq.Enumerable.Take(
-                System.Linq.Enumerable.OrderBy(Elements ?? new System.Collections.Generic.List<AgentPlanElement>(), el => ElementRank(el.Kind)).ThenBy(el => el.Id ?? ""), 400))
+                System.Linq.Enumerable.OrderBy(Elements ?? new System.Collections.Generic.List<AgentPlanElement>(), el => ElementRank(el.Kind)).ThenBy(el => el.Id ?? ""), AgentSceneReader.MaxElements))
             {
                 var d = new System.Collections.Generic.Dictionary<string, object>
                 {

@@ -768,7 +768,7 @@ namespace RaldaRix.Services
             double textHeight = 2.5,
             bool useSelectedGeometry = false,
             string gridLayer = "AI_GRID",
-            string dimLayer = "AI_DIM",
+            string dimLayer = Layers.DimLayer,
             string bubbleLayer = "AI_GRID_LABELS",
             string unitsSuffix = "",
             bool incrementalDimensioning = false,
@@ -831,7 +831,7 @@ namespace RaldaRix.Services
 
                 // Defaults if UI/command didn't provide them
                 if (string.IsNullOrWhiteSpace(gridLayer)) gridLayer = "AI_GRID";
-                if (string.IsNullOrWhiteSpace(dimLayer)) dimLayer = "AI_DIM";
+                if (string.IsNullOrWhiteSpace(dimLayer)) dimLayer = Layers.DimLayer;
                 if (string.IsNullOrWhiteSpace(bubbleLayer)) bubbleLayer = "AI_GRID_LABELS";
 
                 PreferencesService.SetKv("center_line_grid_layer", gridLayer);

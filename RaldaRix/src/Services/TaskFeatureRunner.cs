@@ -129,7 +129,7 @@ namespace RaldaRix.Services
             // Blank layer names fall back to fixed defaults and are trimmed before storage, so the
             // load never sees whitespace-only names from this path.
             gridLayer = string.IsNullOrWhiteSpace(gridLayer) ? "AI_GRID" : gridLayer.Trim();
-            dimLayer = string.IsNullOrWhiteSpace(dimLayer) ? "AI_DIM" : dimLayer.Trim();
+            dimLayer = string.IsNullOrWhiteSpace(dimLayer) ? Layers.DimLayer : dimLayer.Trim();
             bubbleLayer = string.IsNullOrWhiteSpace(bubbleLayer) ? "AI_GRID_LABELS" : bubbleLayer.Trim();
             PreferencesService.SetKv("center_line_grid_layer", gridLayer);
             PreferencesService.SetKv("center_line_dim_layer", dimLayer);
@@ -167,7 +167,7 @@ namespace RaldaRix.Services
             dimLayer = PreferencesService.GetKv("center_line_dim_layer", "") ?? "";
             // The dim layer has no older key to fall back on, so it goes straight to its fixed
             // default.
-            if (string.IsNullOrWhiteSpace(dimLayer)) dimLayer = "AI_DIM";
+            if (string.IsNullOrWhiteSpace(dimLayer)) dimLayer = Layers.DimLayer;
             bubbleLayer = PreferencesService.GetKv("center_line_bubble_layer", "") ?? "";
             if (string.IsNullOrWhiteSpace(bubbleLayer)) bubbleLayer = legacyLine;
             unitsSuffix = PreferencesService.GetKv("center_line_units_suffix", "") ?? "";
