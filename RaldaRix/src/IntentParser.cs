@@ -101,11 +101,11 @@ namespace RaldaRix
             }
 
             // Demo: draw line X1,Y1 to X2,Y2 (on AI_GEOM)
-            var liteMatch = Regex.Match(cmd, @"(?:draw\s+)?line\s+(?<p1>[-+]?\d+(\.\d+)?\s*,\s*[-+]?\d+(\.\d+)?)\s*(to|->)\s*(?<p2>[-+]?\d+(\.\d+)?\s*,\s*[-+]?\d+(\.\d+)?)");
-            if (liteMatch.Success)
+            var lineMatch = Regex.Match(cmd, @"(?:draw\s+)?line\s+(?<p1>[-+]?\d+(\.\d+)?\s*,\s*[-+]?\d+(\.\d+)?)\s*(to|->)\s*(?<p2>[-+]?\d+(\.\d+)?\s*,\s*[-+]?\d+(\.\d+)?)");
+            if (lineMatch.Success)
             {
-                var p1 = ParsePoint(liteMatch.Groups["p1"].Value);
-                var p2 = ParsePoint(liteMatch.Groups["p2"].Value);
+                var p1 = ParsePoint(lineMatch.Groups["p1"].Value);
+                var p2 = ParsePoint(lineMatch.Groups["p2"].Value);
                 if (p1 != null && p2 != null)
                 {
                     return new DrawLineIntent { X1 = p1.Value.x, Y1 = p1.Value.y, X2 = p2.Value.x, Y2 = p2.Value.y, Layer = "AI_GEOM" };
