@@ -106,25 +106,25 @@ namespace RaldaRix
             {
                 // Minimal, invariant-culture, no external deps.
                 // Keep on one line per event for JSONL.
-                static string sz(string s) => string.IsNullOrEmpty(s) ? null : s?.Replace("\\", "\\\\").Replace("\"", "\\\"");
+                static string escOrNull(string s) => string.IsNullOrEmpty(s) ? null : s?.Replace("\\", "\\\\").Replace("\"", "\\\"");
                 string boolOrNull(bool? b) => b.HasValue ? (b.Value ? "true" : "false") : "null";
                 string numOrNull(long? n) => n.HasValue ? n.Value.ToString(CultureInfo.InvariantCulture) : "null";
 
                 return "{"
-                    + $"\"timestamp_utc\":\"{sz(timestamp_utc)}\","
-                    + $"\"session_id\":\"{sz(session_id)}\","
-                    + $"\"user\":\"{sz(user)}\","
-                    + $"\"machine\":\"{sz(machine)}\","
-                    + $"\"acad_version\":\"{sz(acad_version)}\","
-                    + $"\"doc_name\":\"{sz(doc_name)}\","
-                    + $"\"doc_path\":\"{sz(doc_path)}\","
-                    + $"\"command\":\"{sz(command)}\","
-                    + $"\"phase\":\"{sz(phase)}\","
+                    + $"\"timestamp_utc\":\"{escOrNull(timestamp_utc)}\","
+                    + $"\"session_id\":\"{escOrNull(session_id)}\","
+                    + $"\"user\":\"{escOrNull(user)}\","
+                    + $"\"machine\":\"{escOrNull(machine)}\","
+                    + $"\"acad_version\":\"{escOrNull(acad_version)}\","
+                    + $"\"doc_name\":\"{escOrNull(doc_name)}\","
+                    + $"\"doc_path\":\"{escOrNull(doc_path)}\","
+                    + $"\"command\":\"{escOrNull(command)}\","
+                    + $"\"phase\":\"{escOrNull(phase)}\","
                     + $"\"success\":{boolOrNull(success)},"
                     + $"\"duration_ms\":{numOrNull(duration_ms)},"
-                    + $"\"source\":\"{sz(source)}\","
-                    + $"\"product\":\"{sz(product)}\","
-                    + $"\"payload\":\"{sz(payload)}\""
+                    + $"\"source\":\"{escOrNull(source)}\","
+                    + $"\"product\":\"{escOrNull(product)}\","
+                    + $"\"payload\":\"{escOrNull(payload)}\""
                     + "}";
             }
             /// <summary>
