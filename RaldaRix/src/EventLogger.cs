@@ -64,7 +64,7 @@ namespace RaldaRix
                     docName = doc?.Name;
                     docPath = doc?.Database?.Filename;
                 }
-                catch { /* not critical for v3.0 */ }
+                catch { /* not critical */ }
 
                 var profile = PreferencesService.GetProfile() ?? new UserProfile();
                 return new EventRecord
@@ -362,7 +362,7 @@ namespace RaldaRix
             return $"{docKey}::{cmd}::{suffix}";
         }
 
-        // System variable watchers (focus on CLAYER, INSUNITS for v3.0)
+        // System variable watchers (CLAYER and INSUNITS only)
         private static void OnSysVarChanged(object sender, SystemVariableChangedEventArgs e)
         {
             try
