@@ -12,7 +12,7 @@ using Xunit;
 namespace RaldaRix.Tests
 {
     /// <summary>
-    /// The drawing agent (issue 11): turns through DrawingAgent and the interactive calls, in the host
+    /// The drawing agent: turns through DrawingAgent and the interactive calls, in the host
     /// against the service stand-in, as RunAgentTurnAsync routes them; the reply mapping; the recognizer.
     /// </summary>
     public class AgentTests

@@ -114,8 +114,8 @@ namespace RaldaRix.Tests
             Assert.False(AuthenticationService.IsAuthenticatedCached());
 
             // A new account made on the Google page still has to give its profile.
-            var (code2, state) = await FollowGoogleSignIn("&intent=signup");
-            var result = await AuthenticationService.CompleteGoogleOAuthAsync(code2, state, true);
+            var (signupCode, state) = await FollowGoogleSignIn("&intent=signup");
+            var result = await AuthenticationService.CompleteGoogleOAuthAsync(signupCode, state, true);
             Assert.True(result.Success && result.NeedsProfileCompletion, result.Message);
             Assert.Equal("google.user@lanretia.test", AuthenticationService.GetCurrentUserCached().Email);
         }

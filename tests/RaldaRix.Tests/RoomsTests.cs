@@ -12,7 +12,7 @@ using Xunit;
 
 namespace RaldaRix.Tests
 {
-    /// <summary>Issues 5 and 6: room names, area labels and room dimensions.</summary>
+    /// <summary>Room names, area labels and room dimensions.</summary>
     public class RoomsTests
     {
         // Room A: a closed polyline 4 x 3. Room B: four lines 5 x 3, one corner left open by 0.03

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace RaldaRix.Tests
 {
-    /// <summary>Double-line wall plans (issue 7) and center-line grids (issue 8), run in the host against the service stand-in.</summary>
+    /// <summary>Double-line wall plans and center-line grids, run in the host against the service stand-in.</summary>
     public class WallsTests
     {
         // A 10 m x 8 m room with an interior wall at x = 6 m (L corners, T junctions) and a free wall, as centre lines in millimetres.
