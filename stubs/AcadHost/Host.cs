@@ -182,7 +182,7 @@ namespace AcadHost
                     _instances[method.DeclaringType] = target = Activator.CreateInstance(method.DeclaringType, true);
                 var result = method.Invoke(target, null);
                 if (result is Task task) PumpUntil(() => task.IsCompleted);
-                if (result is Task t2 && t2.IsFaulted) throw t2.Exception.GetBaseException();
+                if (result is Task finishedTask && finishedTask.IsFaulted) throw finishedTask.Exception.GetBaseException();
             }
             catch (System.Exception ex)
             {

@@ -17,7 +17,7 @@ namespace LanretiaServer
             {
                 var text = Str(options, "placeholderText", "Room");
                 var layer = Str(options, "layer", "AI_TEXT");
-                return rooms.Select((r, i) => (JToken)new JObject
+                return rooms.Select((r, i) => new JObject
                 {
                     ["roomId"] = Id(i),
                     ["text"] = text + " " + (i + 1).ToString(CultureInfo.InvariantCulture),
@@ -45,7 +45,7 @@ namespace LanretiaServer
                         break;
                     }
                     var converted = r.Area * factor;
-                    return (JToken)new JObject
+                    return new JObject
                     {
                         ["roomId"] = Id(i),
                         ["text"] = converted.ToString("0.00", CultureInfo.InvariantCulture) + " " + units,

@@ -75,9 +75,9 @@ namespace LanretiaServer
             }
 
             var chordTol = (double?)options["tessellationChordTolerance"] ?? 0.001;
-            var loops = (bool?)options["includeInteriorRoomLoops"] ?? false;
+            var roomLoops = (bool?)options["includeInteriorRoomLoops"] ?? false;
             var runId = (string)body["metadata"]?["requestId"] ?? "";
-            Func<JObject> solve = () => SolveDoubleLines(geometry, exterior, interior, chordTol > 0 ? chordTol : 0.001, loops, runId);
+            Func<JObject> solve = () => SolveDoubleLines(geometry, exterior, interior, chordTol > 0 ? chordTol : 0.001, roomLoops, runId);
 
             int threshold;
             lock (_gate) threshold = _jobThreshold;

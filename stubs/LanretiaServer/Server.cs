@@ -23,8 +23,8 @@
 // Feature endpoints (room names ... vectorize, agent turn) live in their own Routes.*.cs files and
 // answer 402 INSUFFICIENT_CREDITS while the caller has fewer credits left than a task costs.
 //
-// Adding an area: write a class implementing IRouteArea in a new Routes.*.cs file; Program finds
-// it by reflection and calls Register once. Nothing else needs to change.
+// Adding an area: write a class implementing IRouteArea in a new Routes.*.cs file; RegisterAreas
+// finds it by reflection and calls Register once. Nothing else needs to change.
 using System;
 using System.Collections.Generic;
 using System.Linq;
