@@ -147,11 +147,11 @@ namespace RaldaRix.Services
                 Thickness = polyline2d.Thickness
             };
 
-            // Enumerating a Polyline2d yields the ObjectIds of its Vertex2d objects in order. Each
-            // one is opened in a short read-only transaction to read its position and bulge.
-            foreach (ObjectId vertexId in polyline2d)
+            // Enumerating a Polyline2d yields the ObjectIds of its Vertex2d objects in order. They
+            // are opened in one read-only transaction to read their positions and bulges.
+            using (var tr = polyline2d.Database.TransactionManager.StartTransaction())
             {
-                using (var tr = polyline2d.Database.TransactionManager.StartTransaction())
+                foreach (ObjectId vertexId in polyline2d)
                 {
                     var vert = (Vertex2d)tr.GetObject(vertexId, OpenMode.ForRead);
                     var pt = vert.Position;
@@ -167,8 +167,8 @@ namespace RaldaRix.Services
                     {
                         dwgPoly.Bulges.Add(0.0);
                     }
-                    tr.Commit();
                 }
+                tr.Commit();
             }
 
             return dwgPoly;

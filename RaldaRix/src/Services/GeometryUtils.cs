@@ -84,9 +84,9 @@ namespace RaldaRix.Services
                         break;
 
                     case Polyline2d pl2d:
-                        foreach (ObjectId vertId in pl2d)
+                        using (var tr = pl2d.Database.TransactionManager.StartTransaction())
                         {
-                            using (var tr = pl2d.Database.TransactionManager.StartTransaction())
+                            foreach (ObjectId vertId in pl2d)
                                 vertices.Add(((Vertex2d)tr.GetObject(vertId, OpenMode.ForRead)).Position);
                         }
                         break;
