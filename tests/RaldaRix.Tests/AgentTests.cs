@@ -118,6 +118,13 @@ namespace RaldaRix.Tests
             Assert.Equal(20000, found.Single(e => e.Kind == "column").CenterX);
             // A square column of four stubs, one of them drawn the other way round.
             Assert.Equal(250, Recognize(Line(0, 0, 500, 0), Line(500, 500, 500, 0), Line(500, 500, 0, 500), Line(0, 500, 0, 0)).Single(e => e.Kind == "column").CenterX, 6);
+            // Two rooms, 20 m² and 12 m², of 200 mm walls that meet at their ends: each is a room.
+            Entity[] Wall(double x1, double y1, double x2, double y2) => y1 == y2
+                ? new Entity[] { Line(x1, y1 - 100, x2, y2 - 100), Line(x1, y1 + 100, x2, y2 + 100) }
+                : new Entity[] { Line(x1 - 100, y1, x2 - 100, y2), Line(x1 + 100, y1, x2 + 100, y2) };
+            var plan = new[] { Wall(0, 0, 5000, 0), Wall(5000, 0, 8000, 0), Wall(0, 4000, 5000, 4000), Wall(5000, 4000, 8000, 4000),
+                Wall(0, 0, 0, 4000), Wall(8000, 0, 8000, 4000), Wall(5000, 0, 5000, 4000) };
+            Assert.Equal(new[] { 12.0, 20 }, Recognize(plan.SelectMany(w => w).ToArray()).Where(e => e.Kind == "room").Select(e => Math.Round(e.Size, 6)).OrderBy(a => a));
         }
 
         [Fact]

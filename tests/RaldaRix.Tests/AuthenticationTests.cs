@@ -50,6 +50,8 @@ namespace RaldaRix.Tests
         {
             Assert.True((await AuthenticationService.AuthenticateAsync("ann@example.com", "secret", staySignedIn: false)).Success);
             Assert.True(AuthenticationService.IsAuthenticatedCached());
+            // A refresh (as a command makes after a 401) keeps the session in memory only.
+            Assert.True(await AuthenticationService.TryRefreshSessionAsync(forceRefresh: true));
             Restart();
             Assert.False(AuthenticationService.IsAuthenticatedCached());
         }

@@ -1,3 +1,5 @@
+using System.IO;
+using System.Threading;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using RaldaRix;
@@ -72,6 +74,24 @@ namespace RaldaRix.Tests
             var action = CommandExecutor.ToServiceAction(IntentParser.Parse(text));
             CursorSimulator.Run(action.Name, action.Args);
             Assert.Equal(expected, Typed(doc));
+        }
+
+        // The synchronous path on the host's main thread, whose context runs posted work only while it pumps.
+        [Fact]
+        public void Synchronous_cleanup_on_the_main_thread_returns()
+        {
+            string reply = null, typed = null;
+            var main = new Thread(() =>
+            {
+                var host = HostTests.Start(null, new StringWriter());
+                CursorSimulator.DefaultDelayMs = 0;
+                reply = CommandExecutor.Execute(ChatAction.From((IntentBase)IntentParser.Parse("clean up the plan")));
+                typed = Typed(host.Document);
+            }) { IsBackground = true };
+            main.Start();
+            Assert.True(main.Join(10000), "Execute never returned");
+            Assert.Equal("Cleanup completed (cursor-simulated).", reply);
+            Assert.Equal("ZOOM\nE\nJOIN\n\n\n", typed);
         }
     }
 }

@@ -68,6 +68,11 @@ namespace RaldaRix.Tests
             {
                 var (output, db) = Run(Plan, "ALL", "LANRETIA_CREATEDOUBLELINEPLAN", "created with local");
                 AssertFaces(db, output);
+                // A wall jutting into a room from its bottom wall is an interior wall.
+                var (jut, _) = Run(@"{""units"":""Millimeters"",""entities"":[
+                    {""type"":""polyline"",""layer"":""WALLS"",""closed"":true,""vertices"":[[0,0],[4000,0],[4000,3000],[0,3000]]},
+                    {""type"":""line"",""layer"":""WALLS"",""start"":[2000,0],""end"":[2000,1500]}]}", "ALL", "LANRETIA_CREATEDOUBLELINEPLAN", "created with local");
+                Assert.Contains("exteriorEdges=5, interiorEdges=1", jut);
             }
             finally { PreferencesService.SetKv("force_local_solver", "false"); }
         }

@@ -1410,16 +1410,8 @@ namespace RaldaRix.Services
                 });
             }
 
-            // The outer boundary is walked as a face too: drop the faces close
-            // to the largest area when smaller ones exist.
-            if (rooms.Count > 1)
-            {
-                var largest = rooms.Max(item => item.Size);
-                // A face within 90% of the largest area is taken as the outline walk and dropped.
-                // This happens only when some smaller face exists, so a plan with a single room
-                // keeps it.
-                rooms.RemoveAll(item => item.Size > largest * 0.9 && rooms.Any(other => other.Size < item.Size));
-            }
+            // The outer boundary is walked clockwise, so WalkFaces has already left it out: every
+            // face here is a room.
             return rooms;
         }
 

@@ -560,10 +560,10 @@ namespace RaldaRix.Services
                 if (refreshedUser != null)
                 {
                     // A user object in the refresh response replaces the cached user entirely.
+                    // Whatever the payload said, StaySignedIn keeps the session's own choice, so a
+                    // stored user keeps being refreshed on later starts.
+                    refreshedUser.StaySignedIn = _cachedUser?.StaySignedIn ?? true;
                     _cachedUser = refreshedUser;
-                    // Whatever the payload said, StaySignedIn is forced on, so the stored user
-                    // keeps being refreshed on later starts.
-                    _cachedUser.StaySignedIn = true;
                 }
 
                 if (_cachedUser != null)
@@ -576,9 +576,12 @@ namespace RaldaRix.Services
                     // The user id is backfilled before storing, so the written user file already
                     // carries it.
                     EnsureUserIdFromToken();
-                    // Credentials are written to disk here even if the session was session-only
-                    // before. The flag was just set to true.
-                    StoreCredentials(_cachedToken, _cachedUser, _cachedRefreshToken);
+                    // Credentials are written to disk only for stay-signed-in users, so a
+                    // session-only sign-in leaves no files behind.
+                    if (_cachedUser.StaySignedIn)
+                    {
+                        StoreCredentials(_cachedToken, _cachedUser, _cachedRefreshToken);
+                    }
                     EnsurePreferencesInitializedForCurrentUser();
                 }
 

@@ -20,8 +20,12 @@ namespace RaldaRix.Services
         public static string Execute(ChatAction action, bool simulateCursor = true)
         {
             // This blocks the calling thread until the async path finishes. The simulateCursor
-            // argument is not passed on.
-            return ExecuteAsync(action).GetAwaiter().GetResult();
+            // argument is not passed on. The async path runs without the caller's context, so its
+            // continuations do not wait for the thread blocked here.
+            var context = System.Threading.SynchronizationContext.Current;
+            System.Threading.SynchronizationContext.SetSynchronizationContext(null);
+            try { return ExecuteAsync(action).GetAwaiter().GetResult(); }
+            finally { System.Threading.SynchronizationContext.SetSynchronizationContext(context); }
         }
 
         /// <summary>Async version.</summary>

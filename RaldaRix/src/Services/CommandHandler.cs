@@ -161,13 +161,13 @@ namespace RaldaRix.Services
                 }
 
                 var roomNamesSw = Stopwatch.StartNew();
-                // ConfigureAwait(false) means the code after this may run off the AutoCAD thread,
-                // so the text placement and editor writes go through AutoCadMainThread.
+                // The code after this, the catch included, resumes on the command's context, the
+                // AutoCAD thread; the text placement and editor writes go through AutoCadMainThread.
                 var response = await CallRoomNamesApiAsync(
                     geometry,
                     textHeight,
                     "Room",
-                    useSelectedGeometry).ConfigureAwait(false);
+                    useSelectedGeometry);
                 await AutoCadMainThread.RunAsync(() =>
                 {
                     if (!response.Success)
@@ -195,7 +195,7 @@ namespace RaldaRix.Services
                     RecordTimeSavedFromManualEstimate("add_room_names", 300, roomNamesSw.Elapsed.TotalSeconds);
                     UsageTracker.Instance.AddTask(1);
                     ed.WriteMessage($"\n[Lanretia] Added {placed} room name label(s) via cloud room detection.");
-                }, "Add Room Names").ConfigureAwait(false);
+                }, "Add Room Names");
             }
             catch (Exception ex)
             {
@@ -212,7 +212,7 @@ namespace RaldaRix.Services
                     || ex_msg.IndexOf("authentication required", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     ed.WriteMessage("\n[Lanretia] Session token expired. Attempting silent refresh...");
-                    var refreshed = await AuthenticationService.TryRefreshSessionAsync(forceRefresh: true).ConfigureAwait(false);
+                    var refreshed = await AuthenticationService.TryRefreshSessionAsync(forceRefresh: true);
                     if (refreshed)
                     {
                         ed.WriteMessage("\n[Lanretia] Session refreshed. Please retry Add Room Names.");

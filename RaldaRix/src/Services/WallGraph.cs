@@ -314,8 +314,8 @@ namespace RaldaRix.Services
                     if (!TryGetSegmentIntersectionParameters(first, second, vertexTol, out var firstT, out var secondT))
                         continue;
 
-                    AddSplitParameter(splitPoints[lineSegments[i].Index], firstT, vertexTol);
-                    AddSplitParameter(splitPoints[lineSegments[j].Index], secondT, vertexTol);
+                    AddSplitParameter(splitPoints[lineSegments[i].Index], firstT, vertexTol / first.Length);
+                    AddSplitParameter(splitPoints[lineSegments[j].Index], secondT, vertexTol / second.Length);
                 }
             }
 
@@ -366,8 +366,8 @@ namespace RaldaRix.Services
             foreach (var existing in parameters)
             {
                 // A new split is ignored when it falls within twice the tolerance of an existing
-                // one. The tolerance is in drawing units, but here it is compared against the 0..1
-                // parameter range.
+                // one. The caller gives the tolerance as a fraction of the line's length, so it
+                // compares with the 0..1 parameter range.
                 if (Math.Abs(existing - value) <= Math.Max(tolerance * 2, 1e-6))
                     return;
             }
@@ -854,7 +854,9 @@ namespace RaldaRix.Services
                 if (face.EdgeIds == null || face.EdgeIds.Count == 0)
                     continue;
 
-                foreach (var edgeId in face.EdgeIds.Distinct())
+                // A wall that juts into a room is walked on both its sides by that room's face,
+                // so it counts twice, as a wall between rooms does.
+                foreach (var edgeId in face.EdgeIds)
                 {
                     if (edgeId < 0 || edgeId >= Edges.Count)
                         continue;
@@ -1075,7 +1077,7 @@ namespace RaldaRix.Services
             if (vertices.Count < 3)
                 return null;
 
-            return Tuple.Create(vertices, edgeIds.Distinct().ToList());
+            return Tuple.Create(vertices, edgeIds);
         }
 
         /// <summary>
